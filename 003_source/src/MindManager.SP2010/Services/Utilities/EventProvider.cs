@@ -1,0 +1,77 @@
+using System;
+using System.Diagnostics;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+
+namespace Elnerex.SharePoint.ConnectSP
+{
+    public static class EventProvider
+    {
+        private static string SOURCE = "Elnerex";
+
+        private static bool Create(string Log)
+        {
+            try
+            {
+                if (!EventLog.SourceExists(SOURCE))
+                {
+                    EventLog.CreateEventSource(SOURCE, Log);
+                    return true;
+                }
+                return true;
+            }
+            catch (System.Diagnostics.Eventing.Reader.EventLogException)
+            {
+                if (Common.THROW_ERR)
+                    throw;
+                return false;
+            }
+            catch (Exception)
+            {
+                if (Common.THROW_ERR)
+                    throw;
+                return false;
+            }
+        }
+
+        private static void Write(string Message, EventLogEntryType _EventLogEntryType, int ApplicationEventId)
+        {
+            SPSecurity.CodeToRunElevated writeAuditWithRevert = null;
+            try
+            {
+                if (writeAuditWithRevert == null)
+                    writeAuditWithRevert = delegate
+                    {
+                        if (Create("Application"))
+                        {
+                            EventLog.WriteEntry(SOURCE,
+                                Message,
+                                _EventLogEntryType, ApplicationEventId);
+                        }
+                    };
+
+                SPSecurity.RunWithElevatedPrivileges(writeAuditWithRevert);
+            }
+            catch (Exception)
+            {
+                if (Common.THROW_ERR)
+                    throw;
+            }
+        }
+
+        public static void WriteError(string Message, int ApplicationEventId)
+        {
+            Write(Message, EventLogEntryType.Error, ApplicationEventId);
+        }
+
+        public static void WriteInformation(string Message, int ApplicationEventId)
+        {
+            Write(Message, EventLogEntryType.Information, ApplicationEventId);
+        }
+
+        public static void WriteWarning(string Message, int ApplicationEventId)
+        {
+            Write(Message, EventLogEntryType.Warning, ApplicationEventId);
+        }
+    }
+}

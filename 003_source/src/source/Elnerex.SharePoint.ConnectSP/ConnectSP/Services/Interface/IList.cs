@@ -1,0 +1,18 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.ServiceModel;
+using System.ServiceModel.Activation;
+using System.Collections.ObjectModel;
+using System.ServiceModel.Web;
+
+namespace Elnerex.SharePoint.ConnectSP.Services
+{
+    [ServiceContract]
+    
+    public interface IList
+    {
+        [OperationContract]
+        [WebInvoke(BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
+        ReadOnlyCollection<item> GetItems(string SiteUrl, string ListUrl);
+    }
+}

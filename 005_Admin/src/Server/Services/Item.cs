@@ -1,0 +1,27 @@
+using System;
+using System.ServiceModel;
+using System.ServiceModel.Activation;
+using System.ServiceModel.Web;
+using Microsoft.SharePoint;
+
+namespace Elnerex.SharePoint.ConnectSP.Services {
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
+    [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
+    public class Item : IItem {
+
+        public bool HasEditPermissions(string itemurl) {
+            bool HasEditPerms = false;
+            try {
+                using (SPSite site = new SPSite(itemurl)) {
+                    using (SPWeb web = site.OpenWeb()) {
+                        SPListItem item = web.GetListItem(itemurl);
+                        HasEditPerms = item.DoesUserHavePermissions(SPBasePermissions.EditListItems);
+                    }
+                }
+            } catch (Exception) {
+                HasEditPerms = false;
+            }
+            return HasEditPerms;
+        }
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+using System.ServiceModel.Activation;
+using Microsoft.SharePoint.Administration;
+
+namespace Elnerex.SharePoint.ConnectSP
+{
+    public class HostFactory : WebScriptServiceHostFactory
+    {
+        protected override System.ServiceModel.ServiceHost CreateServiceHost(Type t, Uri[] baseAddresses)
+        {
+            try
+            {
+                if (!Common.MultipleBindingsEnabled) // For deployment troubleshooting
+                {
+                    baseAddresses[0] = Common.GetBaseAddress();
+                    // Will only make a difference for sites with a custom port number
+                    return new CustomHost(t, baseAddresses[0]);
+                }
+
+                return new CustomHost(t, baseAddresses);
+            }
+            catch (Exception ex)
+            {
+                EventProvider.WriteError(("Custom host factory adding failed. Exception details below.\r\n" + "{0}")
+                                             .Replace("{0}", ex.ToString()), 50005);
+
+                if (Common.THROW_ERR)
+                    throw;
+
+                return new CustomHost(t, baseAddresses);
+            }
+        }
+    }
+}

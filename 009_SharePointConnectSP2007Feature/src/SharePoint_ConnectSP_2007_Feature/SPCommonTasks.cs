@@ -1,0 +1,98 @@
+using System;
+using System.Web.UI.WebControls;
+
+
+namespace Elnerex.SharePoint.ConnectSP
+{
+    public class SPCommonTasks
+    {
+        public string GetXHTMLString(string HtmlString)
+        {
+            if (HtmlString != "")
+            {
+                HtmlAgilityPack.HtmlDocument _HtmlDocument = new HtmlAgilityPack.HtmlDocument();
+                HtmlAgilityPack.HtmlAttribute hattrib = null;
+                HtmlAgilityPack.HtmlNodeCollection nodeCollection = null;
+                
+                //Replace DIV with SPAN where DIV contains DISPLAY:INLINE style
+                try
+                {
+                    _HtmlDocument.LoadHtml(HtmlString);
+                    _HtmlDocument.OptionOutputAsXml = true;
+                    nodeCollection = _HtmlDocument.DocumentNode.SelectNodes("//div");
+                    if (nodeCollection != null)
+                    {  
+                        foreach (HtmlAgilityPack.HtmlNode node in nodeCollection)
+                        {
+                           hattrib = node.Attributes["style"];
+                            if (hattrib != null && hattrib.Value.ToLower().Contains("display:inline"))
+                            {
+                                hattrib.Value = hattrib.Value.ToUpper().Replace("DISPLAY:INLINE", "");
+                                node.Name = "span";
+                            }
+                        }
+                    }
+                    
+                    
+                    HtmlString = _HtmlDocument.DocumentNode.InnerHtml.Replace("\r\n", "").Replace("<p /><p />","<br/>");
+                }
+                catch
+                {
+                }
+                finally
+                {
+                    hattrib = null;
+                    nodeCollection = null;
+                    _HtmlDocument = null;
+                }
+            }
+            return HtmlString;
+        }
+
+        public string SetSPHtml(string HtmlString, string OrgNode, string ReplaceNode, string AddStyle)
+        {
+            HtmlAgilityPack.HtmlDocument _HtmlDocument1 = new HtmlAgilityPack.HtmlDocument();
+            HtmlAgilityPack.HtmlAttribute hattrib = null;
+            HtmlAgilityPack.HtmlNodeCollection nodeCollection = null;
+
+            try
+            {
+                _HtmlDocument1.LoadHtml(HtmlString);
+                nodeCollection = _HtmlDocument1.DocumentNode.SelectNodes("//" + OrgNode);
+                if (nodeCollection != null)
+                {
+                    foreach (HtmlAgilityPack.HtmlNode node in nodeCollection)
+                    {
+                        hattrib = node.Attributes["style"];
+                        if (hattrib == null)
+                        {
+                            node.Attributes.Add("style", AddStyle);
+                        }
+                        else
+                        {
+                            hattrib.Value = hattrib.Value + ";" + AddStyle;
+                        }
+
+                        //Change to ReplacedNode
+                        node.Name = ReplaceNode;
+                    }
+                }
+                HtmlString = _HtmlDocument1.DocumentNode.InnerHtml;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.ToString());
+            }
+            finally
+            {
+                hattrib = null;
+                nodeCollection = null;
+                _HtmlDocument1 = null;
+            }
+
+            return HtmlString;
+
+        }
+
+    }
+}

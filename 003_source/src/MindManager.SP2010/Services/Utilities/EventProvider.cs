@@ -20,12 +20,6 @@ namespace Elnerex.SharePoint.ConnectSP
                 }
                 return true;
             }
-            catch (System.Diagnostics.Eventing.Reader.EventLogException)
-            {
-                if (Common.THROW_ERR)
-                    throw;
-                return false;
-            }
             catch (Exception)
             {
                 if (Common.THROW_ERR)

@@ -146,16 +146,6 @@ namespace Elnerex.SharePoint.ConnectSP
         #endregion
     }
 
-    public enum LicenseError
-    {
-        None = 0,
-        OverLimit = 1,
-        Last30Days = 2,
-        OnBufferTime = 3,
-        Expired = 4,
-        ExpiredAdminUser = 5
-    }
-
     public enum RedirectAction
     {
         BlockAccess = 0,

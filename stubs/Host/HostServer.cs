@@ -77,6 +77,7 @@ namespace ConnectSP.Host
             listener = new HttpListener();
             listener.Prefixes.Add(Url);
             listener.Start();
+            lock (FarmLock) ServiceHosting.Open(rootDir);
             new Thread(Listen) { IsBackground = true }.Start();
             timer = new Timer(_ => Command("jobs", null, null), null, 10000, 10000);
         }
@@ -108,6 +109,7 @@ namespace ConnectSP.Host
         public void Stop()
         {
             timer.Dispose();
+            ServiceHosting.Close();
             listener.Close();
         }
 

@@ -11,5 +11,27 @@ namespace Elnerex.SharePoint.ConnectSP
         protected Common()
         {
         }
+
+        /// <summary>
+        /// serviceHostingEnvironment@multipleSiteBindingsEnabled of the web application's web.config (the web
+        /// application feature sets it).
+        /// </summary>
+        public static bool MultipleBindingsEnabled
+        {
+            get
+            {
+                var section = System.Web.Configuration.WebConfigurationManager.GetSection("system.serviceModel/serviceHostingEnvironment")
+                    as System.ServiceModel.Configuration.ServiceHostingEnvironmentSection;
+                return section != null && section.MultipleSiteBindingsEnabled;
+            }
+        }
+
+        /// <summary>
+        /// Address of the service as the current request names it (differs from IIS's binding for custom ports).
+        /// </summary>
+        public static System.Uri GetBaseAddress()
+        {
+            return new System.Uri(System.Web.HttpContext.Current.Request.Url.GetLeftPart(System.UriPartial.Path));
+        }
     }
 }

@@ -16,7 +16,7 @@ using Microsoft.SharePoint.Utilities;
 namespace Elnerex.SharePoint.ConnectSP.Services {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    public class Common : ICommon {
+    public class Common : Elnerex.SharePoint.ConnectSP.Common, ICommon {
 
         public bool IsFileExists(string FileUrl) {
             bool flag = false;
@@ -121,7 +121,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services {
                     string lcid = "en";
                     string template = "blank.mmap";
                     SharePointOperations.GetBlankMapName(out lcid, out template);
-                    templatePath = Path.GetFullPath(templatePath + "\\ElnerexTemplates\\" + lcid + "\\" + template);
+                    templatePath = Path.GetFullPath(Path.Combine(templatePath, "ElnerexTemplates", lcid, template));
 
                     if (!System.IO.File.Exists(templatePath)) {
                         EventProvider.WriteError("New blank map '{0}' configuration failed. Exception details below.\r\n{1}"

@@ -1,0 +1,65 @@
+using System.Threading;
+using Microsoft.SharePoint;
+
+namespace Elnerex.SharePoint.ConnectSP
+{
+    /// <summary>
+    /// Reads and writes documents of the current site collection for the services and pages.
+    /// </summary>
+    public static class SharePointOperations
+    {
+        /// <summary>
+        /// Content of a document; an empty site url means the current site collection.
+        /// </summary>
+        public static byte[] ReadFileFromSharePoint(string siteUrl, string fileUrl)
+        {
+            using (SPSite site = string.IsNullOrEmpty(siteUrl) ? new SPSite(SPContext.Current.Site.Url) : new SPSite(siteUrl))
+            {
+                using (SPWeb web = site.RootWeb)
+                {
+                    SPFile file = web.GetFile(fileUrl);
+                    return file.Exists ? file.OpenBinary() : null;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Language folder (en, de, fr, jp as the templates feature lays them out) and file name of the blank map.
+        /// </summary>
+        public static void GetBlankMapName(out string lcid, out string fileName)
+        {
+            switch (Thread.CurrentThread.CurrentUICulture.LCID)
+            {
+                case 1031: lcid = "de"; break;
+                case 1036: lcid = "fr"; break;
+                case 1041: lcid = "jp"; break;
+                default: lcid = "en"; break;
+            }
+            fileName = Localization.GetResourceString("NewForm_StubFileName");
+            if (string.IsNullOrEmpty(fileName)) fileName = "blank.mmap";
+        }
+
+        /// <summary>
+        /// Saves (or overwrites) a document at its absolute url, as the current user.
+        /// </summary>
+        public static void SaveDocument(byte[] content, string fileUrl)
+        {
+            using (SPSite site = new SPSite(fileUrl))
+            {
+                using (SPWeb web = site.OpenWeb())
+                {
+                    bool unsafeUpdates = web.AllowUnsafeUpdates;
+                    try
+                    {
+                        web.AllowUnsafeUpdates = true;
+                        web.GetFolder(fileUrl.Substring(0, fileUrl.LastIndexOf('/'))).Files.Add(fileUrl, content, true);
+                    }
+                    finally
+                    {
+                        web.AllowUnsafeUpdates = unsafeUpdates;
+                    }
+                }
+            }
+        }
+    }
+}

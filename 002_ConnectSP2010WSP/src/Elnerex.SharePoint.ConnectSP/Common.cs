@@ -11,5 +11,12 @@ namespace Elnerex.SharePoint.ConnectSP
         protected Common()
         {
         }
+
+        // Licence and Central Administration
+        /// <summary>A date and time as the licensed-user lists keep it (sortable, culture-invariant).</summary>
+        public static string ConvertToFullDateTimeString(System.DateTime date)
+        {
+            return date.ToString("s", System.Globalization.CultureInfo.InvariantCulture);
+        }
     }
 }

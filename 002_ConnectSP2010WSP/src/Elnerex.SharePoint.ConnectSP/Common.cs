@@ -33,5 +33,12 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             return new System.Uri(System.Web.HttpContext.Current.Request.Url.GetLeftPart(System.UriPartial.Path));
         }
+
+        // Licence and Central Administration
+        /// <summary>A date and time as the licensed-user lists keep it (sortable, culture-invariant).</summary>
+        public static string ConvertToFullDateTimeString(System.DateTime date)
+        {
+            return date.ToString("s", System.Globalization.CultureInfo.InvariantCulture);
+        }
     }
 }

@@ -66,8 +66,9 @@ namespace ConnectSP.Host
         }
 
         /// <summary>What IIS decides for the service: anonymous transport (the host serves Basic logins without
-        /// checking them, and Mono's listener has no NTLM), the JSON endpoint before the SOAP one (with the SOAP
-        /// endpoint first Mono answers SOAP posts with 404), and the ASP.NET context on each call.</summary>
+        /// checking them, and Mono's listener has no NTLM), the host name as bound (a wildcard prefix would bind the
+        /// port a second time), the JSON endpoint before the SOAP one (with the SOAP endpoint first Mono answers SOAP
+        /// posts with 404), and the ASP.NET context on each call.</summary>
         private static void Prepare(ServiceHost host)
         {
             var endpoints = host.Description.Endpoints.OrderBy(e => e.Binding is WebHttpBinding ? 0 : 1).ToList();
@@ -76,8 +77,10 @@ namespace ConnectSP.Host
             {
                 var basic = endpoint.Binding as BasicHttpBinding;
                 if (basic != null && basic.Security.Mode == BasicHttpSecurityMode.TransportCredentialOnly) basic.Security.Mode = BasicHttpSecurityMode.None;
+                if (basic != null) { basic.Security.Transport.ClientCredentialType = HttpClientCredentialType.None; basic.HostNameComparisonMode = HostNameComparisonMode.Exact; }
                 var web = endpoint.Binding as WebHttpBinding;
                 if (web != null && web.Security.Mode == WebHttpSecurityMode.TransportCredentialOnly) web.Security.Mode = WebHttpSecurityMode.None;
+                if (web != null) { web.Security.Transport.ClientCredentialType = HttpClientCredentialType.None; web.HostNameComparisonMode = HostNameComparisonMode.Exact; }
                 endpoint.Behaviors.Add(new AspNetContextBehavior());
                 host.Description.Endpoints.Add(endpoint);
             }

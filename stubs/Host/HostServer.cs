@@ -59,6 +59,7 @@ namespace ConnectSP.Host
             SPDiagnosticsServiceBase.LogFile = logFile;
             SPUtility.SetupRoot = rootDir;
             SPUtility.OutboxFolder = Path.Combine(Path.GetDirectoryName(logFile), "outbox");
+            WebConfig.Hook();
             lock (FarmLock)
             {
                 SPFarm.LoadSeed(seedFile, port);

@@ -11,5 +11,20 @@ namespace Elnerex.SharePoint.ConnectSP
         protected Common()
         {
         }
+
+        // Web application feature, handlers (webapp lane)
+        public const string ELNEREX_LAYOUTS_PATH = "_layouts/Elnerex/";
+
+        public static System.Text.StringBuilder Serialize(object value)
+        {
+            var json = new System.Text.StringBuilder();
+            new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(value, json);
+            return json;
+        }
+
+        public static void LogError(string message)
+        {
+            Trace.WriteTrace(message);
+        }
     }
 }

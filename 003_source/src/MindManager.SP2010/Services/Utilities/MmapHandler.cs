@@ -78,7 +78,7 @@ namespace Elnerex.SharePoint.ConnectSP
 
             if (CurrentContext.Request.UrlReferrer != null && 
                 !CurrentContext.Request.UrlReferrer.AbsoluteUri.ToLower().Contains("/Elnerex/swf/MindManager.swf".ToLower())
-                && !CurrentContext.Request.UrlReferrer.AbsoluteUri.ToLower().Contains(Common.ELNEREX_LAYOUTS_PATH + "ConnectSP.aspx".ToLower()))
+                && !CurrentContext.Request.UrlReferrer.AbsoluteUri.ToLower().Contains((Common.ELNEREX_LAYOUTS_PATH + "ConnectSP.aspx").ToLower()))
             {
                 try
                 {

@@ -110,6 +110,16 @@ namespace Elnerex.SharePoint.ConnectSP
                             Path = @"configuration/system.serviceModel/serviceHostingEnvironment",
                             Sequence = 2,
                             Value = @"true"
+                      },
+                      new SPWebConfigModification
+                      {
+                            Owner = WebConfigModificationOwner,
+                            Name = @"add[@name='MmapModule']",
+                            Type = SPWebConfigModification.SPWebConfigModificationType.EnsureChildNode,
+                            Path = @"configuration/system.webServer/modules",
+                            Sequence = 3,
+                            Value =
+                            @"<add name='MmapModule' type='Elnerex.SharePoint.ConnectSP.MmapModule, Elnerex.SharePoint.ConnectSP.2010, Version=1.0.0.0, Culture=neutral, PublicKeyToken=6346446dbb20e6e3' />"
                       }
         };
                     /// <summary>

@@ -43,6 +43,7 @@ namespace ConnectSP.Host
             foreach (string file in Directory.GetFiles(baseDir).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe") || f.EndsWith(".pdb")))
                 File.Copy(file, Path.Combine(webDir, "bin", Path.GetFileName(file)));
             WriteWebConfig(rootDir, webDir);
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(workDir, "eventlog")); // the Windows event log, as files the host's domain reads back
             var server = (HostServer)ApplicationHost.CreateApplicationHost(typeof(HostServer), "/", webDir);
             server.Start(port, rootDir, webDir, Path.Combine(baseDir, "farm.xml"), Path.Combine(workDir, "host.log"));
             return server;

@@ -78,6 +78,7 @@ namespace ConnectSP.Host
             listener = new HttpListener();
             listener.Prefixes.Add(Url);
             listener.Start();
+            lock (FarmLock) ServiceHosting.Open(rootDir);
             new Thread(Listen) { IsBackground = true }.Start();
             timer = new Timer(_ => Command("jobs", null, null), null, 10000, 10000);
         }
@@ -109,6 +110,7 @@ namespace ConnectSP.Host
         public void Stop()
         {
             timer.Dispose();
+            ServiceHosting.Close();
             listener.Close();
         }
 

@@ -40,5 +40,15 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             return date.ToString("s", System.Globalization.CultureInfo.InvariantCulture);
         }
+
+        // New-map dialog CreateNewMmap
+        public const string ELNEREX_LAYOUTS_PATH = "_layouts/Elnerex/";
+        public const string ELNEREX_VTIBIN_PATH = "_vti_bin/Elnerex/";
+
+        /// <summary>Url of one of the project's services (Tasks.svc unless named) on the current web.</summary>
+        public static string GetServiceUrl(string svc = "Tasks.svc")
+        {
+            return Microsoft.SharePoint.SPContext.Current.Web.Url + "/" + ELNEREX_VTIBIN_PATH + (svc ?? "Tasks.svc");
+        }
     }
 }

@@ -61,5 +61,31 @@ namespace Elnerex.SharePoint.ConnectSP
                 }
             }
         }
+
+        // Site feature ConnectSPTemplates
+        /// <summary>
+        /// True when the collection holds a list with that title.
+        /// </summary>
+        public static bool DoesListExist(SPListCollection lists, string title)
+        {
+            return lists.TryGetList(title) != null;
+        }
+
+        /// <summary>
+        /// Saves (or overwrites) a document of the web at its web-relative url.
+        /// </summary>
+        public static void SaveDocument(SPWeb web, byte[] content, string webRelativeUrl)
+        {
+            bool unsafeUpdates = web.AllowUnsafeUpdates;
+            try
+            {
+                web.AllowUnsafeUpdates = true;
+                web.GetFolder(webRelativeUrl.Substring(0, webRelativeUrl.LastIndexOf('/'))).Files.Add(webRelativeUrl, content, true);
+            }
+            finally
+            {
+                web.AllowUnsafeUpdates = unsafeUpdates;
+            }
+        }
     }
 }

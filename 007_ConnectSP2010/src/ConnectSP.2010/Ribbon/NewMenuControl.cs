@@ -1,6 +1,7 @@
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
+using Microsoft.SharePoint.Utilities;
 
 namespace Elnerex.SharePoint.ConnectSP
 {
@@ -17,7 +18,7 @@ namespace Elnerex.SharePoint.ConnectSP
                 Text = Localization.GetResourceString("Menu_New_Name"),
                 Description = Localization.GetResourceString("Menu_New_Description"),
                 ImageUrl = "/TEMPLATE/images/Elnerex/images/icon_application_mm.png",
-                ClientOnClickNavigateUrl = "~site/_layouts/Elnerex/CreateNewMmap.aspx?RootFolder=" + path + "&Source=" + Page.Request.Url
+                ClientOnClickNavigateUrl = "~site/_layouts/Elnerex/CreateNewMmap.aspx?RootFolder=" + SPHttpUtility.UrlKeyValueEncode(path) + "&Source=" + SPHttpUtility.UrlKeyValueEncode(Page.Request.Url.ToString())
             }; 
             this.Controls.Add(miTemplate);  
         }

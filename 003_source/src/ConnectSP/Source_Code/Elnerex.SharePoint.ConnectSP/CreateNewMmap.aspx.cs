@@ -103,7 +103,7 @@ namespace Elnerex.SharePoint.ConnectSP
             }
             catch (Exception exp)
             {
-                Trace.WriteTrace(System.Reflection.MethodBase.GetCurrentMethod().Name, exp);
+                Elnerex.SharePoint.ConnectSP.Trace.WriteTrace(System.Reflection.MethodBase.GetCurrentMethod().Name, exp);
                 if (Common.THROW_ERR) throw;
                 return string.Empty;
             }
@@ -166,7 +166,7 @@ namespace Elnerex.SharePoint.ConnectSP
                 }
                 catch (Exception exp)
                 {
-                    Trace.WriteTrace(System.Reflection.MethodBase.GetCurrentMethod().Name, exp);
+                    Elnerex.SharePoint.ConnectSP.Trace.WriteTrace(System.Reflection.MethodBase.GetCurrentMethod().Name, exp);
                     if (Common.THROW_ERR) throw;
                 }
             }
@@ -266,7 +266,7 @@ namespace Elnerex.SharePoint.ConnectSP
             }
             catch (Exception exp)
             {
-                Trace.WriteTrace(System.Reflection.MethodBase.GetCurrentMethod().Name, exp);
+                Elnerex.SharePoint.ConnectSP.Trace.WriteTrace(System.Reflection.MethodBase.GetCurrentMethod().Name, exp);
                 if (Common.THROW_ERR) throw;
                 return false;
             }

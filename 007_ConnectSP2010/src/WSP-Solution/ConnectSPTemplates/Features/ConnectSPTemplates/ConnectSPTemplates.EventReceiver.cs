@@ -147,14 +147,14 @@ namespace Elnerex.SharePoint.ConnectSP.Features.ConnectSPTemplates
                     if(language == 1036) langDir = "fr";
                     if(language == 1041) langDir = "jp";
 
-                    templatesPath = Path.GetFullPath(templatesPath + @"\MindjetTemplates\" + langDir);
+                    templatesPath = Path.GetFullPath(Path.Combine(templatesPath, "ElnerexTemplates", langDir));
                     if (Directory.Exists(templatesPath))
                     {
                         string[] templates = System.IO.Directory.GetFiles(templatesPath);
                         foreach (string template in templates)
                         {
                             filename = Path.GetFileName(template);
-                            byte[] bytes = ReadFileFromFileSystem(templatesPath + @"\" + filename);
+                            byte[] bytes = ReadFileFromFileSystem(Path.Combine(templatesPath, filename));
                             filename = getTemplatesListFullUrl(web, Localization.GetResourceString("Templates_Library_Title", language), filename);
                             SharePointOperations.SaveDocument(web, bytes, filename);
                         }

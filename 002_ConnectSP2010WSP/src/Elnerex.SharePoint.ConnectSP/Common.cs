@@ -40,5 +40,28 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             return date.ToString("s", System.Globalization.CultureInfo.InvariantCulture);
         }
+
+        // New-map dialog CreateNewMmap
+        public const string ELNEREX_LAYOUTS_PATH = "_layouts/Elnerex/";
+        public const string ELNEREX_VTIBIN_PATH = "_vti_bin/Elnerex/";
+
+        /// <summary>Url of one of the project's services (Tasks.svc unless named) on the current web.</summary>
+        public static string GetServiceUrl(string svc = "Tasks.svc")
+        {
+            return Microsoft.SharePoint.SPContext.Current.Web.Url + "/" + ELNEREX_VTIBIN_PATH + (svc ?? "Tasks.svc");
+        }
+
+        // Web application feature, handlers (webapp lane)
+        public static System.Text.StringBuilder Serialize(object value)
+        {
+            var json = new System.Text.StringBuilder();
+            new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(value, json);
+            return json;
+        }
+
+        public static void LogError(string message)
+        {
+            Trace.WriteTrace(message);
+        }
     }
 }

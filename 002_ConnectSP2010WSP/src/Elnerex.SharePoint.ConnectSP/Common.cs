@@ -63,5 +63,37 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             Trace.WriteTrace(message);
         }
+            // Tasks service, TaskManager, GetTasks.ashx (services lane)
+        /// <summary>A date as the task client sends it (ISO yyyy-MM-dd or the culture's short date).</summary>
+        public static System.DateTime ConvertToShortDate(string date)
+        {
+            System.DateTime result;
+            if (System.DateTime.TryParseExact(date, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out result))
+                return result;
+            return System.DateTime.Parse(date).Date;
+        }
+
+        /// <summary>A date as the task client and CAML's DateTime values take it (yyyy-MM-dd).</summary>
+        public static string ConvertToShortDateTimeString(System.DateTime date)
+        {
+            return date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>The first day of the current week in the current culture.</summary>
+        public static System.DateTime GetFirstDayOfWeek()
+        {
+            System.DayOfWeek first = System.Threading.Thread.CurrentThread.CurrentCulture.DateTimeFormat.FirstDayOfWeek;
+            return System.DateTime.Today.AddDays(-(((int)System.DateTime.Today.DayOfWeek - (int)first + 7) % 7));
+        }
+
+        public static string SetSPHtml(string html, string orgNode, string replaceNode, string addStyle)
+        {
+            return new SPCommonTasks().SetSPHtml(html, orgNode, replaceNode, addStyle);
+        }
+
+        public static string GetXHTMLString(string html)
+        {
+            return new SPCommonTasks().GetXHTMLString(html);
+        }
     }
 }

@@ -227,7 +227,7 @@ namespace Elnerex.SharePoint.ConnectSP
                             }
 
                             //priority
-                            if((priority != "0") && (csptask.priority != int.Parse(priority)))
+                            if(((priority ?? "0") != "0") && (csptask.priority != int.Parse(priority)))
                             {
                                 pA = false;
                             }

@@ -80,7 +80,7 @@ namespace ConnectSP.Tests
             Assert.Equal("A map with this name already exists, please choose another name.", create("Project Plan", null));
 
             Assert.Equal("/_layouts/Elnerex/ConnectSP.aspx?mindMapUrl=Shared%20Documents%2FNew%20Map.mmap&Mode=Edit&Source=/Shared Documents/Forms/AllItems.aspx", create("New Map", null));
-            Assert.StartsWith("PK", fixture.Send("GET", "Shared Documents/New Map.mmap").Body);
+            Assert.StartsWith("PK", fixture.Send("GET", "Shared Documents/New Map.mmap?_no_cache_=1").Body);
             Assert.Contains("mindMapUrl=Shared%20Documents%2FFrom%20Template.mmap", create("From Template", "/Service Maps/Templates/Plan Template.mmap"));
             Assert.Equal("True", fixture.Host.Run(() =>
             {

@@ -40,5 +40,15 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             return date.ToString("s", System.Globalization.CultureInfo.InvariantCulture);
         }
+
+        // Pages: the layouts and _vti_bin folders of the program (relative to a web's url) and its services' urls
+        public const string ELNEREX_LAYOUTS_PATH = "_layouts/Elnerex/";
+        public const string ELNEREX_VTIBIN_PATH = "_vti_bin/Elnerex/";
+
+        /// <summary>The url of one of the program's services on the current web (the task service by default).</summary>
+        public static string GetServiceUrl(string svc = "Tasks.svc")
+        {
+            return Microsoft.SharePoint.SPContext.Current.Web.Url + "/" + ELNEREX_VTIBIN_PATH + svc;
+        }
     }
 }

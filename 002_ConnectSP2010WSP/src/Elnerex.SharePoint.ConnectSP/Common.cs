@@ -51,7 +51,8 @@ namespace Elnerex.SharePoint.ConnectSP
             return Microsoft.SharePoint.SPContext.Current.Web.Url + "/" + ELNEREX_VTIBIN_PATH + (svc ?? "Tasks.svc");
         }
 
-        // Web application feature, handlers (webapp lane)
+
+        // Web application feature, handlers
         public static System.Text.StringBuilder Serialize(object value)
         {
             var json = new System.Text.StringBuilder();
@@ -63,7 +64,8 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             Trace.WriteTrace(message);
         }
-            // Tasks service, TaskManager, GetTasks.ashx (services lane)
+
+        // Tasks service, TaskManager, GetTasks.ashx
         /// <summary>A date as the task client sends it (ISO yyyy-MM-dd or the culture's short date).</summary>
         public static System.DateTime ConvertToShortDate(string date)
         {

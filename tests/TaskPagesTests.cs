@@ -70,7 +70,7 @@ namespace ConnectSP.Tests
 
             // carol has but limited access there (she may open it, not view its pages)
             Response limited = PickSite("CONTOSO\\carol", fixture.Url("projects/private"));
-            Assert.Contains("<span id=\"ErrorLabel\">The Web URL The site does not exist or you do not have permission to open it.lt;{0}The site does not exist or you do not have permission to open it.gt; specified is invalid in this SharePoint server.</span>", limited.Body);
+            Assert.Contains("<span id=\"ErrorLabel\">The Web URL <{0}> specified is invalid in this SharePoint server.</span>", limited.Body);
             Assert.DoesNotContain("SiteTreePanel", limited.Body);
 
             // no site collection at that url: SPSite throws before the page's own catches, its last catch answers

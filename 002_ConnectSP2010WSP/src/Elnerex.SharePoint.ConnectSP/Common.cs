@@ -63,5 +63,12 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             Trace.WriteTrace(message);
         }
+
+        // The map player (webapp lane)
+        /// <summary>A message made safe inside a JavaScript string literal.</summary>
+        public static string EscapeString(string value)
+        {
+            return System.Web.HttpUtility.JavaScriptStringEncode(value);
+        }
     }
 }

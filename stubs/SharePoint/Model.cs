@@ -139,7 +139,7 @@ namespace Microsoft.SharePoint
         public bool IsFile { get { return Leaf != null && !IsFolder; } }
         public string Url { get { return FolderUrl + "/" + (Leaf ?? (Id + "_.000")); } }
         public List<RoleData> EffectiveRoles { get { return Roles ?? List.EffectiveRoles; } }
-        public bool Locked { get { return LockType != SPFile.SPLockType.None && LockExpires > DateTime.Now; } }
+        public bool Locked { get { return LockId != null && LockExpires > DateTime.Now; } }
     }
 
     /// <summary>Helpers shared by the stand-in types: urls, permissions, users.</summary>

@@ -78,6 +78,16 @@ namespace ConnectSP.Tests
         }
 
         [Fact]
+        public void AWebPartPageShowsItsDefaultMapAndFallsBackToTheDefaultMapForAnotherDocument()
+        {
+            Assert.Contains("var mapUrl = \"" + Web + "/Shared Documents/Project Plan.mmap\";", fixture.Send("GET", "/SitePages/Map.aspx", "CONTOSO\\bob").Body);
+            string fallback = fixture.Send("GET", "/SitePages/NoMap.aspx", "CONTOSO\\bob").Body;
+            Assert.Contains("var mapUrl = \"/_layouts/Elnerex/swf/DefaultMap.", fallback);
+            Assert.DoesNotContain("window.alert(", fallback);
+            Assert.Contains("window.alert(\"The document is not a MindManager map: the default map is shown.\");", fixture.Send("GET", "/SitePages/NoMap.aspx", "CONTOSO\\alice").Body);
+        }
+
+        [Fact]
         public void MapShareFormSavesTheUploadedMapOrAnswersTheError()
         {
             string form = "--b\r\nContent-Disposition: form-data; name=\"filename\"\r\n\r\n{0}\r\n--b\r\nContent-Disposition: form-data; name=\"file\"; filename=\"m.mmap\"\r\n" +

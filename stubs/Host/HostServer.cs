@@ -61,6 +61,7 @@ namespace ConnectSP.Host
             SPUtility.SetupRoot = rootDir;
             SPUtility.OutboxFolder = Path.Combine(Path.GetDirectoryName(logFile), "outbox");
             WebConfig.Hook();
+            FarmPages.Register();
             lock (FarmLock)
             {
                 SPFarm.LoadSeed(seedFile, port);

@@ -65,6 +65,12 @@ namespace Elnerex.SharePoint.ConnectSP
             Trace.WriteTrace(message);
         }
 
+        /// <summary>A message made safe inside a JavaScript string literal.</summary>
+        public static string EscapeString(string value)
+        {
+            return System.Web.HttpUtility.JavaScriptStringEncode(value);
+        }
+
         // Tasks service, TaskManager, GetTasks.ashx
         /// <summary>A date as the task client sends it (ISO yyyy-MM-dd or the culture's short date).</summary>
         public static System.DateTime ConvertToShortDate(string date)

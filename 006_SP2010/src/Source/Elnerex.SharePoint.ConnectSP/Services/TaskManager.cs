@@ -1538,8 +1538,14 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             spQuery.RowLimit = 2000;
             spQuery.Query = Query;
             CSPTask task;
+            SPUser currentUser = SPContext.Current.Web.CurrentUser;
             foreach (SPListItem item in spList.GetItems(spQuery))
             {
+                if (!item.DoesUserHavePermissions(currentUser, SPBasePermissions.ViewListItems))
+                {
+                    continue;
+                }
+
                 task = CSPTask.GetCSPTask(item);
                 if (task.isSuccess)
                 {

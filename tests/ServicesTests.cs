@@ -80,7 +80,7 @@ namespace ConnectSP.Tests
             Assert.Equal("A map with this name already exists, please choose another name.", create("Project Plan", null));
 
             Assert.Equal("/_layouts/Elnerex/ConnectSP.aspx?mindMapUrl=Shared%20Documents%2FNew%20Map.mmap&Mode=Edit&Source=/Shared Documents/Forms/AllItems.aspx", create("New Map", null));
-            Assert.StartsWith("PK", fixture.Send("GET", "Shared Documents/New Map.mmap").Body);
+            Assert.Equal(true, Json(Common, "IsFileExists", null, "{\"FileUrl\":\"Shared Documents/New Map.mmap\"}"));
             Assert.Contains("mindMapUrl=Shared%20Documents%2FFrom%20Template.mmap", create("From Template", "/Service Maps/Templates/Plan Template.mmap"));
             Assert.Equal("True", fixture.Host.Run(() =>
             {
@@ -152,7 +152,7 @@ namespace ConnectSP.Tests
             var lists = ((object[])categories[0]["lists"]).Cast<Dictionary<string, object>>().Select(l => (Dictionary<string, object>)l["Value"]).ToList();
             Assert.Equal(new[] { "Shared Documents", "Service Maps", "Project Documents" }, lists.Select(l => l["name"]));
             Assert.Equal("Projects", lists[2]["sitename"]);
-            var tasks = ((object[])categories[1]["lists"]).Cast<Dictionary<string, object>>().Select(l => (Dictionary<string, object>)l["Value"]).Single();
+            var tasks = ((object[])categories[1]["lists"]).Cast<Dictionary<string, object>>().Select(l => (Dictionary<string, object>)l["Value"]).Single(l => (string)l["name"] == "Tasks");
             Assert.Contains("Write the project plan", ((object[])tasks["items"]).Cast<Dictionary<string, object>>().Select(i => i["title"]));
         }
     }

@@ -89,5 +89,94 @@ namespace ConnectSP.Tests
             Assert.Equal(4, notes["errorCode"]);
             Assert.Contains("Priority", ((object[])notes["missingFields"]).Cast<string>());
         }
-    }
+            [Fact]
+        public void UpdateTaskItemChangesAndClearsFieldsAndReportsBadItems()
+        {
+            string listId = fixture.Host.Run(() => SPWebService.ContentService.WebApplications.First().Sites[0].RootWeb.Lists["Project Tasks"].ID.ToString());
+            var sent = (Dictionary<string, object>)Json("AddTaskItem", "CONTOSO\\bob", Serialize(new { item = new { spSiteURL = fixture.Url(""), spListID = listId,
+                title = "Update me", priority = 2, dueDate = Day(2), percentComplete = 0 } }))["d"];
+            Assert.True((bool)sent["isSuccess"], (string)sent["message"]);
+            Func<object, Dictionary<string, object>> update = item => (Dictionary<string, object>)Json("UpdateTaskItem", "CONTOSO\\bob", Serialize(new { item }))["d"];
+            var updated = update(new { spSiteURL = sent["spSiteURL"], spListID = sent["spListID"], spItemID = sent["spItemID"], title = "Updated", priority = 3, dueDate = "", percentComplete = 100 });
+            Assert.True((bool)updated["isSuccess"], (string)updated["message"]);
+            Assert.Equal("(3) Low", updated["priorityText"]);
+            Assert.Null(updated["dueDate"]);
+            Assert.Equal("Completed", updated["status"]);
+
+            var refreshed = (Dictionary<string, object>)((object[])((Dictionary<string, object>)Json("GetTaskItems", "CONTOSO\\carol",
+                Serialize(new { itemCollection = new { items = new[] { new { spSiteURL = sent["spSiteURL"], spListID = sent["spListID"], spItemID = sent["spItemID"] } } } }))["d"])["items"])[0];
+            Assert.Equal("Updated", refreshed["title"]);
+
+            Assert.Equal("Item Nothing here cannot be found", update(new { spSiteURL = sent["spSiteURL"], spListID = sent["spListID"], spItemID = 999, title = "Nothing here" })["message"]);
+            Assert.Equal("This site belongs to different server, cross domain mode is not supported in part.",
+                update(new { spSiteURL = "http://elsewhere.example/", spListID = sent["spListID"], spItemID = sent["spItemID"], title = "Elsewhere" })["message"]);
+        }
+
+        [Fact]
+        public void SearchTaskItemsAppliesEachRule()
+        {
+            int[] offsets = { -35, -8, -1, 0, 1, 8, 35 };
+            Send("Project Tasks", offsets.Select(o => (object)new { title = "Zeta " + o + (o == 1 ? " Omega" : ""), priority = o < 0 ? 1 : 2, dueDate = Day(o),
+                percentComplete = o == 0 ? 60 : 0, assignedTo = o < 0 ? "CONTOSO\\bob" : "CONTOSO\\carol", description = o == 0 ? "Omega" : "notes" }).ToArray());
+            Func<string, object, string> search = (user, filter) => string.Join(" ", ((object[])Json("SearchTaskItems", user,
+                Serialize(new { query = new { sites = new[] { new { url = fixture.Url("") } }, filter } }))["d"])
+                .Cast<Dictionary<string, object>>().Select(t => (string)t["title"]).Where(t => t.StartsWith("Zeta") || t.StartsWith("Secret")).OrderBy(t => t));
+            Func<Func<DateTime, bool>, string> expected = rule =>
+                string.Join(" ", offsets.Where(o => rule(DateTime.Today.AddDays(o))).Select(o => "Zeta " + o + (o == 1 ? " Omega" : "")).OrderBy(t => t));
+
+            DateTime today = DateTime.Today, month = new DateTime(today.Year, today.Month, 1);
+            DateTime week = today.AddDays(-(((int)today.DayOfWeek - (int)CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek + 7) % 7));
+            var relative = new Dictionary<int, Func<DateTime, bool>>
+            {
+                { 1, d => d >= month.AddMonths(-1) && d < month }, { 2, d => d >= week.AddDays(-7) && d < week }, { 3, d => d < today },
+                { 4, d => d <= today }, { 5, d => d == today.AddDays(-1) }, { 6, d => d == today }, { 7, d => d == today.AddDays(1) },
+                { 8, d => d >= today }, { 9, d => d > today }, { 10, d => d >= week && d <= week.AddDays(7) },
+                { 11, d => d > week.AddDays(7) && d < week.AddDays(14) }, { 12, d => d >= month && d < month.AddMonths(1) },
+                { 13, d => d >= month.AddMonths(1) && d < month.AddMonths(2) },
+            };
+            foreach (var range in relative)
+                Assert.True(expected(range.Value) == search("CONTOSO\\bob", new { dueMode = "relativeToToday", dateRange = range.Key, keyword = "Zeta", searchIn = 1 }), "range " + range.Key);
+            var picked = new Dictionary<int, Func<DateTime, bool>>
+            {
+                { 1, d => d == today }, { 2, d => d > today }, { 3, d => d >= today }, { 4, d => d < today }, { 5, d => d <= today },
+            };
+            foreach (var range in picked)
+                Assert.True(expected(range.Value) == search("CONTOSO\\bob", new { dueMode = "relativeToPickedDate", dateRange = range.Key, pickedDate = Day(0), keyword = "Zeta", searchIn = 1 }), "picked " + range.Key);
+
+            Assert.Equal("Zeta 0", search("CONTOSO\\bob", new { keyword = "Omega", searchIn = 0 }));
+            Assert.Equal("Zeta 1 Omega", search("CONTOSO\\bob", new { keyword = "Omega", searchIn = 1 }));
+            Assert.Equal("Zeta 0 Zeta 1 Omega", search("CONTOSO\\bob", new { keyword = "Omega", searchIn = 2 }));
+            Assert.Equal("Zeta -1 Zeta -35 Zeta -8", search("CONTOSO\\bob", new { assignedMode = "myself", keyword = "Zeta", searchIn = 1 }));
+            Assert.Equal(expected(d => d >= today), search("CONTOSO\\bob", new { assignedMode = "explicit", assignedTo = "CONTOSO\\carol", keyword = "Zeta", searchIn = 1 }));
+            Assert.Equal(expected(d => d < today), search("CONTOSO\\bob", new { priority = "(1) High", keyword = "Zeta", searchIn = 1 }));
+            Assert.Equal("Zeta 0", search("CONTOSO\\bob", new { useCompletionRange = true, completePercentFrom = 50, completePercentTo = 70, keyword = "Zeta", searchIn = 1 }));
+            Assert.Equal("", search("CONTOSO\\bob", new { keyword = "Secret", searchIn = 1 }));
+            Assert.Equal("Secret plan", search("CONTOSO\\alice", new { keyword = "Secret", searchIn = 1 }));
+        }
+
+        [Fact]
+        public void PrioritiesSitesAndTheSampleQuery()
+        {
+            string sites = Serialize(new { sites = new[] { new { url = fixture.Url("") } } });
+            // Mono's WCF writes a ReadOnlyCollection as {"list":[...]}
+            Func<string, object[]> list = operation => (object[])((Dictionary<string, object>)Json(operation, "CONTOSO\\bob", sites)["d"])["list"];
+            Assert.Equal(new object[] { "(1) High", "(2) Normal", "(3) Low" }, list("GetPriorities"));
+            Assert.Equal(fixture.Url(""), ((Dictionary<string, object>)list("GetSites")[0])["url"]);
+            Assert.True(((Dictionary<string, object>)Json("GetSeralizedInfo", "CONTOSO\\bob", "{\"type\":\"searchquery\"}")["d"]).ContainsKey("filter"));
+        }
+
+        [Fact]
+        public void GetTasksHandlerGivesTheWebsTasksAsJsonOrJsonp()
+        {
+            Response all = fixture.Send("GET", "_layouts/Elnerex/GetTasks.ashx", "CONTOSO\\alice");
+            var titles = ((object[])new JavaScriptSerializer().DeserializeObject(all.Body)).Cast<Dictionary<string, object>>().Select(t => (string)t["title"]).ToList();
+            Assert.Contains("Write the project plan", titles);
+            Assert.Contains("Secret plan", titles);
+
+            Response mine = fixture.Send("GET", "_layouts/Elnerex/GetTasks.ashx?assignedMode=myself&priority=0&callback=show", "CONTOSO\\alice");
+            Assert.StartsWith("show([", mine.Body);
+            Assert.Contains("Review the ideas map", mine.Body);
+            Assert.DoesNotContain("Write the project plan", mine.Body);
+        }
+}
 }

@@ -111,7 +111,7 @@ namespace Elnerex.SharePoint.ConnectSP
                         {
                             ShowError(Localization.GetResourceString("SendTasks_InvalidWeb"));
 
-                            Trace.WriteTrace(System.Reflection.MethodBase.GetCurrentMethod().Name, err);
+                            Elnerex.SharePoint.ConnectSP.Trace.WriteTrace(System.Reflection.MethodBase.GetCurrentMethod().Name, err);
 
                             if (Common.THROW_ERR)
                                 throw;
@@ -120,7 +120,7 @@ namespace Elnerex.SharePoint.ConnectSP
                         {
                             ShowError(Localization.GetResourceString("SendTasks_InvalidWeb"));
 
-                            Trace.WriteTrace(System.Reflection.MethodBase.GetCurrentMethod().Name, err);
+                            Elnerex.SharePoint.ConnectSP.Trace.WriteTrace(System.Reflection.MethodBase.GetCurrentMethod().Name, err);
 
                             if (Common.THROW_ERR)
                                 throw;

@@ -152,7 +152,7 @@ namespace ConnectSP.Tests
             var lists = ((object[])categories[0]["lists"]).Cast<Dictionary<string, object>>().Select(l => (Dictionary<string, object>)l["Value"]).ToList();
             Assert.Equal(new[] { "Shared Documents", "Service Maps", "Project Documents" }, lists.Select(l => l["name"]));
             Assert.Equal("Projects", lists[2]["sitename"]);
-            var tasks = ((object[])categories[1]["lists"]).Cast<Dictionary<string, object>>().Select(l => (Dictionary<string, object>)l["Value"]).Single();
+            var tasks = ((object[])categories[1]["lists"]).Cast<Dictionary<string, object>>().Select(l => (Dictionary<string, object>)l["Value"]).Single(l => (string)l["name"] == "Tasks");
             Assert.Contains("Write the project plan", ((object[])tasks["items"]).Cast<Dictionary<string, object>>().Select(i => i["title"]));
         }
     }

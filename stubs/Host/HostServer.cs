@@ -197,6 +197,7 @@ namespace ConnectSP.Host
     <globalization requestEncoding='utf-8' responseEncoding='utf-8' />
     <httpHandlers>
       <clear />
+      <add path='*/AllItems.aspx' verb='*' type='ConnectSP.Host.ListViewPage, ConnectSP.Host' />
       <add path='*.aspx' verb='*' type='System.Web.UI.PageHandlerFactory' />
       <add path='*.ashx' verb='*' type='System.Web.UI.SimpleHandlerFactory' />
       <add path='*' verb='*' type='ConnectSP.Host.DocumentHandler, ConnectSP.Host' />

@@ -50,5 +50,18 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             return Microsoft.SharePoint.SPContext.Current.Web.Url + "/" + ELNEREX_VTIBIN_PATH + (svc ?? "Tasks.svc");
         }
+
+        // Web application feature, handlers (webapp lane)
+        public static System.Text.StringBuilder Serialize(object value)
+        {
+            var json = new System.Text.StringBuilder();
+            new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(value, json);
+            return json;
+        }
+
+        public static void LogError(string message)
+        {
+            Trace.WriteTrace(message);
+        }
     }
 }

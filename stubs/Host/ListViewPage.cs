@@ -16,14 +16,20 @@ namespace ConnectSP.Host
 {
     public class ListViewPage : Page
     {
+        public override void ProcessRequest(HttpContext httpContext)
+        {
+            SPContext context = SPContext.Current;
+            if (context == null || context.List == null || !string.Equals(httpContext.Request.Path, context.List.DefaultViewUrl, StringComparison.OrdinalIgnoreCase))
+                httpContext.Response.StatusCode = 404; // the view page of no list
+            else
+                base.ProcessRequest(httpContext);
+        }
+
         protected override void OnInit(EventArgs e)
         {
             base.OnInit(e);
             SPContext context = SPContext.Current;
-            SPList list = context == null ? null : context.List;
-            if (list == null || !string.Equals(Request.Path, list.DefaultViewUrl, StringComparison.OrdinalIgnoreCase))
-                throw new HttpException(404, "The view page of no list: " + Request.Path);
-
+            SPList list = context.List;
             Controls.Add(new LiteralControl("<html><head><title>" + HttpUtility.HtmlEncode(list.Title) + "</title></head><body>"
                 + "<h1>" + HttpUtility.HtmlEncode(list.Title) + "</h1><div class=\"ms-menutoolbar\"><span>New</span><div id=\"NewMenu\">"));
             foreach (Control control in NewMenuControls(context, list)) Controls.Add(control);

@@ -1,3 +1,13 @@
+using System;
+using System.Globalization;
+using System.ServiceModel.Configuration;
+using System.Text;
+using System.Threading;
+using System.Web;
+using System.Web.Configuration;
+using System.Web.Script.Serialization;
+using Microsoft.SharePoint;
+
 namespace Elnerex.SharePoint.ConnectSP
 {
     /// <summary>
@@ -7,6 +17,12 @@ namespace Elnerex.SharePoint.ConnectSP
     public class Common
     {
         public static readonly bool THROW_ERR = false;
+
+        /// <summary>
+        /// The layouts and _vti_bin folders of the program, relative to a web's url.
+        /// </summary>
+        public const string ELNEREX_LAYOUTS_PATH = "_layouts/Elnerex/";
+        public const string ELNEREX_VTIBIN_PATH = "_vti_bin/Elnerex/";
 
         protected Common()
         {
@@ -20,8 +36,7 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             get
             {
-                var section = System.Web.Configuration.WebConfigurationManager.GetSection("system.serviceModel/serviceHostingEnvironment")
-                    as System.ServiceModel.Configuration.ServiceHostingEnvironmentSection;
+                var section = WebConfigurationManager.GetSection("system.serviceModel/serviceHostingEnvironment") as ServiceHostingEnvironmentSection;
                 return section != null && section.MultipleSiteBindingsEnabled;
             }
         }
@@ -29,34 +44,23 @@ namespace Elnerex.SharePoint.ConnectSP
         /// <summary>
         /// Address of the service as the current request names it (differs from IIS's binding for custom ports).
         /// </summary>
-        public static System.Uri GetBaseAddress()
+        public static Uri GetBaseAddress()
         {
-            return new System.Uri(System.Web.HttpContext.Current.Request.Url.GetLeftPart(System.UriPartial.Path));
+            return new Uri(HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Path));
         }
 
-        // Licence and Central Administration
-        /// <summary>A date and time as the licensed-user lists keep it (sortable, culture-invariant).</summary>
-        public static string ConvertToFullDateTimeString(System.DateTime date)
-        {
-            return date.ToString("s", System.Globalization.CultureInfo.InvariantCulture);
-        }
-
-        // New-map dialog CreateNewMmap
-        public const string ELNEREX_LAYOUTS_PATH = "_layouts/Elnerex/";
-        public const string ELNEREX_VTIBIN_PATH = "_vti_bin/Elnerex/";
-
-        /// <summary>Url of one of the project's services (Tasks.svc unless named) on the current web.</summary>
+        /// <summary>
+        /// Url of one of the program's services on the current web (the task service unless named).
+        /// </summary>
         public static string GetServiceUrl(string svc = "Tasks.svc")
         {
-            return Microsoft.SharePoint.SPContext.Current.Web.Url + "/" + ELNEREX_VTIBIN_PATH + (svc ?? "Tasks.svc");
+            return SPContext.Current.Web.Url + "/" + ELNEREX_VTIBIN_PATH + (svc ?? "Tasks.svc");
         }
 
-
-        // Web application feature, handlers
-        public static System.Text.StringBuilder Serialize(object value)
+        public static StringBuilder Serialize(object value)
         {
-            var json = new System.Text.StringBuilder();
-            new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(value, json);
+            var json = new StringBuilder();
+            new JavaScriptSerializer().Serialize(value, json);
             return json;
         }
 
@@ -65,33 +69,48 @@ namespace Elnerex.SharePoint.ConnectSP
             Trace.WriteTrace(message);
         }
 
-        /// <summary>A message made safe inside a JavaScript string literal.</summary>
+        /// <summary>
+        /// A message made safe inside a JavaScript string literal.
+        /// </summary>
         public static string EscapeString(string value)
         {
-            return System.Web.HttpUtility.JavaScriptStringEncode(value);
+            return HttpUtility.JavaScriptStringEncode(value);
         }
 
-        // Tasks service, TaskManager, GetTasks.ashx
-        /// <summary>A date as the task client sends it (ISO yyyy-MM-dd or the culture's short date).</summary>
-        public static System.DateTime ConvertToShortDate(string date)
+        /// <summary>
+        /// A date and time as the licensed-user lists keep it (sortable, culture-invariant).
+        /// </summary>
+        public static string ConvertToFullDateTimeString(DateTime date)
         {
-            System.DateTime result;
-            if (System.DateTime.TryParseExact(date, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out result))
+            return date.ToString("s", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// A date as the task client sends it (ISO yyyy-MM-dd or the culture's short date).
+        /// </summary>
+        public static DateTime ConvertToShortDate(string date)
+        {
+            DateTime result;
+            if (DateTime.TryParseExact(date, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
                 return result;
-            return System.DateTime.Parse(date).Date;
+            return DateTime.Parse(date).Date;
         }
 
-        /// <summary>A date as the task client and CAML's DateTime values take it (yyyy-MM-dd).</summary>
-        public static string ConvertToShortDateTimeString(System.DateTime date)
+        /// <summary>
+        /// A date as the task client and CAML's DateTime values take it (yyyy-MM-dd).
+        /// </summary>
+        public static string ConvertToShortDateTimeString(DateTime date)
         {
-            return date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+            return date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
 
-        /// <summary>The first day of the current week in the current culture.</summary>
-        public static System.DateTime GetFirstDayOfWeek()
+        /// <summary>
+        /// The first day of the current week in the current culture.
+        /// </summary>
+        public static DateTime GetFirstDayOfWeek()
         {
-            System.DayOfWeek first = System.Threading.Thread.CurrentThread.CurrentCulture.DateTimeFormat.FirstDayOfWeek;
-            return System.DateTime.Today.AddDays(-(((int)System.DateTime.Today.DayOfWeek - (int)first + 7) % 7));
+            DayOfWeek first = Thread.CurrentThread.CurrentCulture.DateTimeFormat.FirstDayOfWeek;
+            return DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek - (int)first + 7) % 7));
         }
 
         public static string SetSPHtml(string html, string orgNode, string replaceNode, string addStyle)

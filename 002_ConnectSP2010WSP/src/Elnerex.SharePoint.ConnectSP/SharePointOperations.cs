@@ -48,21 +48,11 @@ namespace Elnerex.SharePoint.ConnectSP
             {
                 using (SPWeb web = site.OpenWeb())
                 {
-                    bool unsafeUpdates = web.AllowUnsafeUpdates;
-                    try
-                    {
-                        web.AllowUnsafeUpdates = true;
-                        web.GetFolder(fileUrl.Substring(0, fileUrl.LastIndexOf('/'))).Files.Add(fileUrl, content, true);
-                    }
-                    finally
-                    {
-                        web.AllowUnsafeUpdates = unsafeUpdates;
-                    }
+                    SaveDocument(web, content, fileUrl);
                 }
             }
         }
 
-        // Site feature ConnectSPTemplates
         /// <summary>
         /// True when the collection holds a list with that title.
         /// </summary>
@@ -72,15 +62,15 @@ namespace Elnerex.SharePoint.ConnectSP
         }
 
         /// <summary>
-        /// Saves (or overwrites) a document of the web at its web-relative url.
+        /// Saves (or overwrites) a document of the web at its url (absolute or relative to the web).
         /// </summary>
-        public static void SaveDocument(SPWeb web, byte[] content, string webRelativeUrl)
+        public static void SaveDocument(SPWeb web, byte[] content, string fileUrl)
         {
             bool unsafeUpdates = web.AllowUnsafeUpdates;
             try
             {
                 web.AllowUnsafeUpdates = true;
-                web.GetFolder(webRelativeUrl.Substring(0, webRelativeUrl.LastIndexOf('/'))).Files.Add(webRelativeUrl, content, true);
+                web.GetFolder(fileUrl.Substring(0, fileUrl.LastIndexOf('/'))).Files.Add(fileUrl, content, true);
             }
             finally
             {

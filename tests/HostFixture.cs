@@ -27,7 +27,7 @@ namespace ConnectSP.Tests
         public string Url(string path) { return Host.Url + path.TrimStart('/'); }
 
         /// <summary>An HTTP request as the given user (Basic authentication); answers status and body.</summary>
-        public Response Send(string method, string path, string user = null, string body = null, string contentType = null, string userAgent = "Mozilla/5.0")
+        public Response Send(string method, string path, string user = null, string body = null, string contentType = null, string userAgent = "Mozilla/5.0", params (string Name, string Value)[] headers)
         {
             var request = (HttpWebRequest)WebRequest.Create(path.StartsWith("http") ? path : Url(path));
             request.Method = method;
@@ -35,6 +35,8 @@ namespace ConnectSP.Tests
             request.UserAgent = userAgent;
             if (user != null)
                 request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":x"));
+            foreach (var header in headers)
+                request.Headers[header.Name] = header.Value;
             if (body != null)
             {
                 request.ContentType = contentType ?? "application/x-www-form-urlencoded";

@@ -1,13 +1,10 @@
 using System;
-using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Script.Serialization;
 using Elnerex.SharePoint.ConnectSP;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using System.Net;
-using System.Text;
 using System.Security;
 using System.Xml.Linq;
 using Xunit;
@@ -27,23 +24,9 @@ namespace ConnectSP.Tests
             XNamespace t = "http://tempuri.org/";
             string body = "<s:Envelope xmlns:s='http://schemas.xmlsoap.org/soap/envelope/'><s:Body><" + operation + " xmlns='" + t + "'>"
                 + string.Concat(args.Select(a => "<" + a.Name + ">" + SecurityElement.Escape(a.Value) + "</" + a.Name + ">")) + "</" + operation + "></s:Body></s:Envelope>";
-            var request = (HttpWebRequest)WebRequest.Create(fixture.Url(svc));
-            request.Method = "POST";
-            request.ContentType = "text/xml; charset=utf-8";
-            request.Headers["SOAPAction"] = "\"" + t + contract + "/" + operation + "\"";
-            request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":x"));
-            byte[] bytes = Encoding.UTF8.GetBytes(body);
-            using (Stream stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
-            HttpWebResponse response;
-            try { response = (HttpWebResponse)request.GetResponse(); }
-            catch (WebException e) when (e.Response != null) { response = (HttpWebResponse)e.Response; }
-            using (response)
-            using (var reader = new StreamReader(response.GetResponseStream()))
-            {
-                string text = reader.ReadToEnd();
-                Assert.True(response.StatusCode == HttpStatusCode.OK, (int)response.StatusCode + " " + text);
-                return XDocument.Parse(text).Descendants(t + operation + "Result").Single();
-            }
+            Response response = fixture.Send("POST", svc, user, body, "text/xml; charset=utf-8", headers: ("SOAPAction", "\"" + t + contract + "/" + operation + "\""));
+            Assert.True(response.Status == 200, response.Status + " " + response.Body);
+            return XDocument.Parse(response.Body).Descendants(t + operation + "Result").Single();
         }
 
         /// <summary>A JSON call of a one-parameter (or parameterless) operation at &lt;svc&gt;/json/&lt;operation&gt;.</summary>

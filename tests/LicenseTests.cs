@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -152,7 +153,7 @@ namespace ConnectSP.Tests
             Response page = fixture.Send("GET", Page, "CONTOSO\\alice");
             Assert.Equal(200, page.Status);
             Assert.Contains("Licensed to: Trial", page.Body);
-            Assert.Contains("Expiration date: " + fixture.Host.Run(() => ConnectSPLicense.GetCurrentLicense().DateExpires.ToShortDateString()), page.Body);
+            Assert.Contains("Expiration date: " + fixture.Host.Run(() => ConnectSPLicense.GetCurrentLicense().DateExpires.ToString("d", CultureInfo.GetCultureInfo(1033))), page.Body);
 
             Response refused = Post(page, "ui_License", "ELNEREX-1234", "ui_ContactEmailAddress", "new@contoso.com", "btnSubmitTop", "OK");
             Assert.Contains("The license key is invalid.", refused.Body);

@@ -61,6 +61,8 @@ namespace ConnectSP.Tests
             Assert.Equal("Please enter a name for the map.", create(" ", null));
             Assert.Equal("The name contains characters that are not allowed in a file name.", create("a/b", null));
             Assert.Equal("A map with this name already exists, please choose another name.", create("Project Plan", null));
+            Assert.StartsWith("The map could not be created: ", create("bad|name", null));
+            Assert.Equal(false, Json(Common, "IsFileExists", null, "{\"FileUrl\":\"Shared Documents/bad|name.mmap\"}"));
 
             Assert.Equal("/_layouts/Elnerex/ConnectSP.aspx?mindMapUrl=Shared%20Documents%2FNew%20Map.mmap&Mode=Edit&Source=/Shared Documents/Forms/AllItems.aspx", create("New Map", null));
             Assert.StartsWith("PK", fixture.Send("GET", "Shared Documents/New Map.mmap?_no_cache_=1").Body);
@@ -118,7 +120,7 @@ namespace ConnectSP.Tests
             Assert.Equal(new[] { "Draft.mmap", "Locked.mmap", "Templates" }, items.Select(i => i["title"]));
             Assert.Equal(fixture.Url("Service Maps/Locked.mmap"), items[1]["url"]);
             Assert.Equal(new[] { "false", "false", "true" }, items.Select(i => i["isFolder"]));
-            Assert.EndsWith("/Service Maps/Templates", items[2]["itemUrl"]);
+            Assert.Equal("/Service Maps/Templates", items[2]["itemUrl"]);
         }
 
         [Fact]

@@ -177,6 +177,14 @@ namespace ConnectSP.Tests
             Assert.StartsWith("show([", mine.Body);
             Assert.Contains("Review the ideas map", mine.Body);
             Assert.DoesNotContain("Write the project plan", mine.Body);
+
+            // due on or before today: a task without a due date is in no range
+            Response due = fixture.Send("GET", "_layouts/Elnerex/GetTasks.ashx?assignedMode=all&dueMode=relativeToToday&dateRange=4", "CONTOSO\\alice");
+            var dueTitles = ((object[])new JavaScriptSerializer().DeserializeObject(due.Body)).Cast<Dictionary<string, object>>().Select(t => (string)t["title"]).ToList();
+            Assert.Contains("Review the ideas map", dueTitles);
+            Assert.DoesNotContain("Secret plan", dueTitles);
+
+            Assert.DoesNotContain("Secret plan", fixture.Send("GET", "_layouts/Elnerex/GetTasks.ashx", "CONTOSO\\carol").Body);
         }
 }
 }

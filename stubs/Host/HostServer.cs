@@ -80,6 +80,9 @@ namespace ConnectSP.Host
             listener = new HttpListener();
             listener.Prefixes.Add(Url);
             listener.Start();
+            // The services' receive loops hold pool threads: the pool may grow at once (Mono: up to 10 new threads a second)
+            // rather than by two a second, so the first request waits seconds, not a minute.
+            ThreadPool.SetMinThreads(100, 100);
             lock (FarmLock) ServiceHosting.Open(rootDir);
             new Thread(Listen) { IsBackground = true }.Start();
             timer = new Timer(_ => Command("jobs", null, null), null, 10000, 10000);
@@ -199,12 +202,14 @@ namespace ConnectSP.Host
     <globalization requestEncoding='utf-8' responseEncoding='utf-8' />
     <httpHandlers>
       <clear />
+      <add path='WebResource.axd' verb='GET' type='System.Web.Handlers.AssemblyResourceLoader' />
+      <add path='ScriptResource.axd' verb='GET,HEAD' type='System.Web.Handlers.ScriptResourceHandler, System.Web.Extensions, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35' />
       <add path='*/AllItems.aspx' verb='*' type='ConnectSP.Host.ListViewPage, ConnectSP.Host' />
       <add path='*.aspx' verb='*' type='System.Web.UI.PageHandlerFactory' />
       <add path='*.ashx' verb='*' type='System.Web.UI.SimpleHandlerFactory' />
       <add path='*' verb='*' type='ConnectSP.Host.DocumentHandler, ConnectSP.Host' />
     </httpHandlers>
-    <httpModules />
+    <httpModules><add name='SPRequestModule' type='ConnectSP.Host.RequestCulture, ConnectSP.Host' /></httpModules>
   </system.web>
   <system.webServer><handlers /><modules /></system.webServer>
   <system.serviceModel><serviceHostingEnvironment aspNetCompatibilityEnabled='true' /></system.serviceModel>

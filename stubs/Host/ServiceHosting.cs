@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.Serialization.Json;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.ServiceModel.Channels;
@@ -92,6 +93,7 @@ namespace ConnectSP.Host
         {
             public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
             {
+                if (endpoint.Binding is WebHttpBinding) endpointDispatcher.ChannelDispatcher.ErrorHandlers.Add(new JsonErrorHandler());
                 foreach (DispatchOperation operation in endpointDispatcher.DispatchRuntime.Operations)
                     operation.Invoker = new ContextInvoker(operation.Invoker);
             }
@@ -99,6 +101,20 @@ namespace ConnectSP.Host
             public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters) { }
             public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime) { }
             public void Validate(ServiceEndpoint endpoint) { }
+        }
+
+        /// <summary>A JSON call that fails (e.g. a misspelled parameter) is answered 400 with the error's text, as IIS
+        /// answers it; Mono's own fault cannot be written as JSON and its writer's exception would end the process.</summary>
+        private class JsonErrorHandler : IErrorHandler
+        {
+            public bool HandleError(Exception error) { return false; }
+
+            public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
+            {
+                fault = Message.CreateMessage(version, null, error.Message, new DataContractJsonSerializer(typeof(string)));
+                fault.Properties.Add(WebBodyFormatMessageProperty.Name, new WebBodyFormatMessageProperty(WebContentFormat.Json));
+                fault.Properties.Add(HttpResponseMessageProperty.Name, new HttpResponseMessageProperty { StatusCode = HttpStatusCode.BadRequest });
+            }
         }
 
         private class ContextInvoker : IOperationInvoker
@@ -120,6 +136,7 @@ namespace ConnectSP.Host
                 lock (HostServer.FarmLock)
                 {
                     HttpContext.Current = new HttpContext(new MessageRequest(url, headers));
+                    RequestCulture.Set();
                     try { return inner.Invoke(instance, inputs, out outputs); }
                     finally { HttpContext.Current = null; }
                 }

@@ -1,10 +1,12 @@
-// Stand-in for IIS (not the real product): hands one HttpListener request to ASP.NET and writes ASP.NET's answer back.
+// Stand-in for IIS and SharePoint (not the real products): hands one HttpListener request to ASP.NET and writes
+// ASP.NET's answer back; runs each request in the culture of its web, as SharePoint's request module does.
 using System;
 using System.IO;
 using System.Net;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
+using Microsoft.SharePoint;
 
 namespace ConnectSP.Host
 {
@@ -112,6 +114,20 @@ namespace ConnectSP.Host
         {
             try { context.Response.OutputStream.Close(); } catch (Exception) { }
             done.Set();
+        }
+    }
+
+    /// <summary>SharePoint's request module, as far as the host needs it: each request (and service call) runs in the
+    /// culture and UI culture of its web's language (1033: en-US).</summary>
+    public class RequestCulture : IHttpModule
+    {
+        public void Init(HttpApplication application) { application.BeginRequest += (sender, e) => Set(); }
+        public void Dispose() { }
+
+        internal static void Set()
+        {
+            SPContext context = SPContext.Current;
+            if (context != null) Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = context.Web.Locale;
         }
     }
 }

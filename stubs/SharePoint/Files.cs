@@ -380,6 +380,8 @@ namespace Microsoft.SharePoint
             string rel = Model.WebRelative(web.data, sr);
             int slash = rel.LastIndexOf('/');
             string parent = rel.Substring(0, slash), leaf = rel.Substring(slash + 1);
+            if (leaf.IndexOfAny("~\"#%&*:<>?\\{|}".ToCharArray()) >= 0)
+                throw new SPException("The file name is invalid or the file is empty. A file name cannot contain any of the following characters: \\ / : * ? \" < > | # { } % ~ &");
             if (!string.Equals(parent, target.Url, StringComparison.OrdinalIgnoreCase)
                 && !target.Items.Any(i => i.IsFolder && string.Equals(i.Url, parent, StringComparison.OrdinalIgnoreCase)))
                 throw new SPException("The folder \"" + parent + "\" does not exist.");

@@ -49,15 +49,16 @@ namespace Microsoft.SharePoint
             get { return new SPFolderCollection(web, data, data.Items.Where(i => i.IsFolder).ToList()); }
         }
 
-        /// <summary>Evaluates the query's CAML. Unlike SharePoint, items the user may not view are not trimmed from the
-        /// result (only a user without ViewListItems on the list is refused); callers do their own per-item checks.</summary>
+        /// <summary>Evaluates the query's CAML; items the site's user may not view are trimmed (none for the system
+        /// account, as under RunWithElevatedPrivileges), a user without ViewListItems on the list is refused.</summary>
         public SPListItemCollection GetItems(SPQuery query)
         {
             if (!DoesUserHavePermissions(SPBasePermissions.ViewListItems))
                 throw new UnauthorizedAccessException("Access denied. (Exception from HRESULT: 0x80070005 (E_ACCESSDENIED))");
             query = query ?? new SPQuery();
             string folderUrl = query.Folder != null ? query.Folder.Url : data.Url;
-            return new SPListItemCollection(this, Caml.Run(data, query, folderUrl), folderUrl);
+            return new SPListItemCollection(this, Caml.Run(data, query, folderUrl)
+                .Where(i => Model.Has(Model.Mask(data.Web.Site, web.site.login, i.EffectiveRoles), SPBasePermissions.ViewListItems)).ToList(), folderUrl);
         }
 
         public SPListItem GetItemById(int id)

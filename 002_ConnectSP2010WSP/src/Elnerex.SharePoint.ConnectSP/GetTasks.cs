@@ -104,7 +104,7 @@ namespace Elnerex.SharePoint.ConnectSP
                             // due
                             if (dueMode == "relativeToPickedDate" && pickedDate != "null")
                             {
-                                DateTime itaskDate = DateTime.Parse(csptask.dueDate);
+                                DateTime itaskDate; if (!DateTime.TryParse(csptask.dueDate, out itaskDate)) pA = false; // no due date: in no range
                                 DateTime pickedNET = CSPTask.ConvertFromUnixTimestampMillis(long.Parse(pickedDate));
                                 switch(dateRange)
                             {
@@ -142,7 +142,7 @@ namespace Elnerex.SharePoint.ConnectSP
                         }
                             else if(dueMode == "relativeToToday")
                             {
-                                DateTime itaskDate = DateTime.Parse(csptask.dueDate);
+                                DateTime itaskDate; if (!DateTime.TryParse(csptask.dueDate, out itaskDate)) pA = false; // no due date: in no range
                                 switch(dateRange)
                                 {
                                     case "1":

@@ -43,15 +43,29 @@
             var radios = document.getElementsByName('<%= ui_templates.UniqueID %>');
             for (var i = 0; i < radios.length; i++) if (radios[i].checked) template = radios[i].value;
         }
+        // Common.svc over SOAP (Mono's WCF cannot read a JSON call with several parameters); the operation answers
+        // the player's URL for the new map, or a message.
+        var operation = template ? 'CreateMmap' : 'CreateDefaultMmap';
+        var args = [['filename', name], ['rootfolder', query('RootFolder')], ['source', query('Source')]];
+        if (template) args.push(['templatePath', template]);
+        var body = '';
+        for (var j = 0; j < args.length; j++) {
+            var value = args[j][1].replace(/&/g, '&amp;').replace(/</g, '&lt;').replace(/>/g, '&gt;');
+            body += '<' + args[j][0] + '>' + value + '</' + args[j][0] + '>';
+        }
         var request = new XMLHttpRequest();
-        request.open('POST', serviceUrl + '/json/' + (template ? 'CreateMmap' : 'CreateDefaultMmap'), true);
-        request.setRequestHeader('Content-Type', 'application/json; charset=utf-8');
+        request.open('POST', serviceUrl, true);
+        request.setRequestHeader('Content-Type', 'text/xml; charset=utf-8');
+        request.setRequestHeader('SOAPAction', '"http://tempuri.org/ICommon/' + operation + '"');
         request.onreadystatechange = function () {
             if (request.readyState != 4) return;
-            if (request.status == 200) location.href = query('Source') || '/';
-            else document.getElementById('message').innerText = request.responseText;
+            var result = request.responseXML ? request.responseXML.getElementsByTagName(operation + 'Result')[0] : null;
+            var text = result ? result.textContent : request.responseText;
+            if (result && text.indexOf('/_layouts/Elnerex/ConnectSP.aspx?') >= 0) location.href = text;
+            else document.getElementById('message').innerText = text;
         };
-        request.send(JSON.stringify({ filename: name, rootfolder: query('RootFolder'), source: query('Source'), templatePath: template }));
+        request.send('<s:Envelope xmlns:s="http://schemas.xmlsoap.org/soap/envelope/"><s:Body><' + operation
+            + ' xmlns="http://tempuri.org/">' + body + '</' + operation + '></s:Body></s:Envelope>');
         return false;
     }
 </script>

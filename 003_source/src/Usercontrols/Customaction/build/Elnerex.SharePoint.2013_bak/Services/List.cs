@@ -74,7 +74,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                                 listItem.isFolder = folders.Contains(current.UniqueId);
                                 if (listItem.isFolder)
                                 {
-                                    listItem.itemUrl = list.ParentWeb.ServerRelativeUrl + "/" + current.Url;
+                                    listItem.itemUrl = list.ParentWeb.ServerRelativeUrl.TrimEnd('/') + "/" + current.Url;
                                 }
 
                                 listItem.title = string.IsNullOrEmpty(current.Title) ? current.Name : current.Title;

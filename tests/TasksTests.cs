@@ -168,8 +168,9 @@ namespace ConnectSP.Tests
         [Fact]
         public void GetTasksHandlerGivesTheWebsTasksAsJsonOrJsonp()
         {
-            Response all = fixture.Send("GET", "_layouts/Elnerex/GetTasks.ashx", "CONTOSO\\alice");
-            var titles = ((object[])new JavaScriptSerializer().DeserializeObject(all.Body)).Cast<Dictionary<string, object>>().Select(t => (string)t["title"]).ToList();
+            Func<string, List<string>> titlesOf = query => ((object[])new JavaScriptSerializer().DeserializeObject(fixture.Send("GET", "_layouts/Elnerex/GetTasks.ashx" + query, "CONTOSO\\alice").Body))
+                .Cast<Dictionary<string, object>>().Select(t => (string)t["title"]).ToList();
+            List<string> titles = titlesOf("");
             Assert.Contains("Write the project plan", titles);
             Assert.Contains("Secret plan", titles);
 
@@ -179,8 +180,7 @@ namespace ConnectSP.Tests
             Assert.DoesNotContain("Write the project plan", mine.Body);
 
             // due on or before today: a task without a due date is in no range
-            Response due = fixture.Send("GET", "_layouts/Elnerex/GetTasks.ashx?assignedMode=all&dueMode=relativeToToday&dateRange=4", "CONTOSO\\alice");
-            var dueTitles = ((object[])new JavaScriptSerializer().DeserializeObject(due.Body)).Cast<Dictionary<string, object>>().Select(t => (string)t["title"]).ToList();
+            List<string> dueTitles = titlesOf("?assignedMode=all&dueMode=relativeToToday&dateRange=4");
             Assert.Contains("Review the ideas map", dueTitles);
             Assert.DoesNotContain("Secret plan", dueTitles);
 

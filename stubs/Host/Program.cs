@@ -21,7 +21,8 @@ namespace ConnectSP.Host
             string line;
             while ((line = Console.ReadLine()) != null)
             {
-                string[] words = line.Trim().Split(new[] { ' ' }, line.Trim().StartsWith("job ") ? 2 : 3, StringSplitOptions.RemoveEmptyEntries); // a job's name has spaces
+                string command = line.Trim();
+                string[] words = command.Split(new[] { ' ' }, command.StartsWith("job ") ? 2 : 3, StringSplitOptions.RemoveEmptyEntries); // a job's name has spaces
                 if (words.Length == 0) continue;
                 if (words[0] == "quit") return 0;
                 try

@@ -173,6 +173,7 @@ namespace ConnectSP.Tests
             List<string> titles = titlesOf("");
             Assert.Contains("Write the project plan", titles);
             Assert.Contains("Secret plan", titles);
+            Assert.Contains("Write the project plan", titlesOf("?callback=my-list")); // not a plain function name: plain JSON
 
             Response mine = fixture.Send("GET", "_layouts/Elnerex/GetTasks.ashx?assignedMode=myself&priority=0&callback=show", "CONTOSO\\alice");
             Assert.StartsWith("show([", mine.Body);

@@ -291,7 +291,7 @@ namespace Elnerex.SharePoint.ConnectSP
                     // HANDLE JSONP
                     {
                         string callbacker = SPEncode.HtmlEncode(context.Request["callback"]);
-                        if (!string.IsNullOrEmpty(callbacker))
+                        if (!string.IsNullOrEmpty(callbacker) && System.Text.RegularExpressions.Regex.IsMatch(callbacker, @"^[A-Za-z_$][\w$]*$"))
                         {
                             context.Response.ContentType = "text/javascript";
                             context.Response.Write(callbacker + "(" + j.ToString() + ");");

@@ -82,7 +82,7 @@ namespace ConnectSP.Tests
         {
             Assert.Contains("var mapUrl = \"" + Web + "/Shared Documents/Project Plan.mmap\";", fixture.Send("GET", "/SitePages/Map.aspx", "CONTOSO\\bob").Body);
             string fallback = fixture.Send("GET", "/SitePages/NoMap.aspx", "CONTOSO\\bob").Body;
-            Assert.Contains("var mapUrl = \"/_layouts/Elnerex/swf/DefaultMap.en.xml\"", fallback);
+            Assert.Contains("var mapUrl = \"/_layouts/Elnerex/swf/DefaultMap.xml\"", fallback);
             Assert.DoesNotContain("window.alert(", fallback);
             Assert.Contains("window.alert(\"The document is not a MindManager map: the default map is shown.\");", fixture.Send("GET", "/SitePages/NoMap.aspx", "CONTOSO\\alice").Body);
         }

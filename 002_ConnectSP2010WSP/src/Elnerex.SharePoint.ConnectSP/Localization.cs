@@ -45,7 +45,7 @@ namespace Elnerex.SharePoint.ConnectSP
 
         public static string GetLanguageSpecific()
         {
-            return Thread.CurrentThread.CurrentUICulture.Parent.Name;
+            return Thread.CurrentThread.CurrentUICulture.Name;
         }
     }
 }

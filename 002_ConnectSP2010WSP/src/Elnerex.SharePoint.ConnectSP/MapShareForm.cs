@@ -17,7 +17,7 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             if (this.Page.Request.Files.Count > 0)
             {
-                string filename = this.Page.Request.Form["filename"].Trim();
+                string filename = (this.Page.Request.Form["filename"] ?? string.Empty).Trim();
                 System.Web.HttpPostedFile uploadedFile = this.Page.Request.Files[0];
                 byte[] uploadedFileContents = new byte[uploadedFile.ContentLength];
                 uploadedFile.InputStream.Read(uploadedFileContents, 0, uploadedFile.ContentLength);
@@ -25,7 +25,7 @@ namespace Elnerex.SharePoint.ConnectSP
                 try
                 {
 
-                    System.Web.HttpContext.Current.Items["FormDigestValidated"] = true;
+                    SPUtility.ValidateFormDigest();
                     SharePointOperations.SaveDocument  (uploadedFileContents, filename );
                 }
                 catch (Exception ex)

@@ -147,7 +147,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                         throw new Exception(Localization.GetResourceString("WebPart_Error_CannotLoadMap"));
                     }
 
-                    HttpContext.Current.Items["FormDigestValidated"] = true;
+                    SPUtility.ValidateFormDigest();
 
                     try
                     {
@@ -174,7 +174,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                         Trace.WriteTrace(MethodBase.GetCurrentMethod().Name, ex);
                         if (ConnectSP.Common.THROW_ERR) throw;
                     }
-                    return SPContext.Current.Web.Url + "/_layouts/Elnerex/ConnectSP.aspx?mindMapUrl=" + Uri.EscapeDataString(url) + "&Mode=Edit&Source=" + source;
+                    return SPContext.Current.Web.Url + "/_layouts/Elnerex/ConnectSP.aspx?mindMapUrl=" + Uri.EscapeDataString(url) + "&Mode=Edit&Source=" + HttpUtility.UrlEncode(source);
                 }
             }
             catch (Exception ex)

@@ -105,6 +105,7 @@ namespace Elnerex.SharePoint.ConnectSP
         private Dictionary<string, string> parsedQueryStringDict = new Dictionary<string, string>();
         private bool lockFile = false;
         private SPFile file;
+        private SPSite defaultUrlSite;
 
         protected override void OnInit(EventArgs e)
         {
@@ -135,11 +136,9 @@ namespace Elnerex.SharePoint.ConnectSP
                     //Thus, it'll be way more complicated.
                     try
                     {
-                        using (SPSite defaultUrlSite = new SPSite(this.DefaultMapUrl))
-                        using (SPWeb defaultUrlWeb = defaultUrlSite.OpenWeb())
-                        {
-                            file = defaultUrlWeb.GetFile(this.DefaultMapUrl);
-                        }
+                        // the file is read until the page unloads: its site is disposed with the web part
+                        defaultUrlSite = new SPSite(this.DefaultMapUrl);
+                        file = defaultUrlSite.OpenWeb().GetFile(this.DefaultMapUrl);
                     }
                     catch (Exception ex)
                     {
@@ -290,6 +289,15 @@ namespace Elnerex.SharePoint.ConnectSP
             #endregion  //DefaultMapUrl
         }
 
+        public override void Dispose()
+        {
+            if (defaultUrlSite != null)
+            {
+                defaultUrlSite.Dispose();
+            }
+            base.Dispose();
+        }
+
         #region WebPart overrides
 
         protected override void CreateChildControls()
@@ -398,7 +406,7 @@ namespace Elnerex.SharePoint.ConnectSP
                     {
                         playerMode = "true"; // edit mode for this web page
                         mapURL = Microsoft.SharePoint.SPContext.Current.Web.Url + "/" + file.Url;
-                        documentLibrarySourceURL = (string)parsedQueryStringDict["Source"];
+                        documentLibrarySourceURL = parsedQueryStringDict.ContainsKey("Source") ? (string)parsedQueryStringDict["Source"] : string.Empty;
 
                         if (parsedQueryStringDict.ContainsKey("Mode"))
                         {
@@ -437,8 +445,8 @@ namespace Elnerex.SharePoint.ConnectSP
                 }
                 else if (RedirectAction.ReOpenAsReadOnly == this.reDirectAction)
                 {
-                    // parsedQueryStringDict should contain the following two keys. Otherwise, an exception has been thrown already.
-                    String sourceUrl = (String)parsedQueryStringDict["Source"];
+                    // parsedQueryStringDict should contain mindMapUrl (Source may be missing). Otherwise, an exception has been thrown already.
+                    String sourceUrl = parsedQueryStringDict.ContainsKey("Source") ? (String)parsedQueryStringDict["Source"] : String.Empty;
                     String mindMapUrl = (String)parsedQueryStringDict["mindMapUrl"];
 
                     writer.Write(@"<script lang='javascript'>");
@@ -446,17 +454,17 @@ namespace Elnerex.SharePoint.ConnectSP
                     {
                         writer.Write(@"alert(""" + this.checkOutErrorMessage + @"""); ");
                     }
-                    writer.Write(@"location.href =""" + Microsoft.SharePoint.SPContext.Current.Web.Url + SPEncode.HtmlEncode(this.Page.Request.Url.AbsolutePath) + @"?mindMapUrl=" + mindMapUrl + @"&Source=" + sourceUrl + @""";</script>");
+                    writer.Write(@"location.href =""" + Microsoft.SharePoint.SPContext.Current.Web.Url + SPEncode.HtmlEncode(this.Page.Request.Url.AbsolutePath) + @"?mindMapUrl=" + HttpUtility.UrlEncode(mindMapUrl) + @"&Source=" + HttpUtility.UrlEncode(sourceUrl) + @""";</script>");
                 }
                 else if (RedirectAction.BlockAccess == this.reDirectAction)
                 {
-                    String sourceUrl = (String)parsedQueryStringDict["Source"];
+                    String sourceUrl = parsedQueryStringDict.ContainsKey("Source") ? (String)parsedQueryStringDict["Source"] : Microsoft.SharePoint.SPContext.Current.Web.Url;
                     writer.Write(@"<script lang='javascript'>");
                     if (!string.IsNullOrEmpty(this.checkOutErrorMessage))
                     {
                         writer.Write(@"alert(""" + this.checkOutErrorMessage + @""");");
                     }
-                    writer.Write(@"location.href ='" + sourceUrl + @"';</script>");
+                    writer.Write(@"location.href ='" + Common.EscapeString(sourceUrl) + @"';</script>");
                 }
             }
         }
@@ -530,10 +538,10 @@ namespace Elnerex.SharePoint.ConnectSP
             html.Replace(_ALERT_MESSAGE_, invalidUrlMessage);
             html.Replace(_EDITABLE_PLAYER_MODE, playerMode);
             html.Replace(_MAP_READ_ONLY, readOnly);
-            html.Replace(_SOURCE_URL, documentLibrarySourceURL);
+            html.Replace(_SOURCE_URL, Common.EscapeString(documentLibrarySourceURL));
             html.Replace(_SAVE_URL, saveUrl);
             html.Replace(_TASK_SVC_URL, Common.GetServiceUrl());
-            html.Replace(_FOCUS_TOPIC_ID, sFocusTopicID);
+            html.Replace(_FOCUS_TOPIC_ID, Common.EscapeString(sFocusTopicID));
             html.Replace(_SEARCH_TOPIC_TITLE, this.SearchTopicTitle);
             return html.ToString();
         }

@@ -772,7 +772,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                 item.isSuccess = false;
                 item.message = e.Message;
 
-                string errorMsg = "Error in sending topic to SharePoint list. Details below.\r\n{0}";
+                string errorMsg = "Error in sending topic to SharePoint list. Details below.\r\n{0}\r\n{1}";
                 EventProvider.WriteWarning(errorMsg.Replace("{0}", item.spSiteURL + ":ListID-" + item.spListID + ":ListName-" + item.spListName).
                             Replace("{1}", e.ToString()), Logging.Category.ESP_Unknown);
 
@@ -1829,6 +1829,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                                                         if (splist != null)
                                                         {
 
+                                                            QueryConditionList.Clear();
                                                             fieldID = GetFieldID(splist, ASSIGNED_TO, SPBuiltInFieldId.AssignedTo);
 
                                                             if (assignedMode == "myself" || assignedMode == "explicit")

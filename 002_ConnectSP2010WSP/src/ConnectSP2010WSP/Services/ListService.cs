@@ -62,7 +62,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                         itm.isFolder = folders.Contains(item.UniqueId);
                         if (itm.isFolder)
                         {
-                            itm.itemUrl = sList.ParentWeb.ServerRelativeUrl + "/" + item.Url;
+                            itm.itemUrl = sList.ParentWeb.ServerRelativeUrl.TrimEnd('/') + "/" + item.Url;
                         }
                         itm.title = !string.IsNullOrEmpty(item.Title) ? item.Title : item.Name;
                         items.Add(itm);

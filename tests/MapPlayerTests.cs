@@ -34,6 +34,9 @@ namespace ConnectSP.Tests
             Assert.Contains("var mjLayoutsPath = \"_layouts/Elnerex/\";", body);
             Assert.Contains("var mapUrl = \"" + Web + "/Shared Documents/Project Plan.mmap\";", body);
             Assert.Contains("mapUrl, \"true\", freeTrialUrl, \"true\", \"true\", sourceUrl, saveUrl", body);
+
+            // without a Source the player goes back to the web
+            Assert.Contains("var sourceUrl = \"" + Web + "\";", fixture.Send("GET", "/_layouts/Elnerex/ConnectSP.aspx?mindMapUrl=" + Uri.EscapeDataString("/Shared Documents/Project Plan.mmap"), "CONTOSO\\carol").Body);
         }
 
         [Fact]
@@ -56,6 +59,17 @@ namespace ConnectSP.Tests
             string locked = Player("Project Plan.mmap", "CONTOSO\\alice", "&Mode=Edit");
             Assert.Contains("alert(\"The map Project Plan.mmap is being edited by Bob Builder. It opens read-only.\"); ", locked);
             Assert.Contains(readOnlyView, locked);
+
+            // a name in quotes stays inside the message's script string
+            fixture.Host.Run(() => { new SPSite(SPWebService.ContentService.WebApplications.First().Url).RootWeb.AllUsers["CONTOSO\\bob"].Name = "Robert \"Bob\" Builder"; return ""; });
+            try
+            {
+                Assert.Contains("alert(\"The map Project Plan.mmap is being edited by Robert \\\"Bob\\\" Builder. It opens read-only.\"); ", Player("Project Plan.mmap", "CONTOSO\\alice", "&Mode=Edit"));
+            }
+            finally
+            {
+                fixture.Host.Run(() => { new SPSite(SPWebService.ContentService.WebApplications.First().Url).RootWeb.AllUsers["CONTOSO\\bob"].Name = "Bob Builder"; return ""; });
+            }
             Assert.Contains("alert(\"This map is checked out to another user and cannot be edited.\");location.href ='" + back + "';",
                 Player("Out.mmap", "CONTOSO\\alice", "&Mode=Edit"));
 

@@ -139,7 +139,7 @@ namespace Microsoft.SharePoint
         internal SPPrincipal(PrincipalData p, SiteData site) { this.p = p; this.site = site; }
 
         public int ID { get { return p.Id; } }
-        public string Name { get { return p.Name; } }
+        public string Name { get { return p.Name; } set { p.Name = value; } }
         public string LoginName { get { return p.Login; } }
         public override string ToString() { return p.Login; }
     }

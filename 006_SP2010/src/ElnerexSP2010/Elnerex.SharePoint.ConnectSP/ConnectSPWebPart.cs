@@ -179,6 +179,10 @@ namespace Elnerex.SharePoint.ConnectSP
                     parsedQueryStringDict.Remove("mindMapUrl");                                        
                     parsedQueryStringDict.Add("mindMapUrl", System.Uri.EscapeDataString(url));
                 }
+                if (!parsedQueryStringDict.ContainsKey("Source"))
+                {
+                    parsedQueryStringDict.Add("Source", SPContext.Current.Web.Url);
+                }
 
                 filePath = System.Uri.UnescapeDataString(parsedQueryStringDict["mindMapUrl"]);
                 SPFile file = SPContext.Current.Web.GetFile(filePath);
@@ -262,8 +266,9 @@ namespace Elnerex.SharePoint.ConnectSP
                                          checkedoutUser = file.CheckedOutByUser;
                                     }
                                     catch { }
-                                    if (!SPContext.Current.Web.CurrentUser.LoginName.Equals(checkedoutUser.LoginName)
-                                        && !SPContext.Current.Web.CurrentUser.UserToken.CompareUser(checkedoutUser.UserToken))
+                                    if (checkedoutUser == null
+                                        || (!SPContext.Current.Web.CurrentUser.LoginName.Equals(checkedoutUser.LoginName)
+                                        && !SPContext.Current.Web.CurrentUser.UserToken.CompareUser(checkedoutUser.UserToken)))
                                     {
                                         checkOutErrorMessage
                                             = Localization.GetResourceString("Message_Popup_CheckedOutByOtherUser");
@@ -696,7 +701,7 @@ namespace Elnerex.SharePoint.ConnectSP
                                     documentLibrarySourceURL = SourceUrlForScript(parsedQueryStringDict["Source"]);
                                     if (parsedQueryStringDict.ContainsKey("Mode"))
                                     {
-                                        if (parsedQueryStringDict["Mode"] == "Edit")
+                                        if (parsedQueryStringDict["Mode"].ToLower() == "edit")
                                         {
                                             readOnly = "false";
                                         }
@@ -744,7 +749,7 @@ namespace Elnerex.SharePoint.ConnectSP
                                     writer.Write("<script lang='javascript'>");
                                     if (!string.IsNullOrEmpty(checkOutErrorMessage))
                                     {
-                                        writer.Write("alert(\"" + checkOutErrorMessage + "\"); ");
+                                        writer.Write("alert(\"" + Common.EscapeString(checkOutErrorMessage) + "\"); ");
                                     }
                                     writer.Write("location.href =\"" + SPContext.Current.Web.Url +
                                          SPEncode.HtmlEncode(Page.Request.Url.AbsolutePath) + "?mindMapUrl=" + mindmapview + "&Source="
@@ -757,7 +762,7 @@ namespace Elnerex.SharePoint.ConnectSP
                                         writer.Write("<script lang='javascript'>");
                                         if (!string.IsNullOrEmpty(checkOutErrorMessage))
                                         {
-                                            writer.Write("alert(\"" + checkOutErrorMessage + "\");");
+                                            writer.Write("alert(\"" + Common.EscapeString(checkOutErrorMessage) + "\");");
                                         }
                                         writer.Write("location.href ='" + DocumentLibraryUrl + "';</script>");
                                     }

@@ -34,6 +34,9 @@ namespace Elnerex.SharePoint.ConnectSP
         protected HtmlContainerControl ErrorPanel;
         protected Label ErrorLabel;
         protected string ErrorMessage;
+        // the web the tree reads and its site stay open until the page unloads, after the tree has rendered
+        private SPSite treeSite;
+        private SPWeb treeWeb;
         [PermissionSet(SecurityAction.LinkDemand, Name = "FullTrust")]
         protected override void CreateChildControls()
         {
@@ -84,9 +87,9 @@ namespace Elnerex.SharePoint.ConnectSP
 
                 }
 
-                using (SPSite site = new SPSite(urlInput.Text))
+                SPSite site = treeSite = new SPSite(urlInput.Text);
                 {
-                    using (SPWeb siteWeb = site.OpenWeb())
+                    SPWeb siteWeb = treeWeb = site.OpenWeb();
                     {
                         try
                         {
@@ -155,6 +158,19 @@ namespace Elnerex.SharePoint.ConnectSP
             }
         }
 
+        protected override void OnUnload(EventArgs e)
+        {
+            if (treeWeb != null)
+            {
+                treeWeb.Dispose();
+            }
+            if (treeSite != null)
+            {
+                treeSite.Dispose();
+            }
+            base.OnUnload(e);
+        }
+
         protected void ShowError(string Message)
         {
             SiteTreePanel.Visible = false;
@@ -167,12 +183,12 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             string result = SPContext.Current.Web.ID.ToString();
 
-            using (SPSite s = new SPSite(urlInput.Text))
+            using (SPSite s = new SPSite(WebUrl))
             {
                 using (SPWeb w = s.OpenWeb())
                 {
                     result = w.ID.ToString();
-                    CurrentWebUrl = Web.Url;
+                    CurrentWebUrl = w.Url;
                 }
             }
 

@@ -115,23 +115,25 @@ namespace ConnectSP.Tests
         [Fact]
         public void SearchTaskItemsAppliesEachRule()
         {
-            int[] offsets = { -35, -8, -1, 0, 1, 8, 35 };
+            DateTime today = DateTime.Today, month = new DateTime(today.Year, today.Month, 1);
+            DateTime week = today.AddDays(-(((int)today.DayOfWeek - (int)CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek + 7) % 7));
+            // one task is due on the first day of next week
+            int[] offsets = new[] { -35, -8, -1, 0, 1, 8, 35, (week.AddDays(7) - today).Days }.Distinct().ToArray();
             Send("Project Tasks", offsets.Select(o => (object)new { title = "Zeta " + o + (o == 1 ? " Omega" : ""), priority = o < 0 ? 1 : 2, dueDate = Day(o),
                 percentComplete = o == 0 ? 60 : 0, assignedTo = o < 0 ? "CONTOSO\\bob" : "CONTOSO\\carol", description = o == 0 ? "Omega" : "notes" }).ToArray());
+            object[] sites = { new { url = fixture.Url("") } };
             Func<string, object, string> search = (user, filter) => string.Join(" ", ((object[])Json("SearchTaskItems", user,
-                Serialize(new { query = new { sites = new[] { new { url = fixture.Url("") } }, filter } }))["d"])
+                Serialize(new { query = new { sites, filter } }))["d"])
                 .Cast<Dictionary<string, object>>().Select(t => (string)t["title"]).Where(t => t.StartsWith("Zeta") || t.StartsWith("Secret")).OrderBy(t => t));
             Func<Func<DateTime, bool>, string> expected = rule =>
                 string.Join(" ", offsets.Where(o => rule(DateTime.Today.AddDays(o))).Select(o => "Zeta " + o + (o == 1 ? " Omega" : "")).OrderBy(t => t));
 
-            DateTime today = DateTime.Today, month = new DateTime(today.Year, today.Month, 1);
-            DateTime week = today.AddDays(-(((int)today.DayOfWeek - (int)CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek + 7) % 7));
             var relative = new Dictionary<int, Func<DateTime, bool>>
             {
                 { 1, d => d >= month.AddMonths(-1) && d < month }, { 2, d => d >= week.AddDays(-7) && d < week }, { 3, d => d < today },
                 { 4, d => d <= today }, { 5, d => d == today.AddDays(-1) }, { 6, d => d == today }, { 7, d => d == today.AddDays(1) },
-                { 8, d => d >= today }, { 9, d => d > today }, { 10, d => d >= week && d <= week.AddDays(7) },
-                { 11, d => d > week.AddDays(7) && d < week.AddDays(14) }, { 12, d => d >= month && d < month.AddMonths(1) },
+                { 8, d => d >= today }, { 9, d => d > today }, { 10, d => d >= week && d < week.AddDays(7) },
+                { 11, d => d >= week.AddDays(7) && d < week.AddDays(14) }, { 12, d => d >= month && d < month.AddMonths(1) },
                 { 13, d => d >= month.AddMonths(1) && d < month.AddMonths(2) },
             };
             foreach (var range in relative)
@@ -152,6 +154,17 @@ namespace ConnectSP.Tests
             Assert.Equal("Zeta 0", search("CONTOSO\\bob", new { useCompletionRange = true, completePercentFrom = 50, completePercentTo = 70, keyword = "Zeta", searchIn = 1 }));
             Assert.Equal("", search("CONTOSO\\bob", new { keyword = "Secret", searchIn = 1 }));
             Assert.Equal("Secret plan", search("CONTOSO\\alice", new { keyword = "Secret", searchIn = 1 }));
+
+            // a list without a Priority field fails alone; the next list is searched with none of its conditions
+            string[] ids = fixture.Host.Run(() =>
+            {
+                SPWeb web = SPWebService.ContentService.WebApplications.First().Sites[0].RootWeb;
+                SPList dated = web.Lists[web.Lists.Add("Dated Notes", "", SPListTemplateType.GenericList)];
+                dated.Fields.Add("DueDate", SPFieldType.DateTime, false);
+                return dated.ID + " " + web.Lists["Project Tasks"].ID;
+            }).Split(' ');
+            sites = new object[] { new { url = fixture.Url(""), lists = ids.Select(id => new { id }).ToArray() } };
+            Assert.Equal("Zeta 0", search("CONTOSO\\bob", new { dueMode = "relativeToToday", dateRange = 6, priority = "(2) Normal", keyword = "Zeta", searchIn = 1 }));
         }
 
         [Fact]

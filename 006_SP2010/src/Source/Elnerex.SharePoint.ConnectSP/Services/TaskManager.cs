@@ -611,7 +611,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             {
                 item.isSuccess = false;
                 item.message = exp.Message;
-                string msg = "Error in sending topic to SharePoint list. Details below.\r\n{0}";
+                string msg = "Error in sending topic to SharePoint list '{0}'. Details below.\r\n{1}";
                 EventProvider.WriteWarning(msg.Replace("{0}", item.spSiteURL + ":ListID-" + item.spListID + ":ListName-" + item.spListName).Replace("{1}", exp.ToString()), 50006); 
                 if (Common.THROW_ERR) throw;
 
@@ -1657,6 +1657,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                                                         if (splist != null)
                                                         {
                                                             #region FILTERING
+                                                            QueryConditionList.Clear(); //conditions left by a list that failed are not this list's
 
                                                             #region ASSIGNEDTO
                                                             //ASSIGNED TO FILTER VALUE: Myself | Explicit | All(Empty)
@@ -2046,13 +2047,13 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     case 10://This week
                         sDate = Common.GetFirstDayOfWeek(); //fristday
                         QueryConditionList.Add("<Geq><FieldRef ID='" + DueDateField.Id + "' /><Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + Common.ConvertToShortDateTimeString(sDate) + "</Value></Geq>");
-                        sDate = sDate.AddDays(+7); //Lastday
-                        QueryConditionList.Add("<Leq><FieldRef ID='" + DueDateField.Id + "' /><Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + Common.ConvertToShortDateTimeString(sDate) + "</Value></Leq>");
+                        sDate = sDate.AddDays(+7); //first day of next week
+                        QueryConditionList.Add("<Lt><FieldRef ID='" + DueDateField.Id + "' /><Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + Common.ConvertToShortDateTimeString(sDate) + "</Value></Lt>");
                         break;
                     case 11://Next week
                         sDate = Common.GetFirstDayOfWeek();
                         sDate = sDate.AddDays(+7);
-                        QueryConditionList.Add("<Gt><FieldRef ID='" + DueDateField.Id + "' /><Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + Common.ConvertToShortDateTimeString(sDate) + "</Value></Gt>");
+                        QueryConditionList.Add("<Geq><FieldRef ID='" + DueDateField.Id + "' /><Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + Common.ConvertToShortDateTimeString(sDate) + "</Value></Geq>");
                         sDate = sDate.AddDays(+7);
                         QueryConditionList.Add("<Lt><FieldRef ID='" + DueDateField.Id + "' /><Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + Common.ConvertToShortDateTimeString(sDate) + "</Value></Lt>");
                         break;

@@ -49,6 +49,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
         public item Update(item item)
         {
+            bool oldCatch = SPSecurity.CatchAccessDeniedException;
             try
             {
                 SPSecurity.CatchAccessDeniedException = false;
@@ -68,8 +69,10 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                                 {
                                     spItem[key] = item.contents[key];
                                 }
-                                catch
+                                catch (Exception ex)
                                 {
+                                    item.message = key + ": " + ex.Message;
+
                                     if (Common.THROW_ERR)
                                         throw;
                                 }
@@ -105,6 +108,10 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                                               ex, new object[] { ex });
 
                 throw;
+            }
+            finally
+            {
+                SPSecurity.CatchAccessDeniedException = oldCatch;
             }
         }
     }

@@ -125,8 +125,12 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
                 } // using(site)
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                EventProvider.WriteWarning(
+                    "Get items from the list '{0}' failed. Details below.\r\n{1}"
+                        .Replace("{0}", SiteUrl + ListUrl)
+                        .Replace("{1}", ex.ToString()), 50006);
                 if (Common.THROW_ERR)
                     throw;
             }

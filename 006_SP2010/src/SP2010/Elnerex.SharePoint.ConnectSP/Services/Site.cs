@@ -73,6 +73,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             siteexplorer.listcategories = new Collection<listcategory>();
 
             Collection<string> categories = siteexplorer.categories;
+            bool oldCatch = SPSecurity.CatchAccessDeniedException;
             SPSecurity.CatchAccessDeniedException = false;
             using (SPSite site = new SPSite(siteUrl))
             {
@@ -141,6 +142,10 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                         if (Common.THROW_ERR)
                             throw;
                     }
+                    finally
+                    {
+                        SPSecurity.CatchAccessDeniedException = oldCatch;
+                    }
                 }
             }
 
@@ -205,7 +210,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
         private void LoadCategoryItemsFromWeb(SPWeb _Web, string _Category, listcategory _listcategory)
         {
-            using (SPWeb web = _Web)
+            // _Web is the caller's: the caller disposes it
             {
                 try
                 {

@@ -96,6 +96,9 @@ namespace ConnectSP.Tests
             Assert.Equal("", saved.Body);
             Assert.Equal("saved map", fixture.Send("GET", "/Shared%20Documents/Saved.mmap?_no_cache_=1").Body);
             Assert.Contains("not in a document library", fixture.Send("POST", "/_layouts/Elnerex/MapShareForm.aspx", "CONTOSO\\bob", string.Format(form, fixture.Url("Nowhere/Saved.mmap")), "multipart/form-data; boundary=b").Body);
+            // the page of another web (here a subweb) saves no map outside its web
+            Assert.Contains("not in the current Web", fixture.Send("POST", "/projects/_layouts/Elnerex/MapShareForm.aspx", "CONTOSO\\bob", string.Format(form, fixture.Url("Shared Documents/Elsewhere.mmap")), "multipart/form-data; boundary=b").Body);
+            Assert.Equal("False", fixture.Host.Run(() => SPWebService.ContentService.WebApplications.First().Sites[0].RootWeb.GetFile("Shared Documents/Elsewhere.mmap").Exists.ToString()));
         }
 
         [Fact]

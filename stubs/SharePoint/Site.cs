@@ -173,6 +173,8 @@ namespace Microsoft.SharePoint
         public void Update() { }
         public void Dispose() { }
         public void Close() { }
+        /// <summary>Checks the request's form digest; the stand-in's FormDigest renders none, so every request passes.</summary>
+        public bool ValidateFormDigest() { return true; }
 
         // ---- users ----
         public SPUser CurrentUser

@@ -2,6 +2,7 @@ using System;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using System.Security.Permissions;
 using System.Reflection;
@@ -9,7 +10,7 @@ using System.Reflection;
 namespace Elnerex.SharePoint.ConnectSP {
 
     /// <summary>
-    /// Saves an uploaded map file to the given location
+    /// Saves an uploaded map file to the given location of the current web
     /// </summary>
     public class MapShareForm : UnsecuredLayoutsPageBase {
 
@@ -33,7 +34,8 @@ namespace Elnerex.SharePoint.ConnectSP {
                 httpPostedFile.InputStream.Read(fileByteArray, 0, httpPostedFile.ContentLength);
 
                 try {
-                    HttpContext.Current.Items["FormDigestValidated"] = true;
+                    if (!SPContext.Current.Web.ValidateFormDigest()) throw new SPException("The security validation for this page is invalid.");
+                    if (!new Uri(SPContext.Current.Web.Url + "/").IsBaseOf(new Uri(path))) throw new SPException("The URL is invalid. It refers to a file that is not in the current Web.");
                     SharePointOperations.SaveDocument(fileByteArray, path);
                 } catch (Exception ex) {
                     returnMessage = ex.Message;

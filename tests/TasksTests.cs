@@ -186,5 +186,23 @@ namespace ConnectSP.Tests
 
             Assert.DoesNotContain("Secret plan", fixture.Send("GET", "_layouts/Elnerex/GetTasks.ashx", "CONTOSO\\carol").Body);
         }
+
+        [Fact]
+        public void ATaskAssignedToAGroupListsTheGroup()
+        {
+            fixture.Host.Run(() =>
+            {
+                SPWeb web = SPWebService.ContentService.WebApplications.First().Sites[0].RootWeb;
+                SPListItem item = web.Lists["Tasks"].Items.Add();
+                item["Title"] = "Team review";
+                item["AssignedTo"] = web.SiteGroups["Team Site Visitors"].ID;
+                item.Update();
+                return "";
+            });
+            var task = ((object[])new JavaScriptSerializer().DeserializeObject(fixture.Send("GET", "_layouts/Elnerex/GetTasks.ashx", "CONTOSO\\alice").Body))
+                .Cast<Dictionary<string, object>>().Single(t => (string)t["title"] == "Team review");
+            Assert.Equal(true, task["isSuccess"]);
+            Assert.Equal(new object[] { "Team Site Visitors" }, task["assignedTo"]);
+        }
 }
 }

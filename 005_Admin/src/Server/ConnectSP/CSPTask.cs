@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Serialization;
 using Microsoft.SharePoint;
 
@@ -68,7 +69,8 @@ namespace Elnerex.SharePoint.ConnectSP {
 
                 string[] users = (Value(item, SPBuiltInFieldId.AssignedTo) + "").Split(new[] { ";#" }, StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i + 1 < users.Length; i += 2) {
-                    SPUser user = web.AllUsers.GetByID(int.Parse(users[i]));
+                    int id = int.Parse(users[i]);
+                    SPPrincipal user = web.SiteGroups.Cast<SPGroup>().FirstOrDefault(g => g.ID == id) ?? (SPPrincipal)web.AllUsers.GetByID(id);
                     task.assignedToID.Add(user.ID);
                     task.assignedTo.Add(user.LoginName);
                 }

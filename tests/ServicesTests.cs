@@ -64,7 +64,7 @@ namespace ConnectSP.Tests
             Assert.StartsWith("The map could not be created: ", create("bad|name", null));
             Assert.Equal(false, Json(Common, "IsFileExists", null, "{\"FileUrl\":\"Shared Documents/bad|name.mmap\"}"));
 
-            Assert.Equal("/_layouts/Elnerex/ConnectSP.aspx?mindMapUrl=Shared%20Documents%2FNew%20Map.mmap&Mode=Edit&Source=/Shared Documents/Forms/AllItems.aspx", create("New Map", null));
+            Assert.Equal("/_layouts/Elnerex/ConnectSP.aspx?mindMapUrl=Shared%20Documents%2FNew%20Map.mmap&Mode=Edit&Source=%2fShared+Documents%2fForms%2fAllItems.aspx", create("New Map", null));
             Assert.StartsWith("PK", fixture.Send("GET", "Shared Documents/New Map.mmap?_no_cache_=1").Body);
             Assert.Contains("mindMapUrl=Shared%20Documents%2FFrom%20Template.mmap", create("From Template", "/Service Maps/Templates/Plan Template.mmap"));
             Assert.Equal("True", fixture.Host.Run(() =>

@@ -101,7 +101,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services {
                 string ServerRelativePath = "";
 
                 if (String.IsNullOrEmpty(rootfolder)) {
-                    ServerRelativePath = "/" + fname;
+                    ServerRelativePath = fname;
                 }
                 else {
                     ServerRelativePath = SPContext.Current.Web.GetFolder(rootfolder) + "/" + fname;
@@ -173,7 +173,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services {
                     source = source.Replace(dummy.GetLeftPart(UriPartial.Authority), "");
                 } catch { }
 
-                return ((SPContext.Current.Web.ServerRelativeUrl.Equals("/") ? "" : SPContext.Current.Web.ServerRelativeUrl) + "/_layouts/Elnerex/ConnectSP.aspx?mindMapUrl=" + Uri.EscapeDataString(ServerRelativePath) + "&Mode=Edit&Source=" + source);
+                return ((SPContext.Current.Web.ServerRelativeUrl.Equals("/") ? "" : SPContext.Current.Web.ServerRelativeUrl) + "/_layouts/Elnerex/ConnectSP.aspx?mindMapUrl=" + Uri.EscapeDataString(ServerRelativePath) + "&Mode=Edit&Source=" + HttpUtility.UrlEncode(source));
 
             } catch (Exception ex) {
                 Trace.WriteTrace(MethodInfo.GetCurrentMethod().Name, ex);

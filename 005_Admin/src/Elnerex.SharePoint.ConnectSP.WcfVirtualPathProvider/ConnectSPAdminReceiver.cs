@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Security.Permissions;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -44,7 +45,7 @@ namespace Elnerex.SharePoint.ConnectSP {
 		private void deleteJobDefinitions(SPWebService webService)
 		{
 			try{
-				foreach (SPJobDefinition job in webService.JobDefinitions)
+				foreach (SPJobDefinition job in new List<SPJobDefinition>(webService.JobDefinitions))
 				{
 					if (job.Name == "ConnectSP Resource Deployment Job" || job.Name == "ConnectSP Licensing Job")
 					{

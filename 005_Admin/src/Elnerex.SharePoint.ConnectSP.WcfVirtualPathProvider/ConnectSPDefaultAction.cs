@@ -81,7 +81,7 @@ namespace Elnerex.SharePoint.ConnectSP {
 			try {
 				webApp.WebService.ApplyWebConfigModifications();
 			} catch {
-				
+				throw;
 			}
 		}
 

@@ -278,7 +278,7 @@ namespace Elnerex.SharePoint.ConnectSP {
 			returnVal = returnVal + "mindMapUrl=" + Uri.EscapeDataString(filePath) + "&Source=";
 			if (CurrentContext.Request.UrlReferrer != null)
 			{
-				returnVal = returnVal + CurrentContext.Request.UrlReferrer.ToString();
+				returnVal = returnVal + Uri.EscapeDataString(CurrentContext.Request.UrlReferrer.ToString());
 			}
 			else
 			{
@@ -466,7 +466,7 @@ namespace Elnerex.SharePoint.ConnectSP {
 				Description = Localization.GetResourceString("Menu_New_Description"),
 				Permissions = SPBasePermissions.AddListItems,
 				ImageUrl = "/_layouts/Elnerex/images/DocMMMap_32x32.png",
-				ClientOnClickNavigateUrl = "~site/_layouts/Elnerex/CreateNewMmap.aspx?RootFolder=" + folderUrl + "&Source=" + Page.Request.Url
+				ClientOnClickNavigateUrl = "~site/_layouts/Elnerex/CreateNewMmap.aspx?RootFolder=" + SPHttpUtility.UrlKeyValueEncode(folderUrl) + "&Source=" + SPHttpUtility.UrlKeyValueEncode(Page.Request.Url.ToString())
 			};
 			this.Controls.Add(NewMinjetDocument);
 		}

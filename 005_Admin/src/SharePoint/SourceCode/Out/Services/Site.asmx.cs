@@ -52,7 +52,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 			var url = siteexplorer.url;
 			if (!url.ToLower().StartsWith("http"))
 			{
-				url = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Scheme) + url;
+				url = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority) + url;
 			}
 
 			siteexplorer.listcategories = new Collection<listcategory>();
@@ -77,17 +77,18 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 							{
 								try
 								{
-									LoadCategoryItemsFromWeb(web, category, csListCategory);
+									LoadCategoryItemsFromWeb(site.OpenWeb(), category, csListCategory);
 									foreach (SP.SPWeb spweb in web.Webs)
 									{
-										using (web)
+										using (spweb)
 										{
 											LoadCategoryItemsFromWeb(spweb, category, csListCategory);
 										}
 									}
 								}
-								catch (Exception)
+								catch (Exception exc)
 								{
+									csListCategory.message = exc.Message;
 									if (Common.THROW_ERR) { throw; }
 								}
 							}

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Web;
 using System.Xml.Linq;
 using Microsoft.SharePoint.Administration;
 using Xunit;
@@ -67,6 +68,8 @@ namespace ConnectSP.Tests
             Response redirect = fixture.Send("GET", Map + "?a=1");
             Assert.Equal(302, redirect.Status);
             Assert.Equal(fixture.Url("_layouts/Elnerex/ConnectSP.aspx?mindMapUrl=%2FShared%20Documents%2FProject%20Plan.mmap&Source=") + fixture.Host.Url.TrimEnd('/'), redirect.Location);
+            string referrer = "/Lists/Tasks/AllItems.aspx?View=1&Paged=TRUE";
+            Assert.Equal(fixture.Url(referrer), HttpUtility.ParseQueryString(new Uri(Get(Map, referrer)[1]).Query)["Source"]);
 
             Assert.Equal(MapBytes(), fixture.Send("GET", Map + "?_no_cache_=1").Body);
             foreach (string userAgent in new[] { "Microsoft-WebDAV-MiniRedir/10.0", null })

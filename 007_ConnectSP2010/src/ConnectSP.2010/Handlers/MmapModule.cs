@@ -52,7 +52,7 @@ namespace Elnerex.SharePoint.ConnectSP
             string queryString = "mindMapUrl=" + filePath + "&Source=";
             if (httpApp.Context.Request.UrlReferrer != null)
             {
-                queryString += httpApp.Context.Request.UrlReferrer.ToString();
+                queryString += httpApp.Context.Server.UrlEncode(httpApp.Context.Request.UrlReferrer.ToString());
             }
             else
             {

@@ -50,7 +50,7 @@ namespace Elnerex.SharePoint.ConnectSP
                 if (!String.IsNullOrEmpty(CurrentContext.Request.FilePath))
                 {
                     var currentRequest = CurrentContext.Request;
-                    if (currentRequest.HttpMethod == "GET" && currentRequest.UserAgent != null && !currentRequest.UserAgent.StartsWith("Microsoft-WebDAV-MiniRedir"))
+                    if (currentRequest.HttpMethod == "GET")
                     {
                         var url = currentRequest.FilePath;
                         if ((VirtualPathUtility.GetExtension(url) == ".mmap") || (VirtualPathUtility.GetExtension(url) == ".xmmap"))
@@ -62,24 +62,21 @@ namespace Elnerex.SharePoint.ConnectSP
                                     querystringValues.Add(key.Replace("amp;", string.Empty), currentRequest.QueryString[key].Trim());
                             }
 
-                            if (supportedBrowser(currentRequest.UserAgent))
+                            if (supportedBrowser(currentRequest.UserAgent) && !querystringValues.ContainsKey("_no_cache_"))
                             {
-                                if (!querystringValues.ContainsKey("_no_cache_"))
+                                SPUtility.Redirect(SPContext.Current.Web.Url + "/_layouts/Elnerex/ConnectSP.aspx", SPRedirectFlags.Default, CurrentContext, getRedirectQueryString(CurrentContext, Uri.EscapeDataString(url)));
+                                return;
+                            }
+                            else
+                            {
+                                var file = SPContext.Current.Web.GetFile(CurrentContext.Request.FilePath);
+                                Stream stream = file.OpenBinaryStream();
+                                byte[] byteFile;
+                                using (BinaryReader br = new BinaryReader(stream))
                                 {
-                                    SPUtility.Redirect(SPContext.Current.Web.Url + "/_layouts/Elnerex/ConnectSP.aspx", SPRedirectFlags.Default, CurrentContext, getRedirectQueryString(CurrentContext, Uri.EscapeDataString(url)));
-                                    return;
+                                    byteFile = br.ReadBytes((int)stream.Length);
                                 }
-                                else
-                                {
-                                    var file = SPContext.Current.Web.GetFile(CurrentContext.Request.FilePath);
-                                    Stream stream = file.OpenBinaryStream();
-                                    byte[] byteFile;
-                                    using (BinaryReader br = new BinaryReader(stream))
-                                    {
-                                        byteFile = br.ReadBytes((int)stream.Length);
-                                    }
-                                    CurrentContext.Response.OutputStream.Write(byteFile, 0, byteFile.Length);
-                                }
+                                CurrentContext.Response.OutputStream.Write(byteFile, 0, byteFile.Length);
                             }
                         }
                     }
@@ -94,7 +91,7 @@ namespace Elnerex.SharePoint.ConnectSP
             string queryString = "mindMapUrl=" + filePath + "&Source=";
             if (CurrentContext.Request.UrlReferrer != null)
             {
-                queryString += CurrentContext.Request.UrlReferrer.ToString();
+                queryString += CurrentContext.Server.UrlEncode(CurrentContext.Request.UrlReferrer.ToString());
             }
             else
             {
@@ -115,6 +112,10 @@ namespace Elnerex.SharePoint.ConnectSP
                 return false;
             }
             if (userAgent.Contains("iPad"))
+            {
+                return false;
+            }
+            if (userAgent.StartsWith("Microsoft-WebDAV-MiniRedir"))
             {
                 return false;
             }

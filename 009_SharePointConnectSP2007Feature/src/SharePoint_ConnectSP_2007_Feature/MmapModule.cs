@@ -58,7 +58,7 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             String currentQS = "mindMapUrl=" + filePath + "&Source=";
             if (((HttpApplication)sender).Context.Request.UrlReferrer != null)
-                currentQS += ((HttpApplication)sender).Context.Request.UrlReferrer.ToString();
+                currentQS += ((HttpApplication)sender).Context.Server.UrlEncode(((HttpApplication)sender).Context.Request.UrlReferrer.ToString());
             else
                 currentQS += SPContext.Current.Web.Url.ToString(); 
             return currentQS;

@@ -2,6 +2,7 @@ using System;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using System.Reflection;
 using Microsoft.SharePoint.WebPartPages;
@@ -36,7 +37,7 @@ namespace Elnerex.SharePoint.ConnectSP
                 Text = Localization.GetResourceString("Menu_New_Name"),
                 Description = Localization.GetResourceString("Menu_New_Description"),
                 ImageUrl= "/_layouts/Elnerex/images/DocMMMap_32x32.png",
-                ClientOnClickNavigateUrl="~site/_layouts/Elnerex/CreateNewMmap.aspx?RootFolder=" + serverrelativepath+"&Source="+this.Page.Request.Url
+                ClientOnClickNavigateUrl="~site/_layouts/Elnerex/CreateNewMmap.aspx?RootFolder=" + SPHttpUtility.UrlKeyValueEncode(serverrelativepath)+"&Source="+SPHttpUtility.UrlKeyValueEncode(this.Page.Request.Url.ToString())
             };
 
             this.Controls.Add(item);

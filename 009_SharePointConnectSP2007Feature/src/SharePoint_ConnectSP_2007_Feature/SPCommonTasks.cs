@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using System.Web.UI.WebControls;
 
 
@@ -27,7 +28,7 @@ namespace Elnerex.SharePoint.ConnectSP
                            hattrib = node.Attributes["style"];
                             if (hattrib != null && hattrib.Value.ToLower().Contains("display:inline"))
                             {
-                                hattrib.Value = hattrib.Value.ToUpper().Replace("DISPLAY:INLINE", "");
+                                hattrib.Value = Regex.Replace(hattrib.Value, "display:inline(?!-)", "", RegexOptions.IgnoreCase);
                                 node.Name = "span";
                             }
                         }

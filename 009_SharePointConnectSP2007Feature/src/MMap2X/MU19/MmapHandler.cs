@@ -64,6 +64,10 @@ namespace Elnerex.SharePoint.ConnectSP
                                 RenderMapFile(CurrentContext);
                             }
                         }
+                        else
+                        {
+                            RenderMapFile(CurrentContext);
+                        }
 
                     }
 
@@ -86,7 +90,7 @@ namespace Elnerex.SharePoint.ConnectSP
                 currentQS += "&";
             currentQS += "mindMapUrl=" + filePath + "&Source=";
             if (CurrentContext.Request.UrlReferrer!=null)
-                currentQS += CurrentContext.Request.UrlReferrer.ToString();
+                currentQS += CurrentContext.Server.UrlEncode(CurrentContext.Request.UrlReferrer.ToString());
             else
                 currentQS += SPContext.Current.Web.Url.ToString(); 
             return currentQS;

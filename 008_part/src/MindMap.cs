@@ -82,7 +82,7 @@ namespace Elnerex.SharePoint.FileTypeAssociator
                 bool appended = false;
                 XmlNode byExtensionNode = root.SelectSingleNode("ByExtension");
 
-                foreach (XmlNode node in byExtensionNode.ChildNodes)
+                foreach (XmlNode node in byExtensionNode.SelectNodes("Mapping[@Key]"))
                 {
                     if (node.Attributes["Key"].Value.CompareTo(extension) > 0)
                     {

@@ -59,7 +59,7 @@ namespace Elnerex.SharePoint.FileTypeAssociator
 
                 bool inserted = false;
                 XmlNode byExt = firstNode.SelectSingleNode("ByExtension");
-                foreach (XmlNode child in byExt.ChildNodes)
+                foreach (XmlNode child in byExt.SelectNodes("Mapping[@Key]"))
                 {
                     if (child.Attributes["Key"].Value.CompareTo(extension) > 0)
                     {

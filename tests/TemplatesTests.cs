@@ -27,6 +27,12 @@ namespace ConnectSP.Tests
                 return libraries.Length + " " + libraries[0].OnQuickLaunch + " "
                     + string.Join(";", libraries[0].RootFolder.Files.Cast<SPFile>().Select(f => f.Name).OrderBy(n => n));
             }));
+            fixture.Host.Run(() =>
+            {
+                SPFolder library = new SPSite(Microsoft.SharePoint.Administration.SPWebService.ContentService.WebApplications.First().Url).RootWeb.Lists["ElnerexTemplates"].RootFolder;
+                library.Files.Add("Bob's Plan.mmap", new byte[] { 1 });
+                return library.Files.Add("Bob's Plan.png", new byte[] { 1 }).Name;
+            });
 
             Response dialog = fixture.Send("GET", "/_layouts/Elnerex/CreateNewMmap.aspx");
             Assert.Contains("var serviceUrl = '" + fixture.Url("/_vti_bin/Elnerex/Common.svc") + "'", dialog.Body);
@@ -34,6 +40,7 @@ namespace ConnectSP.Tests
             Assert.True(blank > 0 && plan > blank);
             Assert.Contains("<img src='" + fixture.Url("/ElnerexTemplates/Project Plan.png") + "'", System.Net.WebUtility.HtmlDecode(dialog.Body));
             Assert.DoesNotContain("blank.png", dialog.Body);
+            Assert.Contains("<span class='uitemplateLabel'>Bob&#39;s Plan</span><br /><img src='" + fixture.Url("/ElnerexTemplates/Bob&#39;s Plan.png") + "'", dialog.Body);
         }
     }
 }

@@ -184,8 +184,10 @@ namespace Elnerex.SharePoint.ConnectSP
                 SPSecurity.CatchAccessDeniedException = false;
                 templatesListCollection = SPContext.Current.Web.Site.RootWeb.Lists.TryGetList(Localization.GetResourceString("Templates_Library_Title", language));
             }
-            catch (Exception)
+            catch (Exception exp)
             {
+                Elnerex.SharePoint.ConnectSP.Trace.WriteTrace(System.Reflection.MethodBase.GetCurrentMethod().Name, exp);
+                noTemplates();
                 if (Common.THROW_ERR) throw;
                 return;
             }
@@ -252,11 +254,11 @@ namespace Elnerex.SharePoint.ConnectSP
                 string listItemText = "";
                 //project to display in selection list
                 listItemText += "<span class='uitemplateItem'>";
-                listItemText += "<span class='uitemplateLabel'>" + filenameRoot + "</span>";
+                listItemText += "<span class='uitemplateLabel'>" + HttpUtility.HtmlEncode(filenameRoot) + "</span>";
                 string imageRelative = SPContext.Current.Site.Url + "/" + relativeUrl + filenameRoot + ".png";
                 if (SPContext.Current.Site.RootWeb.GetFile(imageRelative).Exists)
                 {
-                    listItemText += string.Format("<br /><img src='{0}' class='uitemplateImage'/>", imageRelative);
+                    listItemText += string.Format("<br /><img src='{0}' class='uitemplateImage'/>", HttpUtility.HtmlAttributeEncode(imageRelative));
                 }
 
                 listItemText += "</span>";

@@ -34,8 +34,8 @@ namespace Elnerex.SharePoint.ConnectSP
                 file.InputStream.Read(content, 0, file.ContentLength);
                 try
                 {
-                    // Since we're saving the data client-side, we need to tell SharePoint that the form digest value has already been validated
-                    HttpContext.Current.Items["FormDigestValidated"] = true;
+                    // The data is posted from the client, so the form digest it carries is validated before saving
+                    Microsoft.SharePoint.Utilities.SPUtility.ValidateFormDigest();
                     SharePointOperations.SaveDocument(content, fileName);
                 }
                 catch (Exception exp)

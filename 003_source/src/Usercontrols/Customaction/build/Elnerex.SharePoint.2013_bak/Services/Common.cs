@@ -155,7 +155,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     throw new Exception(string.Format(Localization.GetResourceString("NewForm_MapCreationFailed"), ""));
                 }
 
-                HttpContext.Current.Items["FormDigestValidated"] = true;
+                SPUtility.ValidateFormDigest();
                 try
                 {
                     try
@@ -192,7 +192,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     "/_layouts/15/Elnerex/ConnectSP.aspx?mindMapUrl=" +
                     Uri.EscapeDataString(newUploadPath) +
                     "&Mode=Edit&Source=" +
-                    SPContext.Current.Web.GetServerRelativeUrlFromUrl(source);
+                    Uri.EscapeDataString(SPContext.Current.Web.GetServerRelativeUrlFromUrl(source));
             }
             catch (Exception ex)
             {

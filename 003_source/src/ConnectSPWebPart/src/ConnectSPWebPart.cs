@@ -589,7 +589,7 @@ namespace Elnerex.SharePoint.ConnectSP
                             {
                                 using (SPWeb web = site.OpenWeb())
                                 {
-                                    file = web.GetFile(sWebUrl);
+                                    file = SPContext.Current.Web.GetFile(web.GetFile(sWebUrl).ServerRelativeUrl);
                                 }
                             }
                         }
@@ -608,7 +608,7 @@ namespace Elnerex.SharePoint.ConnectSP
                     }
                 }
 
-                if (reDirectAction != RedirectAction.Continue && file != null)
+                if (reDirectAction == RedirectAction.Continue && file != null)
                 {
                     this.Page.ClientScript.RegisterClientScriptInclude("jquery.js", this.ResolveClientUrl(SPContext.Current.Web.Url + "/_layouts/15/Elnerex/lib/jQuery/js/jquery.js"));
                     this.Page.ClientScript.RegisterClientScriptInclude("jquery-ui.js", this.ResolveClientUrl(SPContext.Current.Web.Url + "/_layouts/15/Elnerex/lib/jQuery/js/jquery-ui.js"));
@@ -710,11 +710,11 @@ namespace Elnerex.SharePoint.ConnectSP
                             editableplayerMode = ConnectSPWebPart.cTrue;
                             mapFileUrl = SPContext.Current.Web.Url + "/" + file.Url;
 
-                            srcFileUrl = parsedQueryStringDict["Source"];
+                            srcFileUrl = parsedQueryStringDict.ContainsKey("Source") ? parsedQueryStringDict["Source"] : string.Empty;
                             //readOnly has precedence over view
                             if (parsedQueryStringDict.ContainsKey("Mode"))
                             {
-                                if (parsedQueryStringDict["Mode"] == "Edit")
+                                if (parsedQueryStringDict["Mode"].ToLower() == "edit")
                                     readOnly = "false";
                                 else
                                     readOnly = ConnectSPWebPart.cTrue;
@@ -743,7 +743,7 @@ namespace Elnerex.SharePoint.ConnectSP
                     }
                     else if (RedirectAction.ReOpenAsReadOnly == reDirectAction)
                     {
-                        string srcFileUrl = parsedQueryStringDict["Source"];
+                        string srcFileUrl = parsedQueryStringDict.ContainsKey("Source") ? parsedQueryStringDict["Source"] : string.Empty;
                         string mapFileUrl = parsedQueryStringDict["mindMapUrl"];
 
                         writer.Write("<script lang='javascript'>");
@@ -754,7 +754,7 @@ namespace Elnerex.SharePoint.ConnectSP
                     }
                     else if (RedirectAction.BlockAccess == reDirectAction)
                     {
-                        string srcFileUrl = parsedQueryStringDict["Source"];
+                        string srcFileUrl = parsedQueryStringDict.ContainsKey("Source") ? parsedQueryStringDict["Source"] : string.Empty;
                         writer.Write("<script lang='javascript'>");
                         if (!string.IsNullOrEmpty(checkOutErrorMessage))
                             writer.Write("alert(\"" + checkOutErrorMessage + "\");");
@@ -838,10 +838,10 @@ namespace Elnerex.SharePoint.ConnectSP
                 html.Replace(_ALERT_MESSAGE_, alertMessage);
                 html.Replace(_EDITABLE_PLAYER_MODE, playerMode);
                 html.Replace(_MAP_READ_ONLY, readOnly);
-                html.Replace(_SOURCE_URL, documentLibrarySourceURL);
+                html.Replace(_SOURCE_URL, HttpUtility.JavaScriptStringEncode(documentLibrarySourceURL));
                 html.Replace(_SAVE_URL, saveUrl);
                 html.Replace(_TASK_SVC_URL, Common.GetServiceUrl());
-                html.Replace(_FOCUS_TOPIC_ID, sFocusTopicID);
+                html.Replace(_FOCUS_TOPIC_ID, HttpUtility.JavaScriptStringEncode(sFocusTopicID));
                 html.Replace(_SEARCH_TOPIC_TITLE, SearchTopicTitle);
                 html.Replace(_FULL_WEB_URL, SPContext.Current.Web.Url);
                 html.Replace(_ELNEREX_LAYOUTS_PATH, Common.ELNEREX_LAYOUTS_PATH);

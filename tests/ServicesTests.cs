@@ -90,13 +90,14 @@ namespace ConnectSP.Tests
             Func<string> state = () => fixture.Host.Run(() =>
             {
                 SPWeb web = SPWebService.ContentService.WebApplications.First().Sites[0].RootWeb;
-                return web.GetFile("Service Maps/Locked.mmap").LockId + "|" + web.GetFile("Service Maps/Draft.mmap").CheckOutType;
+                SPFile locked = web.GetFile("Service Maps/Locked.mmap");
+                return locked.LockId + " " + locked.LockType + "|" + web.GetFile("Service Maps/Draft.mmap").CheckOutType;
             });
             Assert.Equal("true", Soap(File, "IFile", "Lock", "CONTOSO\\bob", ("url", fixture.Url("Service Maps/Locked.mmap"))).Value);
-            Assert.Equal("MapEditLock|Online", state());
+            Assert.Equal("MapEditLock Exclusive|Online", state());
             Assert.Equal("true", Soap(File, "IFile", "Unlock", "CONTOSO\\bob", ("url", fixture.Url("Service Maps/Locked.mmap"))).Value);
             Assert.Equal("true", Soap(File, "IFile", "CheckIn", "CONTOSO\\bob", ("url", fixture.Url("Service Maps/Draft.mmap")), ("comment", "done")).Value);
-            Assert.Equal("|None", state());
+            Assert.Equal(" None|None", state());
         }
 
         [Fact]

@@ -68,7 +68,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                             {
                                 try
                                 {
-                                    LoadCategoryItemsFromWeb(Web, category, _listcategory);
+                                    LoadCategoryItemsFromWeb(Site.OpenWeb(), category, _listcategory);
                                     foreach (SPWeb _Web in Web.Webs)
                                     {
                                         using (_Web)
@@ -126,8 +126,11 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     list _list = new list();
                     try
                     {
-                        SPList sitelist = Site.AllWebs[new Guid(drLsit["WebId"].ToString())].Lists[new Guid(drLsit["ListId"].ToString())];
-                        _list.name = sitelist.Title;
+                        using (SPWeb listWeb = Site.AllWebs[new Guid(drLsit["WebId"].ToString())])
+                        {
+                            SPList sitelist = listWeb.Lists[new Guid(drLsit["ListId"].ToString())];
+                            _list.name = sitelist.Title;
+                        }
                     }
                     catch (Exception) { }
                     if (!_lists.ContainsKey(drLsit["WebId"].ToString() + "_" + drLsit["ListId"].ToString()))

@@ -103,7 +103,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
                             if (string.IsNullOrEmpty(sFile.LockId))
                             {
-                                sFile.Lock(SPFile.SPLockType.None, "MapEditLock", DateTime.Now.AddHours(1).Subtract(DateTime.Now));
+                                sFile.Lock(SPFile.SPLockType.Exclusive, "MapEditLock", DateTime.Now.AddHours(1).Subtract(DateTime.Now));
                                 sFile.Update();
                             }
 

@@ -70,7 +70,8 @@ namespace ConnectSP.Tests
 
             Assert.Equal(MapBytes(), fixture.Send("GET", Map + "?_no_cache_=1").Body);
             foreach (string userAgent in new[] { "Microsoft-WebDAV-MiniRedir/10.0", null })
-                Assert.Equal(new[] { "200", null, "attachment; filename=Project Plan.mmap" }, Get(Map, null, userAgent));
+                Assert.Equal(new[] { "200", null, "attachment; filename=\"Project Plan.mmap\"; filename*=UTF-8''Project%20Plan.mmap" }, Get(Map, null, userAgent));
+            Assert.StartsWith(fixture.Url("_layouts/Elnerex/ConnectSP.aspx?mindMapUrl=%2FShared%20Documents%2FProject%20Plan.MMAP&Source="), Get("/Shared%20Documents/Project%20Plan.MMAP", null)[1]);
         }
 
         [Fact]

@@ -39,7 +39,7 @@ namespace Elnerex.SharePoint.ConnectSP
                     if ((currentRequest.HttpMethod == "GET") && supportedBrowser(currentRequest.UserAgent))
                     {
                         string FilePath = currentRequest.FilePath;
-                        if (VirtualPathUtility.GetExtension(FilePath) == ".mmap" || VirtualPathUtility.GetExtension(FilePath) == ".xmmap")
+                        if (VirtualPathUtility.GetExtension(FilePath).ToLowerInvariant() == ".mmap" || VirtualPathUtility.GetExtension(FilePath).ToLowerInvariant() == ".xmmap")
                         {
                             Dictionary<string, string> qryString = new Dictionary<string, string>();
                             foreach (string sKey in currentRequest.QueryString.Keys)
@@ -134,7 +134,7 @@ namespace Elnerex.SharePoint.ConnectSP
                     CurrentContext.Response.ClearHeaders();
                     CurrentContext.Response.BufferOutput = true;
 
-                    CurrentContext.Response.AddHeader("Content-Disposition", "attachment; filename=" + mapFile.Name);
+                    CurrentContext.Response.AddHeader("Content-Disposition", "attachment; filename=\"" + mapFile.Name + "\"; filename*=UTF-8''" + Uri.EscapeDataString(mapFile.Name));
                     CurrentContext.Response.AddHeader("Content-Length", mapFile.Length.ToString());
                     CurrentContext.Response.ContentType = "application/octet-stream";
                     docStream.WriteTo(CurrentContext.Response.OutputStream);

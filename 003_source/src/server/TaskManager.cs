@@ -1184,7 +1184,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 			catch (Exception ex)
 			{
 				Trace.WriteTrace(MethodBase.GetCurrentMethod().Name, ex);
-				if (Common.THROW_ERR) throw;
+				throw;
 			}
 		}
 
@@ -1834,6 +1834,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
 														if (splist is SPList)
 														{
+															QueryConditionList.Clear();
 															FieldID = GetFieldID(splist, ASSIGNED_TO, SPBuiltInFieldId.AssignedTo);
 
 															if (assignedMode == "myself" || assignedMode == "explicit")
@@ -2234,14 +2235,14 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 						QueryConditionList.Add(@"<Geq><FieldRef ID='" + DueDateField.Id +
 							@"' /><Value " + @"IncludeTimeValue='FALSE' " + "Type='" + DueDateField.TypeAsString + "'>" + Common.ConvertToShortDateTimeString(DueDate) + "</Value></Geq>");
 						DueDate = DueDate.AddDays(7);
-						QueryConditionList.Add(@"<Leq><FieldRef ID='" + DueDateField.Id +
-							@"' /><Value " + @"IncludeTimeValue='FALSE' " + "Type='" + DueDateField.TypeAsString + "'>" + Common.ConvertToShortDateTimeString(DueDate) + "</Value></Leq>");
+						QueryConditionList.Add(@"<Lt><FieldRef ID='" + DueDateField.Id +
+							@"' /><Value " + @"IncludeTimeValue='FALSE' " + "Type='" + DueDateField.TypeAsString + "'>" + Common.ConvertToShortDateTimeString(DueDate) + "</Value></Lt>");
 						break;
 
 					case (int)DateRange.nextWeek:
 						DueDate = Common.GetFirstDayOfWeek().AddDays(7);
-						QueryConditionList.Add(@"<Gt><FieldRef ID='" + DueDateField.Id +
-							@"' /><Value " + @"IncludeTimeValue='FALSE' " + "Type='" + DueDateField.TypeAsString + "'>" + Common.ConvertToShortDateTimeString(DueDate) + "</Value></Gt>");
+						QueryConditionList.Add(@"<Geq><FieldRef ID='" + DueDateField.Id +
+							@"' /><Value " + @"IncludeTimeValue='FALSE' " + "Type='" + DueDateField.TypeAsString + "'>" + Common.ConvertToShortDateTimeString(DueDate) + "</Value></Geq>");
 						DueDate = DueDate.AddDays(7);
 						QueryConditionList.Add(@"<Lt><FieldRef ID='" + DueDateField.Id +
 							@"' /><Value " + @"IncludeTimeValue='FALSE' " + "Type='" + DueDateField.TypeAsString + "'>" + Common.ConvertToShortDateTimeString(DueDate) + "</Value></Lt>");
@@ -2512,7 +2513,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 						foreach (object obj in SPFieldMissingList)
 						{
 							msg = (string)obj;
-							missingFields += string.IsNullOrEmpty(missingFields) ? msg : (msg + ", ");
+							missingFields += string.IsNullOrEmpty(missingFields) ? msg : (", " + msg);
 						}
 
 						item.message += Localization.GetResourceString("UpdateTask_InvalidField").Replace("{0}", missingFields);

@@ -21,7 +21,7 @@ namespace Elnerex.SharePoint.ConnectSP
             {
                 Text = Localization.GetResourceString("Menu_New_Name"),
                 Description = Localization.GetResourceString("Menu_New_Description"),
-                ImageUrl = "/TEMPLATE/images/Elnerex/images/DocMMMap_32x32.png",
+                ImageUrl = "/_layouts/15/Elnerex/images/DocMMMap_32x32.png",
 				ClientOnClickNavigateUrl = "~site/_layouts/15/Elnerex/CreateNewMmap.aspx?RootFolder=" + SPHttpUtility.UrlKeyValueEncode(rootFolder) + "&Source=" + SPHttpUtility.UrlKeyValueEncode(this.Page.Request.Url.ToString())
             };
         

@@ -119,7 +119,7 @@ namespace Elnerex.SharePoint.ConnectSP
         /// <param name="Message"></param>
         public static void WriteTrace(string Origin, Exception ex)
         {
-            SPDiagnosticsService.Local.WriteTrace(0, new SPDiagnosticsCategory(SOURCE, TraceSeverity.VerboseEx, EventSeverity.Error), TraceSeverity.VerboseEx, ex.Message + ":" + ex.StackTrace);
+            SPDiagnosticsService.Local.WriteTrace(0, new SPDiagnosticsCategory(SOURCE, TraceSeverity.Unexpected, EventSeverity.Error), TraceSeverity.Unexpected, Origin + ": " + ex.Message + ":" + ex.StackTrace);
         }
 
         /// <summary>
@@ -128,7 +128,7 @@ namespace Elnerex.SharePoint.ConnectSP
         /// <param name="Message"></param>
         public static void WriteTrace(string Origin, string Message)
         {
-            SPDiagnosticsService.Local.WriteTrace(0, new SPDiagnosticsCategory(SOURCE, TraceSeverity.VerboseEx, EventSeverity.Error), TraceSeverity.VerboseEx, Message);
+            SPDiagnosticsService.Local.WriteTrace(0, new SPDiagnosticsCategory(SOURCE, TraceSeverity.Unexpected, EventSeverity.Error), TraceSeverity.Unexpected, Origin + ": " + Message);
         }
     }
 }

@@ -109,7 +109,7 @@ namespace Elnerex.SharePoint.ConnectSP.Features.ConnectSPTemplates
         {
             try
             {
-                using (SPSite site = GetCurrentSiteCollection(properties))
+                SPSite site = GetCurrentSiteCollection(properties);
                 using (SPWeb web = site.OpenWeb())
                 {
                     if (!SharePointOperations.DoesListExist(web.Lists, Localization.GetResourceString("Templates_Library_Title", language)))
@@ -130,7 +130,7 @@ namespace Elnerex.SharePoint.ConnectSP.Features.ConnectSPTemplates
         private void createTemplatesDocumentLibrary(SPFeatureReceiverProperties properties)
         {
             //open the parent web object which the feature is scoped to and create the templates library for it.
-            using (SPSite site = GetCurrentSiteCollection(properties))
+            SPSite site = GetCurrentSiteCollection(properties);
             using (SPWeb web = site.OpenWeb())
             {
                 Guid newListGuid = web.Lists.Add(Localization.GetResourceString("Templates_Library_Title", language), Localization.GetResourceString("Templates_Library_Desc", language), SPListTemplateType.DocumentLibrary);
@@ -143,7 +143,7 @@ namespace Elnerex.SharePoint.ConnectSP.Features.ConnectSPTemplates
         }
         private void populateArbitraryLanguageSpecificTemplates(SPFeatureReceiverProperties properties)
         {
-            using (SPSite site = GetCurrentSiteCollection(properties))
+            SPSite site = GetCurrentSiteCollection(properties);
             using (SPWeb web = site.OpenWeb())
             {
                 String filename;
@@ -204,7 +204,7 @@ namespace Elnerex.SharePoint.ConnectSP.Features.ConnectSPTemplates
 
         private void loadAllLanguageTemplates(SPFeatureReceiverProperties properties)
         {
-            using (SPSite site = GetCurrentSiteCollection(properties))
+            SPSite site = GetCurrentSiteCollection(properties);
             using (SPWeb web = site.OpenWeb())
             {
                 System.Reflection.PropertyInfo pi = web.GetType().GetProperty("IsMultilingual");

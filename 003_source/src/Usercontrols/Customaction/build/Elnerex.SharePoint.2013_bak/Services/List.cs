@@ -96,9 +96,12 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 if (ConnectSP.Common.THROW_ERR) throw;
+                EventProvider.WriteWarning("Get items from the list '{0}' failed. Details below.\r\n{1}"
+                    .Replace("{0}", SiteUrl + ListUrl).Replace(@"{1}", ex.ToString()),
+                    50006);
             }
             finally
             {

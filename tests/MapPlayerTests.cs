@@ -53,7 +53,7 @@ namespace ConnectSP.Tests
 
             // The trial licence passes: the player is editable and the map locked for bob.
             Assert.Contains("mapUrl, \"true\", freeTrialUrl, \"true\", \"false\", sourceUrl, saveUrl", Player("Project Plan.mmap", "CONTOSO\\bob", "&Mode=Edit"));
-            Assert.Equal("CONTOSO\\bob", fixture.Host.Run(() => new SPSite(SPWebService.ContentService.WebApplications.First().Url).RootWeb.GetFile("Shared Documents/Project Plan.mmap").LockedByUser.LoginName));
+            Assert.Equal("CONTOSO\\bob Exclusive", fixture.Host.Run(() => { SPFile map = new SPSite(SPWebService.ContentService.WebApplications.First().Url).RootWeb.GetFile("Shared Documents/Project Plan.mmap"); return map.LockedByUser.LoginName + " " + map.LockType; }));
 
             // Locked by bob: alice is told and opens it read-only; checked out to bob: alice is told and sent back.
             string locked = Player("Project Plan.mmap", "CONTOSO\\alice", "&Mode=Edit");

@@ -140,6 +140,9 @@ namespace ConnectSP.Tests
             Assert.Equal("Projects", lists[2]["sitename"]);
             var tasks = ((object[])categories[1]["lists"]).Cast<Dictionary<string, object>>().Select(l => (Dictionary<string, object>)l["Value"]).Single(l => (string)l["name"] == "Tasks");
             Assert.Contains("Write the project plan", ((object[])tasks["items"]).Cast<Dictionary<string, object>>().Select(i => i["title"]));
+            // a server-relative site url is read on the request's host
+            data = (Dictionary<string, object>)Json("_vti_bin/Elnerex/Site.svc", "GetSiteData", "CONTOSO\\alice", "{\"siteexplorer\":{\"url\":\"/\",\"categories\":[\"Documents\"]}}");
+            Assert.Equal(3, ((object[])((Dictionary<string, object>)((object[])data["listcategories"])[0])["lists"]).Length);
         }
     }
 }

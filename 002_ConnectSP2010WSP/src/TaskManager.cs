@@ -2337,14 +2337,14 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     Common.ConvertToShortDateString(dt) + "</Value></Geq>");
 
                     dt = dt.AddDays(7);
-                    QueryConditionList.Add("<Leq><FieldRef ID='" + DueDateField.Id + "' />" +
-                        "<Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + Common.ConvertToShortDateString(dt) + "</Value></Leq>");
+                    QueryConditionList.Add("<Lt><FieldRef ID='" + DueDateField.Id + "' />" +
+                        "<Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + Common.ConvertToShortDateString(dt) + "</Value></Lt>");
                     break;
                 case FilterDateRanges.Last_Week2:
                     dt = Common.GetFirstDayOfWeek().AddDays(7);
-                    QueryConditionList.Add("<Gt><FieldRef ID='" + DueDateField.Id + "' />" +
+                    QueryConditionList.Add("<Geq><FieldRef ID='" + DueDateField.Id + "' />" +
                     "<Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" +
-                    Common.ConvertToShortDateString(dt) + "</Value></Gt>");
+                    Common.ConvertToShortDateString(dt) + "</Value></Geq>");
 
                     dt = dt.AddDays(7);
                     QueryConditionList.Add("<Lt><FieldRef ID='" + DueDateField.Id + "' />" +

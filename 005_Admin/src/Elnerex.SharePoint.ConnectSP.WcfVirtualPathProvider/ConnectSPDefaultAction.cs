@@ -97,7 +97,7 @@ namespace Elnerex.SharePoint.ConnectSP {
 
 
 		public override void FeatureUninstalling(SPFeatureReceiverProperties properties) {
-			SPWebApplication webApp = properties.Feature.Parent as SPWebApplication;
+			SPWebApplication webApp = properties.Feature != null ? properties.Feature.Parent as SPWebApplication : null;
 			if (webApp != null) {
 				RemoveWebConfigModificationsByOwner(webApp, WebConfigModificationOwner);
 			}

@@ -326,7 +326,7 @@ namespace Elnerex.SharePoint.ConnectSP
                                     try
                                     {
                                         file.Web.AllowUnsafeUpdates = true;
-                                        file.Lock(SPFile.SPLockType.None, "MapEditLock", DateTime.Now.AddHours(1.0).Subtract(DateTime.Now));
+                                        file.Lock(SPFile.SPLockType.Exclusive, "MapEditLock", DateTime.Now.AddHours(1.0).Subtract(DateTime.Now));
                                         file.Update();
                                     }
                                     catch

@@ -46,7 +46,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             string url = siteexplorer.url;
             if (!url.ToLower().StartsWith("http"))
             {
-                url = System.Web.HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Scheme) + url;
+                url = System.Web.HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority) + url;
             }
             siteexplorer.listcategories = new List<listcategory>();
             System.Collections.ObjectModel.Collection<string> categories = siteexplorer.categories;

@@ -67,7 +67,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
             if (!siteUrl.ToLower().StartsWith("http"))
             {
-                siteUrl = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Scheme) + siteUrl;
+                siteUrl = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority) + siteUrl;
             }
 
             siteexplorer.listcategories = new Collection<listcategory>();

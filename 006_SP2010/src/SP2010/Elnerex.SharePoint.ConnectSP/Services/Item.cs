@@ -49,7 +49,6 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
         public item Update(item item)
         {
-            bool oldCatch = SPSecurity.CatchAccessDeniedException;
             try
             {
                 SPSecurity.CatchAccessDeniedException = false;
@@ -108,10 +107,6 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                                               ex, new object[] { ex });
 
                 throw;
-            }
-            finally
-            {
-                SPSecurity.CatchAccessDeniedException = oldCatch;
             }
         }
     }

@@ -73,7 +73,6 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             siteexplorer.listcategories = new Collection<listcategory>();
 
             Collection<string> categories = siteexplorer.categories;
-            bool oldCatch = SPSecurity.CatchAccessDeniedException;
             SPSecurity.CatchAccessDeniedException = false;
             using (SPSite site = new SPSite(siteUrl))
             {
@@ -141,10 +140,6 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
                         if (Common.THROW_ERR)
                             throw;
-                    }
-                    finally
-                    {
-                        SPSecurity.CatchAccessDeniedException = oldCatch;
                     }
                 }
             }

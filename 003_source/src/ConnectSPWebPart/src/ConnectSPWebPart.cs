@@ -838,10 +838,10 @@ namespace Elnerex.SharePoint.ConnectSP
                 html.Replace(_ALERT_MESSAGE_, alertMessage);
                 html.Replace(_EDITABLE_PLAYER_MODE, playerMode);
                 html.Replace(_MAP_READ_ONLY, readOnly);
-                html.Replace(_SOURCE_URL, HttpUtility.JavaScriptStringEncode(documentLibrarySourceURL));
+                html.Replace(_SOURCE_URL, Common.EscapeString(documentLibrarySourceURL));
                 html.Replace(_SAVE_URL, saveUrl);
                 html.Replace(_TASK_SVC_URL, Common.GetServiceUrl());
-                html.Replace(_FOCUS_TOPIC_ID, HttpUtility.JavaScriptStringEncode(sFocusTopicID));
+                html.Replace(_FOCUS_TOPIC_ID, Common.EscapeString(sFocusTopicID));
                 html.Replace(_SEARCH_TOPIC_TITLE, SearchTopicTitle);
                 html.Replace(_FULL_WEB_URL, SPContext.Current.Web.Url);
                 html.Replace(_ELNEREX_LAYOUTS_PATH, Common.ELNEREX_LAYOUTS_PATH);

@@ -68,7 +68,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                             {
                                 try
                                 {
-                                    LoadCategoryItemsFromWeb(Site.OpenWeb(), category, _listcategory);
+                                    LoadCategoryItemsFromWeb(Web, category, _listcategory);
                                     foreach (SPWeb _Web in Web.Webs)
                                     {
                                         using (_Web)
@@ -202,7 +202,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
         private void LoadCategoryItemsFromWeb(SPWeb _Web, string _Category, listcategory _listcategory)
         {
-            using (SPWeb Web = _Web)
+            // _Web is the caller's: the caller disposes it
             {
                 try
                 {

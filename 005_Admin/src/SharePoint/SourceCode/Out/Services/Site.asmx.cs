@@ -77,7 +77,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 							{
 								try
 								{
-									LoadCategoryItemsFromWeb(site.OpenWeb(), category, csListCategory);
+									LoadCategoryItemsFromWeb(web, category, csListCategory);
 									foreach (SP.SPWeb spweb in web.Webs)
 									{
 										using (spweb)
@@ -169,7 +169,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
 		private void LoadCategoryItemsFromWeb(SP.SPWeb _Web, string _Category, listcategory _listcategory)
 		{
-			using (SP.SPWeb web = _Web)
+			// _Web is the caller's: the caller disposes it
 			{
 				try
 				{

@@ -107,6 +107,11 @@ namespace ConnectSP.Tests
                 Serialize(new { itemCollection = new { items = new[] { new { spSiteURL = sent["spSiteURL"], spListID = sent["spListID"], spItemID = sent["spItemID"] } } } }))["d"])["items"])[0];
             Assert.Equal("Updated", refreshed["title"]);
 
+            // an assignee that does not resolve stops the whole update
+            var unknown = update(new { spSiteURL = sent["spSiteURL"], spListID = sent["spListID"], spItemID = sent["spItemID"], title = "Renamed", assignedTo = "CONTOSO\\nobody" });
+            Assert.Equal("Invalid Resource ID.", unknown["message"]);
+            Assert.Equal("Updated", unknown["title"]);
+
             Assert.Equal("Item Nothing here cannot be found", update(new { spSiteURL = sent["spSiteURL"], spListID = sent["spListID"], spItemID = 999, title = "Nothing here" })["message"]);
             Assert.Equal("This site belongs to different server, cross domain mode is not supported in part.",
                 update(new { spSiteURL = "http://elsewhere.example/", spListID = sent["spListID"], spItemID = sent["spItemID"], title = "Elsewhere" })["message"]);

@@ -1338,8 +1338,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             {
                 Trace.WriteTrace(MethodBase.GetCurrentMethod().Name, e);
 
-                if (Common.THROW_ERR)
-                    throw;
+                throw;
             }
         }
 

@@ -1088,7 +1088,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             catch (Exception exp)
             {
                 Trace.WriteTrace(MethodInfo.GetCurrentMethod().Name, exp);
-                if (Common.THROW_ERR) throw;
+                throw;
             }
         }//End of ValidateUser
 

@@ -163,6 +163,7 @@ namespace ConnectSP.Tests
 
             Assert.Contains("Enter a license key.", Post(page, "ui_License", "", "ui_ContactEmailAddress", "admin@contoso.com", "btnSubmitTop", "OK").Body);
 
+            // the group holds a group that holds it again: each member once
             Response added = Post(page, "Picker", "CONTOSO\\mapusers", "AddNewUserButton", "Add users");
             Assert.Matches("id=\"NewUsersHidden\"[^>]*value=\"contoso\\\\bob;contoso\\\\carol;\"", added.Body);
 

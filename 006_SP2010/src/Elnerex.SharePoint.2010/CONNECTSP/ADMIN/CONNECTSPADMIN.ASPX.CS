@@ -440,10 +440,14 @@ namespace Elnerex.SharePoint.ConnectSP
             }
         }
 
+        private List<string> resolvedGroups = new List<string>(); // groups nested in each other are resolved once
+
         private Boolean ResolveGroup(SPWeb w, string name, int maxCount, List<string> users)
         {
             Boolean bMaxCountReached = false;
             String userLogin = "";
+            if (resolvedGroups.Contains(name)) return bMaxCountReached;
+            resolvedGroups.Add(name);
             SPPrincipalInfo[] principals = SPUtility.GetPrincipalsInGroup(w, name, maxCount, out bMaxCountReached);
             foreach (SPPrincipalInfo i in principals)
             {

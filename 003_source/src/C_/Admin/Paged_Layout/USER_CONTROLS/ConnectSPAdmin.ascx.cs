@@ -370,6 +370,8 @@ namespace Elnerex.SharePoint.ConnectSP
             }
         }
             
+        private List<string> resolvedGroups = new List<string>(); // groups nested in each other are resolved once
+
         /// <summary>
         /// Recursively collects the login names of the members of a security group.
         /// </summary>
@@ -381,6 +383,8 @@ namespace Elnerex.SharePoint.ConnectSP
         private bool ResolveGroup(SPWeb w, string name, int maxCount, List<string> users)
         {
             bool partial = false;
+            if (resolvedGroups.Contains(name)) return partial;
+            resolvedGroups.Add(name);
             SPPrincipalInfo[] principals = SPUtility.GetPrincipalsInGroup(w, name, maxCount, out partial);
             foreach (SPPrincipalInfo principal in principals)
             {

@@ -452,7 +452,7 @@ namespace Elnerex.SharePoint.ConnectSP
                     writer.Write(@"<script lang='javascript'>");
                     if (!string.IsNullOrEmpty(this.checkOutErrorMessage))
                     {
-                        writer.Write(@"alert(""" + this.checkOutErrorMessage + @"""); ");
+                        writer.Write(@"alert(""" + Common.EscapeString(this.checkOutErrorMessage) + @"""); ");
                     }
                     writer.Write(@"location.href =""" + Microsoft.SharePoint.SPContext.Current.Web.Url + SPEncode.HtmlEncode(this.Page.Request.Url.AbsolutePath) + @"?mindMapUrl=" + HttpUtility.UrlEncode(mindMapUrl) + @"&Source=" + HttpUtility.UrlEncode(sourceUrl) + @""";</script>");
                 }
@@ -462,7 +462,7 @@ namespace Elnerex.SharePoint.ConnectSP
                     writer.Write(@"<script lang='javascript'>");
                     if (!string.IsNullOrEmpty(this.checkOutErrorMessage))
                     {
-                        writer.Write(@"alert(""" + this.checkOutErrorMessage + @""");");
+                        writer.Write(@"alert(""" + Common.EscapeString(this.checkOutErrorMessage) + @""");");
                     }
                     writer.Write(@"location.href ='" + Common.EscapeString(sourceUrl) + @"';</script>");
                 }

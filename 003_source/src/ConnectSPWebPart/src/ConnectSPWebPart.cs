@@ -748,7 +748,7 @@ namespace Elnerex.SharePoint.ConnectSP
 
                         writer.Write("<script lang='javascript'>");
                         if (!string.IsNullOrEmpty(checkOutErrorMessage))
-                            writer.Write("alert(\"" + checkOutErrorMessage + "\"); ");
+                            writer.Write("alert(\"" + Common.EscapeString(checkOutErrorMessage) + "\"); ");
 
                         writer.Write("location.href =\"" + SPContext.Current.Web.Url + SPEncode.HtmlEncode(this.Page.Request.Url.AbsolutePath) + "?mindMapUrl=" + HttpUtility.JavaScriptStringEncode(mapFileUrl) + "&Source=" + HttpUtility.JavaScriptStringEncode(srcFileUrl) + "\";</script>");
                     }
@@ -757,7 +757,7 @@ namespace Elnerex.SharePoint.ConnectSP
                         string srcFileUrl = parsedQueryStringDict.ContainsKey("Source") ? parsedQueryStringDict["Source"] : string.Empty;
                         writer.Write("<script lang='javascript'>");
                         if (!string.IsNullOrEmpty(checkOutErrorMessage))
-                            writer.Write("alert(\"" + checkOutErrorMessage + "\");");
+                            writer.Write("alert(\"" + Common.EscapeString(checkOutErrorMessage) + "\");");
                         writer.Write("location.href ='" + HttpUtility.JavaScriptStringEncode(srcFileUrl) + "';</script>");
                     }
             }

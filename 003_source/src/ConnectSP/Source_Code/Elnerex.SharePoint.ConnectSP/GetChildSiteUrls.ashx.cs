@@ -38,7 +38,7 @@ namespace Elnerex.SharePoint.ConnectSP
                 // Determine whether we're calling back with a function (for JSONP)
                 string callback = Microsoft.SharePoint.Utilities.SPEncode.HtmlEncode(context.Request["callback"]);
 
-                if (!string.IsNullOrEmpty(callback))
+                if (!string.IsNullOrEmpty(callback) && System.Text.RegularExpressions.Regex.IsMatch(callback, @"^[A-Za-z_$][\w$.]*$"))
                 {
                     // Format as a callback method for JSONP
                     context.Response.ContentType = "text/javascript";

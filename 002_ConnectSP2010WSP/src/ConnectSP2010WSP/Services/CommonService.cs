@@ -107,7 +107,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     string url;
                     if (string.IsNullOrEmpty(rootfolder))
                     {
-                        url = "/" + correctFilename;
+                        url = correctFilename;
 
                     }
                     else
@@ -149,6 +149,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
                     SPUtility.ValidateFormDigest();
 
+                    string saveError = null;
                     try
                     {
                         try
@@ -166,6 +167,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                                 EventProvider.WriteError("New map '{0}' creation from template ({1}) failed. Please deactivate/activate Elnerex templates feature under Site collection features. If problem persists, make sure user has proper access to ElnerexTemplates library. Exception details below.\r\n{2}".Replace("{0}", url).Replace("{1}", templatePath).Replace("{2}", ex.ToString()), EventProvider.EventID.ER_003);
                             }
                             if (ConnectSP.Common.THROW_ERR) throw;
+                            saveError = string.Format(Localization.GetResourceString("NewForm_MapCreationFailed"), ex.Message);
                         }
                         ConnectSPLicense.ApplyLicense(SPContext.Current.Web.CurrentUser, SPContext.Current.Site);
                     }
@@ -174,6 +176,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                         Trace.WriteTrace(MethodBase.GetCurrentMethod().Name, ex);
                         if (ConnectSP.Common.THROW_ERR) throw;
                     }
+                    if (saveError != null) return saveError;
                     return SPContext.Current.Web.Url + "/_layouts/Elnerex/ConnectSP.aspx?mindMapUrl=" + Uri.EscapeDataString(url) + "&Mode=Edit&Source=" + HttpUtility.UrlEncode(source);
                 }
             }

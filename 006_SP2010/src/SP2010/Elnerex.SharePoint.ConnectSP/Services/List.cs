@@ -98,7 +98,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                                 //if it is a folder we need to override what the itemURL is as SP dosen't think it is a file/folder
                                 if (a_item.isFolder)
                                 {
-                                    a_item.itemUrl = splist.ParentWeb.ServerRelativeUrl + "/" + litem.Url;
+                                    a_item.itemUrl = splist.ParentWeb.ServerRelativeUrl.TrimEnd('/') + "/" + litem.Url;
                                 }
 
                                 a_item.title = string.IsNullOrEmpty(litem.Title) ? litem.Name : litem.Title;

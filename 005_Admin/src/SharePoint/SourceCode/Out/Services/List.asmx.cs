@@ -91,7 +91,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
 								if (csItem.isFolder)
 								{
-									csItem.itemUrl = list.ParentWeb.ServerRelativeUrl + "/" + item.Url;
+									csItem.itemUrl = list.ParentWeb.ServerRelativeUrl.TrimEnd('/') + "/" + item.Url;
 								}
 								csItem.title = string.IsNullOrEmpty(item.Title) ? item.Name : item.Title;
 

@@ -110,7 +110,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                 string newUploadPath;
                 if (string.IsNullOrEmpty(rootfolder))
                 {
-                    newUploadPath = "/" + fileName;
+                    newUploadPath = fileName;
                 }
                 else
                 {

@@ -96,7 +96,7 @@ namespace Elnerex.SharePoint.FileTypeAssociator
         /// </summary>
         private void deleteJobDefinitions(SPFeatureReceiverProperties properties, SPWebService service, string jobName)
         {
-            foreach (SPJobDefinition jobDef in service.JobDefinitions)
+            foreach (SPJobDefinition jobDef in new System.Collections.Generic.List<SPJobDefinition>(service.JobDefinitions))
             {
                 try
                 {

@@ -72,7 +72,7 @@ namespace Elnerex.SharePoint.FileTypeAssociator
         {
             try
             {
-                foreach (SPJobDefinition jobDef in service.JobDefinitions)
+                foreach (SPJobDefinition jobDef in new System.Collections.Generic.List<SPJobDefinition>(service.JobDefinitions))
                 {
                     try
                     {

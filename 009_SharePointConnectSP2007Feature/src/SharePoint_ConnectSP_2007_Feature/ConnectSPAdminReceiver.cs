@@ -11,7 +11,7 @@ namespace Elnerex.SharePoint.ConnectSP
             SPWebService service = properties.Feature.Parent as SPWebService;
 
             // Remove any existing jobs so we don't have duplicates
-            foreach (SPJobDefinition job in service.JobDefinitions)
+            foreach (SPJobDefinition job in new System.Collections.Generic.List<SPJobDefinition>(service.JobDefinitions))
             {
                 if (job.Name == "ConnectSP Resource Deployment Job")
                 {

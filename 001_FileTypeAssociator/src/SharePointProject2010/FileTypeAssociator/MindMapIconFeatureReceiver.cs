@@ -64,7 +64,7 @@ namespace Elnerex.SharePoint.FileTypeAssociator
 
         private void deleteJobDefinitions(SPFeatureReceiverProperties properties, SPWebService service, string jobName)
         {
-            foreach (SPJobDefinition job in service.JobDefinitions)
+            foreach (SPJobDefinition job in new System.Collections.Generic.List<SPJobDefinition>(service.JobDefinitions))
             {
                 if (job.Name == jobName)
                 {

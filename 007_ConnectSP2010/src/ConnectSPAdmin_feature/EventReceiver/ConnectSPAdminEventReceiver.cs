@@ -24,7 +24,7 @@ namespace Elnerex.SharePoint.ConnectSP.Features.ConnectSPAdmin
         {
             try
             {
-                foreach (SPJobDefinition job in webService.JobDefinitions)
+                foreach (SPJobDefinition job in new System.Collections.Generic.List<SPJobDefinition>(webService.JobDefinitions))
                 {
                     if (job.Name == "ConnectSP Resource Deployment Job" || job.Name == "ConnectSP Licensing Job")
                     {

@@ -140,7 +140,7 @@ namespace Elnerex.SharePoint.Features.ConnectSPAdmin
         {
             try
             {
-                foreach (SPJobDefinition job in webService.JobDefinitions)
+                foreach (SPJobDefinition job in new List<SPJobDefinition>(webService.JobDefinitions))
                 {
                     if (job.Name == "ConnectSP Resource Deployment Job" || job.Name == "ConnectSP Licensing Job")
                     {

@@ -77,8 +77,9 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                                         }
                                     }
                                 }
-                                catch (Exception)
+                                catch (Exception ex)
                                 {
+                                    _listcategory.message = ex.Message;
                                     if (Common.THROW_ERR) throw;
                                 }
                             }

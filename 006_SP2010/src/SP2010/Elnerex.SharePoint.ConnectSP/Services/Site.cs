@@ -99,8 +99,9 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                                             LoadCategoryItemsFromWeb(childweb, category, lc);
                                     }
                                 }
-                                catch (Exception)
+                                catch (Exception ex)
                                 {
+                                    lc.message = ex.Message;
                                     if (Common.THROW_ERR)
                                         throw;
                                 }

@@ -42,41 +42,41 @@ namespace Elnerex.SharePoint.FileTypeAssociator
 
         protected XmlDocument AddEntry(XmlDocument xmlDocument, string extension)
         {
-            // Get the first node
-            XmlNode firstNode = xmlDocument.DocumentElement;
+            // Get the root node
+            XmlNode root = xmlDocument.DocumentElement;
 
             // Find the child node 
-            XmlNode xmlNode = firstNode.SelectSingleNode("ByExtension/Mapping[@Key='" + extension + "']");
-            if (xmlNode == null)
+            XmlNode mapping = root.SelectSingleNode("ByExtension/Mapping[@Key='" + extension + "']");
+            if (mapping == null)
             {
                 // Create new mapping and add it to doc icon xml before the extension that alphabetically 
                 // follows the specified extension, or append it if no such node exists.
-                xmlNode = xmlDocument.CreateElement("Mapping");
+                mapping = xmlDocument.CreateElement("Mapping");
 
-                xmlNode.Attributes.Append(xmlDocument.CreateAttribute("Key")).Value = extension;
-                xmlNode.Attributes.Append(xmlDocument.CreateAttribute("Value")).Value = "DocMMMap_16x16.png";
-                xmlNode.Attributes.Append(xmlDocument.CreateAttribute("OpenControl")).Value = string.Empty;
+                mapping.Attributes.Append(xmlDocument.CreateAttribute("Key")).Value = extension;
+                mapping.Attributes.Append(xmlDocument.CreateAttribute("Value")).Value = "DocMMMap_16x16.png";
+                mapping.Attributes.Append(xmlDocument.CreateAttribute("OpenControl")).Value = string.Empty;
 
                 bool inserted = false;
-                XmlNode byExt = firstNode.SelectSingleNode("ByExtension");
+                XmlNode byExt = root.SelectSingleNode("ByExtension");
                 foreach (XmlNode child in byExt.SelectNodes("Mapping[@Key]"))
                 {
                     if (child.Attributes["Key"].Value.CompareTo(extension) > 0)
                     {
-                        byExt.InsertBefore(xmlNode, child);
+                        byExt.InsertBefore(mapping, child);
                         inserted = true;
                         break;
                     }
                 }
                 if (!inserted)
-                    byExt.AppendChild(xmlNode);
+                    byExt.AppendChild(mapping);
             }
             else
             {
                 try
                 {
-                    xmlNode.Attributes["Value"].Value = "DocMMMap_16x16.png";
-                    xmlNode.Attributes["OpenControl"].Value = string.Empty;
+                    mapping.Attributes["Value"].Value = "DocMMMap_16x16.png";
+                    mapping.Attributes["OpenControl"].Value = string.Empty;
                 }
                 catch
                 {
@@ -88,16 +88,16 @@ namespace Elnerex.SharePoint.FileTypeAssociator
 
         protected XmlDocument RemoveEntry(XmlDocument xmlDocument, string extension)
         {
-            // Get the first node
-            XmlNode firstNode = xmlDocument.DocumentElement;
+            // Get the root node
+            XmlNode root = xmlDocument.DocumentElement;
 
             // Find the child node 
-            XmlNode xmlNode = firstNode.SelectSingleNode("ByExtension/Mapping[@Key='" + extension + "']");
-            if (xmlNode != null)
+            XmlNode mapping = root.SelectSingleNode("ByExtension/Mapping[@Key='" + extension + "']");
+            if (mapping != null)
             {
                 // Found one, remove it
-                XmlNode parent = firstNode.SelectSingleNode("ByExtension");
-                parent.RemoveChild(xmlNode);
+                XmlNode parent = root.SelectSingleNode("ByExtension");
+                parent.RemoveChild(mapping);
             }
 
             return xmlDocument;

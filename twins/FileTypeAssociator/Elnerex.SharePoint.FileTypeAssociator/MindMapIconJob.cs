@@ -16,8 +16,7 @@ namespace Elnerex.SharePoint.FileTypeAssociator
             {
                 if (_docIconFilePath == null)
                 {
-                    string val = SPUtility.GetGenericSetupPath("TEMPLATE\\XML");
-                    _docIconFilePath = Path.Combine(val, "DOCICON.XML");
+                    _docIconFilePath = Path.Combine(SPUtility.GetGenericSetupPath("TEMPLATE\\XML"), "DOCICON.XML");
                 }
                 return _docIconFilePath;
             }
@@ -39,8 +38,8 @@ namespace Elnerex.SharePoint.FileTypeAssociator
 
         protected XmlDocument AddEntry(XmlDocument xmlDocument, string extension)
         {
-            XmlNode node = xmlDocument.DocumentElement;
-            XmlNode mapping = node.SelectSingleNode("ByExtension/Mapping[@Key='" + extension + "']");
+            XmlNode root = xmlDocument.DocumentElement;
+            XmlNode mapping = root.SelectSingleNode("ByExtension/Mapping[@Key='" + extension + "']");
             if (mapping == null)
             {
                 mapping = xmlDocument.CreateElement("Mapping");
@@ -49,13 +48,13 @@ namespace Elnerex.SharePoint.FileTypeAssociator
                 mapping.Attributes.Append(xmlDocument.CreateAttribute("OpenControl")).Value = string.Empty;
                 
                 bool added = false;
-                XmlNode currentNode = node.SelectSingleNode("ByExtension");
+                XmlNode byExtensionNode = root.SelectSingleNode("ByExtension");
                 
-                foreach (XmlNode childNode in currentNode.ChildNodes)
+                foreach (XmlNode childNode in byExtensionNode.ChildNodes)
                 {
                     if (childNode.Attributes["Key"].Value.CompareTo(extension) > 0)
                     {
-                        currentNode.InsertBefore(mapping, childNode);
+                        byExtensionNode.InsertBefore(mapping, childNode);
                         added = true;
                         break;
                     }
@@ -63,7 +62,7 @@ namespace Elnerex.SharePoint.FileTypeAssociator
                 
                 if (!added)
                 {
-                    currentNode.AppendChild(mapping);
+                    byExtensionNode.AppendChild(mapping);
                 }
             }
             return xmlDocument;
@@ -71,12 +70,12 @@ namespace Elnerex.SharePoint.FileTypeAssociator
 
         protected XmlDocument RemoveEntry(XmlDocument xmlDocument, string extension)
         {
-            XmlNode node = xmlDocument.DocumentElement;
-            XmlNode mapping = node.SelectSingleNode("ByExtension/Mapping[@Key='" + extension + "']");
+            XmlNode root = xmlDocument.DocumentElement;
+            XmlNode mapping = root.SelectSingleNode("ByExtension/Mapping[@Key='" + extension + "']");
             if (mapping != null)
             {
-                XmlNode currentNode = node.SelectSingleNode("ByExtension");
-                currentNode.RemoveChild(mapping);
+                XmlNode byExtensionNode = root.SelectSingleNode("ByExtension");
+                byExtensionNode.RemoveChild(mapping);
             }
             return xmlDocument;
         }

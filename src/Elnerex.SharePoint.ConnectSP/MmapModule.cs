@@ -14,10 +14,10 @@ namespace Elnerex.SharePoint.ConnectSP
 
         public void Init(HttpApplication context)
         {
-            context.PreRequestHandlerExecute += new EventHandler(context_BeginRequest);
+            context.PreRequestHandlerExecute += new EventHandler(context_PreRequestHandlerExecute);
         }
 
-        private void context_BeginRequest(object sender, EventArgs e)
+        private void context_PreRequestHandlerExecute(object sender, EventArgs e)
         {
             var httpApp = sender as HttpApplication;
             if (httpApp != null)

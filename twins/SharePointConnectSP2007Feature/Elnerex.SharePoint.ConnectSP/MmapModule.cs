@@ -17,10 +17,10 @@ namespace Elnerex.SharePoint.ConnectSP
 
         public void Init(HttpApplication context)
         {
-            context.PreRequestHandlerExecute += new EventHandler(context_BeginRequest);
+            context.PreRequestHandlerExecute += new EventHandler(context_PreRequestHandlerExecute);
         }
 
-        private void context_BeginRequest(object sender, EventArgs e)
+        private void context_PreRequestHandlerExecute(object sender, EventArgs e)
         {
             
             if (!(string.IsNullOrEmpty(((HttpApplication)sender).Context.Request.FilePath)))

@@ -150,20 +150,20 @@ namespace Elnerex.SharePoint.ConnectSP
             //iterate over the collection - it defaults to IEnumerable which doesn't behave nicely
             for (int i = 0; i < modCount; i++)
             {
-                var x = mods[i];
-                if (x == null)
+                var modification = mods[i];
+                if (modification == null)
                 {
                     Common.LogError("null modification found");
                 }
                 else
                 {
-                    Common.LogError(x.Name + "\t" + x.Owner);
+                    Common.LogError(modification.Name + "\t" + modification.Owner);
                 }
 
                 //of the modifications - check to see if this is one of ours
-                if (x != null && x.Owner == owner)
+                if (modification != null && modification.Owner == owner)
                 {
-                    remove.Add(x);
+                    remove.Add(modification);
                 }
             }
 

@@ -84,7 +84,7 @@ namespace Elnerex.SharePoint.ConnectSP.Features.ConnectSPTemplates
         /// <summary>
         /// Create the templates library for the given culture if it is missing, then populate it with the default templates
         /// </summary>
-        private void initalizeLanguageTemplates(SPFeatureReceiverProperties properties, uint culture)
+        private void initializeLanguageTemplates(SPFeatureReceiverProperties properties, uint culture)
         {
             try {
             using (SPSite site = new SPSite(GetCurrentWebUrl(properties)))
@@ -217,13 +217,13 @@ namespace Elnerex.SharePoint.ConnectSP.Features.ConnectSPTemplates
                     foreach (var culture in supportedCultures)
                     {
                         this.language = (uint)culture.LCID;
-                        initalizeLanguageTemplates(properties, this.language);
+                        initializeLanguageTemplates(properties, this.language);
                     }
                 }
                 else
                 {
-                    this.language = (uint)(web != null ? web.Language : 1033);
-                    initalizeLanguageTemplates(properties, this.language);
+                    this.language = web != null ? web.Language : 1033;
+                    initializeLanguageTemplates(properties, this.language);
                 }
             }}
         }

@@ -11,16 +11,16 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             if (HtmlString != "")
             {
-                HtmlAgilityPack.HtmlDocument _HtmlDocument = new HtmlAgilityPack.HtmlDocument();
+                HtmlAgilityPack.HtmlDocument htmlDocument = new HtmlAgilityPack.HtmlDocument();
                 HtmlAgilityPack.HtmlAttribute hattrib = null;
                 HtmlAgilityPack.HtmlNodeCollection nodeCollection = null;
                 
                 //Replace DIV with SPAN where DIV contains DISPLAY:INLINE style
                 try
                 {
-                    _HtmlDocument.LoadHtml(HtmlString);
-                    _HtmlDocument.OptionOutputAsXml = true;
-                    nodeCollection = _HtmlDocument.DocumentNode.SelectNodes("//div");
+                    htmlDocument.LoadHtml(HtmlString);
+                    htmlDocument.OptionOutputAsXml = true;
+                    nodeCollection = htmlDocument.DocumentNode.SelectNodes("//div");
                     if (nodeCollection != null)
                     {  
                         foreach (HtmlAgilityPack.HtmlNode node in nodeCollection)
@@ -35,7 +35,7 @@ namespace Elnerex.SharePoint.ConnectSP
                     }
                     
                     
-                    HtmlString = _HtmlDocument.DocumentNode.InnerHtml.Replace("\r\n", "").Replace("<p /><p />","<br/>");
+                    HtmlString = htmlDocument.DocumentNode.InnerHtml.Replace("\r\n", "").Replace("<p /><p />","<br/>");
                 }
                 catch
                 {
@@ -44,7 +44,7 @@ namespace Elnerex.SharePoint.ConnectSP
                 {
                     hattrib = null;
                     nodeCollection = null;
-                    _HtmlDocument = null;
+                    htmlDocument = null;
                 }
             }
             return HtmlString;
@@ -52,14 +52,14 @@ namespace Elnerex.SharePoint.ConnectSP
 
         public string SetSPHtml(string HtmlString, string OrgNode, string ReplaceNode, string AddStyle)
         {
-            HtmlAgilityPack.HtmlDocument _HtmlDocument1 = new HtmlAgilityPack.HtmlDocument();
+            HtmlAgilityPack.HtmlDocument htmlDocument = new HtmlAgilityPack.HtmlDocument();
             HtmlAgilityPack.HtmlAttribute hattrib = null;
             HtmlAgilityPack.HtmlNodeCollection nodeCollection = null;
 
             try
             {
-                _HtmlDocument1.LoadHtml(HtmlString);
-                nodeCollection = _HtmlDocument1.DocumentNode.SelectNodes("//" + OrgNode);
+                htmlDocument.LoadHtml(HtmlString);
+                nodeCollection = htmlDocument.DocumentNode.SelectNodes("//" + OrgNode);
                 if (nodeCollection != null)
                 {
                     foreach (HtmlAgilityPack.HtmlNode node in nodeCollection)
@@ -78,7 +78,7 @@ namespace Elnerex.SharePoint.ConnectSP
                         node.Name = ReplaceNode;
                     }
                 }
-                HtmlString = _HtmlDocument1.DocumentNode.InnerHtml;
+                HtmlString = htmlDocument.DocumentNode.InnerHtml;
             }
             catch (Exception ex)
             {
@@ -88,7 +88,7 @@ namespace Elnerex.SharePoint.ConnectSP
             {
                 hattrib = null;
                 nodeCollection = null;
-                _HtmlDocument1 = null;
+                htmlDocument = null;
             }
 
             return HtmlString;

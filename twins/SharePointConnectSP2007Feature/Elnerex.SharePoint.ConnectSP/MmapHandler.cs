@@ -115,12 +115,12 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             SPFile mindMapFile = SPContext.Current.Web.GetFile(CurrentContext.Request.FilePath);
             Stream mapStream = mindMapFile.OpenBinaryStream();
-            byte[] jpgContents;
+            byte[] mapContents;
             using (BinaryReader rd = new BinaryReader(mapStream))
             {
-                jpgContents = rd.ReadBytes((int)mapStream.Length);
+                mapContents = rd.ReadBytes((int)mapStream.Length);
             }
-            CurrentContext.Response.OutputStream.Write(jpgContents, 0, jpgContents.Length);
+            CurrentContext.Response.OutputStream.Write(mapContents, 0, mapContents.Length);
         }
         #endregion
     }

@@ -28,23 +28,21 @@ namespace Elnerex.SharePoint.ConnectSP
             }
         }
 
-        private static void Write(string Message, EventLogEntryType _EventLogEntryType, int ApplicationEventId)
+        private static void Write(string Message, EventLogEntryType entryType, int ApplicationEventId)
         {
-            SPSecurity.CodeToRunElevated writeAuditWithRevert = null;
             try
             {
-                if (writeAuditWithRevert == null)
-                    writeAuditWithRevert = delegate
+                SPSecurity.CodeToRunElevated writeEntry = delegate
                     {
                         if (Create("Application"))
                         {
                             EventLog.WriteEntry(SOURCE,
                                 Message,
-                                _EventLogEntryType, ApplicationEventId);
+                                entryType, ApplicationEventId);
                         }
                     };
 
-                SPSecurity.RunWithElevatedPrivileges(writeAuditWithRevert);
+                SPSecurity.RunWithElevatedPrivileges(writeEntry);
             }
             catch (Exception)
             {

@@ -42,13 +42,13 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                         try
                         {
                             // Getting folders ID's
-                            var f = myWeb.GetFolder(ListUrl);
-                            foreach (SPFolder folder in f.SubFolders) folders.Add(folder.UniqueId);
+                            var listFolder = myWeb.GetFolder(ListUrl);
+                            foreach (SPFolder folder in listFolder.SubFolders) folders.Add(folder.UniqueId);
 
                             SPList list = myWeb.GetList(ListUrl);
                             var query = new SPQuery();
                             query.RowLimit = 2000;
-                            query.Folder = f;
+                            query.Folder = listFolder;
                             var isDocLib = false;
                             if (list.BaseType == SPBaseType.DocumentLibrary)
                             {
@@ -83,9 +83,9 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                         }
                         catch (Exception ex)
                         {
-                            EventProvider.WriteWarning("Get items from the list '{0}' failed. Details below.\r\n{1}"
+                            EventProvider.WriteWarning(LogMessages.GET_LISTITEMS_FAILED
                                 .Replace("{0}", SiteUrl + ListUrl).Replace(@"{1}", ex.ToString()),
-                                50006);
+                                LogMessages.SVC_ERROR_EVENTID);
                             if (ConnectSP.Common.THROW_ERR) throw;
                         }
                         finally
@@ -99,9 +99,9 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             catch (Exception ex)
             {
                 if (ConnectSP.Common.THROW_ERR) throw;
-                EventProvider.WriteWarning("Get items from the list '{0}' failed. Details below.\r\n{1}"
+                EventProvider.WriteWarning(LogMessages.GET_LISTITEMS_FAILED
                     .Replace("{0}", SiteUrl + ListUrl).Replace(@"{1}", ex.ToString()),
-                    50006);
+                    LogMessages.SVC_ERROR_EVENTID);
             }
             finally
             {

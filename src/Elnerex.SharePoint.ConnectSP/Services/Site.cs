@@ -86,7 +86,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                             catch (Exception ex)
                             {
                                 _listcategory.message = ex.Message;
-                                SPDiagnosticsService.Local.WriteTrace(50009, new SPDiagnosticsCategory("Elnerex", TraceSeverity.Monitorable, EventSeverity.Error),
+                                SPDiagnosticsService.Local.WriteTrace(LogMessages.EXECUTION_ERROR_ID, new SPDiagnosticsCategory("Elnerex", TraceSeverity.Monitorable, EventSeverity.Error),
                                     TraceSeverity.Monitorable, MethodBase.GetCurrentMethod().Name + ":" + ex.ToString(), ex);
                             }
 
@@ -98,7 +98,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     catch (Exception ex)
                     {
                         siteexplorer.message = ex.Message;
-                        SPDiagnosticsService.Local.WriteTrace(50009, new SPDiagnosticsCategory("Elnerex", TraceSeverity.Monitorable, EventSeverity.Error),
+                        SPDiagnosticsService.Local.WriteTrace(LogMessages.EXECUTION_ERROR_ID, new SPDiagnosticsCategory("Elnerex", TraceSeverity.Monitorable, EventSeverity.Error),
                                     TraceSeverity.Monitorable, MethodBase.GetCurrentMethod().Name + ":" + ex.ToString(), ex);
                     }
                 }
@@ -122,21 +122,21 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             try
             {
                 DataTable webList = ListData.DefaultView.ToTable(true, "WebId", "ListId");
-                foreach (DataRow drLsit in webList.Rows)
+                foreach (DataRow drList in webList.Rows)
                 {
                     list _list = new list();
                     try
                     {
-                        using (SPWeb listWeb = Site.AllWebs[new Guid(drLsit["WebId"].ToString())])
+                        using (SPWeb listWeb = Site.AllWebs[new Guid(drList["WebId"].ToString())])
                         {
-                            SPList sitelist = listWeb.Lists[new Guid(drLsit["ListId"].ToString())];
+                            SPList sitelist = listWeb.Lists[new Guid(drList["ListId"].ToString())];
                             _list.name = sitelist.Title;
                         }
                     }
                     catch (Exception) { }
-                    if (!_lists.ContainsKey(drLsit["WebId"].ToString() + "_" + drLsit["ListId"].ToString()))
+                    if (!_lists.ContainsKey(drList["WebId"].ToString() + "_" + drList["ListId"].ToString()))
                     {
-                        _lists.Add(drLsit["WebId"].ToString() + "_" + drLsit["ListId"].ToString(), _list);
+                        _lists.Add(drList["WebId"].ToString() + "_" + drList["ListId"].ToString(), _list);
                     }
                 }
                 _listcategory.lists = _lists;
@@ -232,8 +232,8 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                             }
                             foreach (SPList List in _Web.Lists)
                             {
-                                if (List.BaseTemplate == SPListTemplateType.Tasks || (int)List.BaseTemplate == 0x96
-                                    || (int)List.BaseTemplate == 0x4B0 || (int)List.BaseTemplate == 0xAB)
+                                if (List.BaseTemplate == SPListTemplateType.Tasks || List.BaseTemplate == SPListTemplateType.GanttTasks
+                                    || List.BaseTemplate == SPListTemplateType.AdminTasks || List.BaseTemplate == SPListTemplateType.TasksWithTimelineAndHierarchy)
                                 {
                                     LoadListItemDataFromList(List, _listcategory, _Category);
                                 }
@@ -308,7 +308,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                 }
                 catch (Exception ex)
                 {
-                    SPDiagnosticsService.Local.WriteTrace(50009, new SPDiagnosticsCategory("Elnerex", TraceSeverity.Monitorable, EventSeverity.Error),
+                    SPDiagnosticsService.Local.WriteTrace(LogMessages.EXECUTION_ERROR_ID, new SPDiagnosticsCategory("Elnerex", TraceSeverity.Monitorable, EventSeverity.Error),
                                     TraceSeverity.Monitorable, MethodBase.GetCurrentMethod().Name + ":" + ex.ToString(), ex);
                     if (Common.THROW_ERR) throw;
                 }

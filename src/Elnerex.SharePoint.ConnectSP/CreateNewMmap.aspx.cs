@@ -55,7 +55,7 @@ namespace Elnerex.SharePoint.ConnectSP
             ui_returnLink.Text = Localization.GetResourceString("NewForm_ReturnLink");
             ui_fileName.Width = 500;
             SPWeb web = SPContext.Current.Web;
-            language = (uint)(web != null ? web.Language : 1033);
+            language = web != null ? web.Language : 1033;
             PropertyInfo pi = web.GetType().GetProperty("IsMultilingual");
             if (pi != null)
             {
@@ -91,10 +91,10 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             try
             {
-                // Part 1 : We need to define the baseUri using local server name if it's not specified
+                // We need to define the baseUri using local server name if it's not specified
                 string baseUri = sourceUrl.Contains(SPContext.Current.Site.Url) ? sourceUrl : SPContext.Current.Site.Url + sourceUrl;
 
-                // Part 2 : Parse the QueryString
+                // Parse the QueryString
                 System.Collections.Specialized.NameValueCollection paramList = HttpUtility.ParseQueryString(new Uri(baseUri).Query);
                 // The most important parameter is RootFolder
                 SPFolder folder = SPContext.Current.Web.GetFolder(paramList["RootFolder"]);
@@ -157,8 +157,8 @@ namespace Elnerex.SharePoint.ConnectSP
                 try
                 {
                     Guid featureGuid = new Guid("d35114f8-542d-41b6-9c4c-b886d6a9766c");
-                    SPFeature templatesFeatureActive = SiteCollection.Features[featureGuid];
-                    if (templatesFeatureActive != null)
+                    SPFeature templatesFeature = SiteCollection.Features[featureGuid];
+                    if (templatesFeature != null)
                     {
                         NewForm_Panel.Visible = false; 
                         return true;
@@ -175,14 +175,14 @@ namespace Elnerex.SharePoint.ConnectSP
 
         private void loadTemplates()
         {
-            SPList templatesListCollection = null;
+            SPList templatesLibrary = null;
             ui_templates.CssClass = "uitemplates";
             ui_templates.CellPadding = 10;
             bool originalSPSecurityFlag = SPSecurity.CatchAccessDeniedException;
             try
             {
                 SPSecurity.CatchAccessDeniedException = false;
-                templatesListCollection = SPContext.Current.Web.Site.RootWeb.Lists.TryGetList(Localization.GetResourceString("Templates_Library_Title", language));
+                templatesLibrary = SPContext.Current.Web.Site.RootWeb.Lists.TryGetList(Localization.GetResourceString("Templates_Library_Title", language));
             }
             catch (Exception exp)
             {
@@ -195,7 +195,7 @@ namespace Elnerex.SharePoint.ConnectSP
             {
                 SPSecurity.CatchAccessDeniedException = originalSPSecurityFlag;
             }
-            if (templatesListCollection == null || templatesListCollection.ItemCount == 0) { noTemplates(); return; }
+            if (templatesLibrary == null || templatesLibrary.ItemCount == 0) { noTemplates(); return; }
             try
             {
                 SPQuery qry = new SPQuery();
@@ -206,7 +206,7 @@ namespace Elnerex.SharePoint.ConnectSP
                 SharePointOperations.GetBlankMapName(out blankStr, out blankFileName); // Morph the stub filename if it exists
                 qry.Query = "<Where><And><Contains><FieldRef Name='FileLeafRef' /><Value Type='Text'>" + blankFileName + "</Value></Contains><Eq><FieldRef Name='File_x0020_Type' /><Value Type='Text'>mmap</Value></Eq></And></Where>";
                 qry.RowLimit = 1;
-                lstTemplateCol = templatesListCollection.GetItems(qry);
+                lstTemplateCol = templatesLibrary.GetItems(qry);
                 if (lstTemplateCol.Count > 0) // Pick up the first entry name without query
                 {
                     SPListItem spListItemTemplate = lstTemplateCol[0];
@@ -221,7 +221,7 @@ namespace Elnerex.SharePoint.ConnectSP
                 qry = new SPQuery();
                 qry.RowLimit = 100;
                 qry.Query = "<Where><And><Neq><FieldRef Name='ID' /><Value Type='Text'>" + blankListItemID + "</Value></Neq><Eq><FieldRef Name='File_x0020_Type' /><Value Type='Text'>mmap</Value></Eq></And></Where><OrderBy><FieldRef Name='Title' Ascending='TRUE' /><FieldRef Name='FileLeafRef' Ascending='TRUE' /></OrderBy>";
-                lstTemplateCol = templatesListCollection.GetItems(qry);
+                lstTemplateCol = templatesLibrary.GetItems(qry);
                 foreach (SPListItem spListItemTemplate in lstTemplateCol)
                 {
                     string spListItemFileName = spListItemTemplate.Name;
@@ -241,7 +241,7 @@ namespace Elnerex.SharePoint.ConnectSP
             }
             finally
             {
-                templatesListCollection = null;
+                templatesLibrary = null;
             }
       } // End Load Templates.
 

@@ -78,14 +78,14 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             if (IsDebug)
             {
-                string ELNEREX_LAYOUTS_PATH = SPContext.Current.Web.Url + "/" + Common.ELNEREX_LAYOUTS_PATH;
-                Page.ClientScript.RegisterClientScriptInclude("jquery.js", ResolveClientUrl(ELNEREX_LAYOUTS_PATH + "lib/jQuery/js/jquery.js"));
-                Page.ClientScript.RegisterClientScriptInclude("jquery-ui.js", ResolveClientUrl(ELNEREX_LAYOUTS_PATH + "lib/jQuery/js/jquery-ui.js"));
-                Page.ClientScript.RegisterClientScriptInclude("jquery-ui-i18n.js", ResolveClientUrl(ELNEREX_LAYOUTS_PATH + "lib/jQuery/js/jquery-ui-i18n.js"));
-                Page.ClientScript.RegisterClientScriptInclude("json2.js", ResolveClientUrl(ELNEREX_LAYOUTS_PATH + "lib/json2.js"));
-                Page.ClientScript.RegisterClientScriptInclude("splCommon.js", ResolveClientUrl(ELNEREX_LAYOUTS_PATH + "scripts/splCommon.js"));
-                Page.ClientScript.RegisterClientScriptInclude("spLinker.js", ResolveClientUrl(ELNEREX_LAYOUTS_PATH + "scripts/spLinker.js"));
-                Page.ClientScript.RegisterClientScriptInclude("sendtasks.js", ResolveClientUrl(ELNEREX_LAYOUTS_PATH + "scripts/sendtasks.js"));
+                string layoutsUrl = SPContext.Current.Web.Url + "/" + Common.ELNEREX_LAYOUTS_PATH;
+                Page.ClientScript.RegisterClientScriptInclude("jquery.js", ResolveClientUrl(layoutsUrl + "lib/jQuery/js/jquery.js"));
+                Page.ClientScript.RegisterClientScriptInclude("jquery-ui.js", ResolveClientUrl(layoutsUrl + "lib/jQuery/js/jquery-ui.js"));
+                Page.ClientScript.RegisterClientScriptInclude("jquery-ui-i18n.js", ResolveClientUrl(layoutsUrl + "lib/jQuery/js/jquery-ui-i18n.js"));
+                Page.ClientScript.RegisterClientScriptInclude("json2.js", ResolveClientUrl(layoutsUrl + "lib/json2.js"));
+                Page.ClientScript.RegisterClientScriptInclude("splCommon.js", ResolveClientUrl(layoutsUrl + "scripts/splCommon.js"));
+                Page.ClientScript.RegisterClientScriptInclude("spLinker.js", ResolveClientUrl(layoutsUrl + "scripts/spLinker.js"));
+                Page.ClientScript.RegisterClientScriptInclude("sendtasks.js", ResolveClientUrl(layoutsUrl + "scripts/sendtasks.js"));
                 if (Page.Header != null)
                 {
                     Page.Header.InnerHtml += "<link rel=\"stylesheet\" type=\"text/css\" href=\"lib/jQuery/css/theme/jquery-ui.css\" />";

@@ -107,8 +107,8 @@ namespace Elnerex.SharePoint.Features.ConnectSPAdmin
             {
                 ConnectSPResourceDeploymentJob deployJob = new ConnectSPResourceDeploymentJob("ConnectSP Resource Deployment Job", webService, null, SPJobLockType.None);
 
-                SPOneTimeSchedule schedule1 = new SPOneTimeSchedule(DateTime.Now);
-                deployJob.Schedule = schedule1;
+                SPOneTimeSchedule schedule = new SPOneTimeSchedule(DateTime.Now);
+                deployJob.Schedule = schedule;
                 deployJob.Update();
 
                 //check to make sure that the installeddate on the license is not in the future
@@ -135,7 +135,7 @@ namespace Elnerex.SharePoint.Features.ConnectSPAdmin
         }
         #endregion
 
-        #region public void deleteJobDefinitions(SPWeb web)
+        #region private void deleteJobDefinitions(SPWebService webService)
         private void deleteJobDefinitions(SPWebService webService)
         {
             try
@@ -156,7 +156,7 @@ namespace Elnerex.SharePoint.Features.ConnectSPAdmin
         }
         #endregion
 
-        #region public static void RegisterLicensingTimerJob(SPSite site)
+        #region public static void RegisterLicensingTimerJob(SPWebService webService)
         public static void RegisterLicensingTimerJob(SPWebService webService)
         {
             ConnectSPLicensingTimerJob checkLicense = new ConnectSPLicensingTimerJob("ConnectSP Licensing Job", webService);

@@ -106,9 +106,8 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
 			try
 			{
-				foreach (TaskItem item in itemCollection.items)
+				foreach (TaskItem tItem in itemCollection.items)
 				{
-					TaskItem tItem = item;
 					if (!tSiteHashTable.ContainsKey(tItem.spSiteURL))
 					{
 						tArray = new ArrayList();
@@ -405,9 +404,8 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
 					web.AllowUnsafeUpdates = true;
 					itemCollection.listUrl = web.Url + @"/" + List.RootFolder.Url;
-					foreach (TaskItem sItem in itemCollection.items)
+					foreach (TaskItem tItem in itemCollection.items)
 					{
-						TaskItem tItem = sItem;
 						tItem.spListID = List.ID.ToString();
 						tItem.spSiteURL = web.Url;
 						AddTaskItemToSharePoint(List, tItem, CurrentUser);
@@ -424,9 +422,8 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 				if (Common.THROW_ERR) throw;
 				try
 				{
-					foreach (TaskItem sItem in itemCollection.items)
+					foreach (TaskItem tItem in itemCollection.items)
 					{
-						TaskItem tItem = sItem;
 						if (!tItem.isSuccess && string.IsNullOrEmpty(tItem.message))
 						{
 							tItem.message = ex.Message;
@@ -614,7 +611,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 				item.message = ex.Message;
 				string msg = "Error in sending topic to SharePoint list. Details below.\r\n{0}";
 				EventProvider.WriteWarning(msg.Replace("{0}", item.spSiteURL + ":ListID-" + item.spListID + ":ListName-" + item.spListName)
-					.Replace("{1}", ex.ToString()), 50006);
+					.Replace("{1}", ex.ToString()), LogMessages.SVC_ERROR_EVENTID);
 				if (Common.THROW_ERR) throw;
 			}
 		}
@@ -710,9 +707,8 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 			try
 			{
 				CurrentUser = GetCurrentUser();
-				foreach (TaskItem sItem in itemCollection.items)
+				foreach (TaskItem tItem in itemCollection.items)
 				{
-					TaskItem tItem = sItem;
 					try
 					{
 						using (SPSite site = new SPSite(tItem.spSiteURL, CurrentUser.UserToken))
@@ -764,9 +760,8 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
 				try
 				{
-					foreach (TaskItem sItem in itemCollection.items)
+					foreach (TaskItem tItem in itemCollection.items)
 					{
-						TaskItem tItem = sItem;
 						if (!tItem.isSuccess && string.IsNullOrEmpty(tItem.message))
 						{
 							tItem.message = ex.Message;
@@ -1088,8 +1083,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 		{
 			try
 			{
-				SPUser currentUser = SPContext.Current.Web.CurrentUser;
-				return currentUser;
+				return SPContext.Current.Web.CurrentUser;
 			}
 			catch
 			{
@@ -1202,7 +1196,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 			}
 			catch (Exception ex)
 			{
-				SPDiagnosticsService.Local.WriteTrace(50009,
+				SPDiagnosticsService.Local.WriteTrace(LogMessages.EXECUTION_ERROR_ID,
 						 new SPDiagnosticsCategory("Elnerex", TraceSeverity.Monitorable, EventSeverity.Error),
 						 TraceSeverity.Monitorable, MethodBase.GetCurrentMethod().Name + ":" + ex.ToString(), ex);
 				try
@@ -1482,7 +1476,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 			catch (Exception ex)
 			{
 				item.message = item.message + ex.Message;
-				SPDiagnosticsService.Local.WriteTrace(50009,
+				SPDiagnosticsService.Local.WriteTrace(LogMessages.EXECUTION_ERROR_ID,
 							 new SPDiagnosticsCategory("Elnerex", TraceSeverity.Monitorable, EventSeverity.Error),
 							 TraceSeverity.Monitorable, MethodBase.GetCurrentMethod().Name + ":" + ex.ToString(), ex);
 				if (Common.THROW_ERR) throw;
@@ -1889,7 +1883,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 															if (QueryConditionList.Count > 0)
 															{
 																string andQuery = "";
-																string andQuery1 = "";
+																string andQueryEnd = "";
 																if (QueryConditionList.Count == 1)
 																{
 																	andQuery = (string)QueryConditionList[0];
@@ -1899,9 +1893,9 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 																	for (int i = 0; i < QueryConditionList.Count - 1; i++)
 																	{
 																		andQuery = andQuery + @"<And>" + (string)QueryConditionList[i];
-																		andQuery1 += "</And>";
+																		andQueryEnd += "</And>";
 																	}
-																	andQuery = andQuery + (string)QueryConditionList[QueryConditionList.Count - 1] + andQuery1;
+																	andQuery = andQuery + (string)QueryConditionList[QueryConditionList.Count - 1] + andQueryEnd;
 																}
 																cQuery = @"<Where>" + andQuery + "</Where>";
 															}
@@ -1936,7 +1930,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 														{
 															EventProvider.WriteWarning("Searching topics for '{0}' failed with an exception. Details below.\r\n{1}"
 																.Replace("{0}", splist.DefaultViewUrl)
-																.Replace("{1}", ex.ToString()), 50006);
+																.Replace("{1}", ex.ToString()), LogMessages.SVC_ERROR_EVENTID);
 														}
 
 														if (Common.THROW_ERR) throw;
@@ -2016,7 +2010,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 					{
 						EventProvider.WriteWarning("Searching topics for '{0}' failed with an exception. Details below.\r\n{1}"
 							.Replace("{0}", s.url)
-							.Replace("{1}", ex.ToString()), 50006);
+							.Replace("{1}", ex.ToString()), LogMessages.SVC_ERROR_EVENTID);
 						if (Common.THROW_ERR) throw;
 					}
 				}
@@ -2111,10 +2105,10 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 					throw new Exception(sAssignedTo + ":" + Localization.GetResourceString("SendTask_InvalidResource"));
 				}
 
-				string tempstr1="", tempstr2="";
+				string condition="", conditionEnd="";
 				if (users.Count == 1)
 				{
-					tempstr1 = @"<Eq><FieldRef  ID='" + AssignedToField.Id + @"' LookupId='true' /><Value Type='" +
+					condition = @"<Eq><FieldRef  ID='" + AssignedToField.Id + @"' LookupId='true' /><Value Type='" +
 						AssignedToField.TypeAsString + "'>" + users[0] + "</Value></Eq>";
 
 				}
@@ -2122,16 +2116,16 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 				{
 					for (int i = 0; i < users.Count - 1; i++)
 					{
-						tempstr1 = tempstr1 + @"<Or><Eq><FieldRef  ID='" + AssignedToField.Id + @"' LookupId='true' /><Value Type='" +
+						condition = condition + @"<Or><Eq><FieldRef  ID='" + AssignedToField.Id + @"' LookupId='true' /><Value Type='" +
 						AssignedToField.TypeAsString + "'>" + users[i] + "</Value></Eq>";
 
-						tempstr2 += "</Or>";
+						conditionEnd += "</Or>";
 					}
-					tempstr1 = tempstr1 + @"<Eq><FieldRef  ID='" + AssignedToField.Id + @"' LookupId='true' /><Value Type='" +
-						AssignedToField.TypeAsString + "'>" + users[users.Count - 1] + "</Value></Eq>" + tempstr2;
+					condition = condition + @"<Eq><FieldRef  ID='" + AssignedToField.Id + @"' LookupId='true' /><Value Type='" +
+						AssignedToField.TypeAsString + "'>" + users[users.Count - 1] + "</Value></Eq>" + conditionEnd;
 				}
 
-				QueryConditionList.Add(tempstr1);
+				QueryConditionList.Add(condition);
 
 				users.Clear();
 				users = null;
@@ -2358,7 +2352,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 						if (tempQuery.Count > 0)
 						{
 							string query = "";
-							string query1 = "";
+							string queryEnd = "";
 							if (tempQuery.Count == 1)
 							{
 								query = (string)tempQuery[0];
@@ -2368,9 +2362,9 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 								for (int i = 0; i < tempQuery.Count - 1; i++)
 								{
 									query = query + @"<Or>" + (string)tempQuery[i];
-									query1 += "</Or>";
+									queryEnd += "</Or>";
 								}
-								query = query + (string)tempQuery[tempQuery.Count - 1] + query1;
+								query = query + (string)tempQuery[tempQuery.Count - 1] + queryEnd;
 							}
 							QueryConditionList.Add(query);
 						}

@@ -25,7 +25,7 @@ namespace Elnerex.SharePoint.ConnectSP
             {
                 EventProvider.WriteError("Custom host factory adding failed. Exception details below.\r\n{0}"
                     .Replace(@"{0}", ex.ToString()),
-                    50005);
+                    LogMessages.FACTORY_ERROR_EVENTID);
                 if (Common.THROW_ERR) throw;
                 return new CustomHost(t, baseAddresses);
             }

@@ -56,18 +56,18 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
         public string GetLocalizedStrings(ArrayList strings)
         {
-            string ret = "";
-            Dictionary<string, object> list = new Dictionary<string, object>();
+            string value = "";
+            Dictionary<string, object> values = new Dictionary<string, object>();
             try
             {
-                foreach (string one in strings)
+                foreach (string key in strings)
                 {
-                    ret = Localization.GetResourceString(one);
-                    list.Add(one, ret);
+                    value = Localization.GetResourceString(key);
+                    values.Add(key, value);
 
-                    if (ret.Contains(","))
+                    if (value.Contains(","))
                     {
-                        list[one] = ret.Split(",".ToCharArray());
+                        values[key] = value.Split(",".ToCharArray());
                     }
                 }
             }
@@ -80,7 +80,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             try
             {
                 var jss = new JavaScriptSerializer();
-                return jss.Serialize(list);
+                return jss.Serialize(values);
             }
             catch (Exception ex)
             {
@@ -143,7 +143,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     {
                         EventProvider.WriteError("New blank map '{0}' configuration failed. Exception details below.\r\n{1}"
                             .Replace("{0}", newUploadPath).Replace(@"{1}", templatePath + " does not exists."),
-                            50003);
+                            LogMessages.MAP_FAILED_EVENTID);
 
                         throw new Exception(string.Format(Localization.GetResourceString("NewForm_MapCreationFailed"), templatePath));
                     }
@@ -169,13 +169,13 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                         {
                             EventProvider.WriteError("New blank map '{0}' configuration failed. Exception details below.\r\n{1}"
                                     .Replace("{0}", newUploadPath).Replace(@"{1}", ex.ToString()),
-                                    50003);
+                                    LogMessages.MAP_FAILED_EVENTID);
                         }
                         else
                         {
                             EventProvider.WriteError("New map '{0}' creation from template ({1}) failed. Please deactivate/activate Elnerex templates feature under Site collection features. If problem persists, make sure user has proper access to ElnerexTemplates library. Exception details below.\r\n{2}"
                                     .Replace("{0}", newUploadPath).Replace(@"{1}", templatePath).Replace(@"{2}", ex.ToString()),
-                                    50003);
+                                    LogMessages.MAP_FAILED_EVENTID);
                         }
                         if (ConnectSP.Common.THROW_ERR) throw;
                         return string.Format(Localization.GetResourceString("NewForm_MapCreationFailed"), ex.Message);

@@ -32,7 +32,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             {
                 canEdit = false;
                 SPDiagnosticsService diagSvc = SPDiagnosticsService.Local;
-                diagSvc.WriteTrace(50009, new SPDiagnosticsCategory("Elnerex", TraceSeverity.Monitorable, EventSeverity.Error),TraceSeverity.Monitorable, MethodBase.GetCurrentMethod().Name + ":" + ex.ToString(), ex);
+                diagSvc.WriteTrace(LogMessages.EXECUTION_ERROR_ID, new SPDiagnosticsCategory("Elnerex", TraceSeverity.Monitorable, EventSeverity.Error),TraceSeverity.Monitorable, MethodBase.GetCurrentMethod().Name + ":" + ex.ToString(), ex);
 
             }
 

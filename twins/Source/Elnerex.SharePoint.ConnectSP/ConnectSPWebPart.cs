@@ -461,7 +461,7 @@ namespace Elnerex.SharePoint.ConnectSP
                                     "Thread abort exception: " + "Map '{0}' cannot be opened by {1}. Details below.\r\n{2}"
                                         .Replace("{0}", this.DefaultMapUrl)
                                         .Replace("{1}", ex.ToString())
-                                    , ErrorId.ConnectSP_PlayerErrorRetreivingMap
+                                    , LogMessages.MAP_OPEN_ERROR_EVENTID
                                 );
                                 Trace.WriteTrace(MethodInfo.GetCurrentMethod().Name, ex);
 
@@ -474,7 +474,7 @@ namespace Elnerex.SharePoint.ConnectSP
                                     "Map '{0}' cannot be opened by {1}. Details below.\r\n{2}"
                                         .Replace("{0}", this.DefaultMapUrl)
                                         .Replace("{1}", ex.ToString())
-                                    , ErrorId.ConnectSP_PlayerErrorRetreivingMap
+                                    , LogMessages.MAP_OPEN_ERROR_EVENTID
                                 );
                                 Trace.WriteTrace(MethodInfo.GetCurrentMethod().Name, ex);
 
@@ -599,7 +599,7 @@ namespace Elnerex.SharePoint.ConnectSP
                                 "Map '{0}' cannot be opened by {1}. Details below.\r\n{2}"
                                     .Replace("{0}", this.DefaultMapUrl)
                                     .Replace("{1}", ex.ToString())
-                                , ErrorId.ConnectSP_PlayerErrorRetreivingMap
+                                , LogMessages.MAP_OPEN_ERROR_EVENTID
                             );
                             Trace.WriteTrace(MethodInfo.GetCurrentMethod().Name, ex);
                             if (Common.THROW_ERR)
@@ -687,7 +687,7 @@ namespace Elnerex.SharePoint.ConnectSP
                         string width = base.Width.Length == 0 ? "100%" : base.Width;
                         string height = base.Height.Length == 0 ? "100%" : base.Height;
 
-                        string sfwURL = SPContext.Current.Web.Url + cSWFLocation + "MindManager.swf";
+                        string swfURL = SPContext.Current.Web.Url + cSWFLocation + "MindManager.swf";
                         string popupURL = SPContext.Current.Web.Url + cSWFLocation + "MindManagerViewerPopup.html";
                         string language = Localization.GetLanguageGeneral();
 
@@ -735,7 +735,7 @@ namespace Elnerex.SharePoint.ConnectSP
                             focusTopicID = parsedQueryStringDict["topicId"];
                         }
 
-                        string strPlayer = embedMMViewerHTML(sfwURL, popupURL, width, height, language, mapFileUrl, editableplayerMode, readOnly, srcFileUrl, saveUrl, focusTopicID);
+                        string strPlayer = embedMMViewerHTML(swfURL, popupURL, width, height, language, mapFileUrl, editableplayerMode, readOnly, srcFileUrl, saveUrl, focusTopicID);
                         if (string.IsNullOrEmpty(checkOutErrorMessage))
                             writer.Write(strPlayer);
                         else
@@ -790,7 +790,7 @@ namespace Elnerex.SharePoint.ConnectSP
         /**
          * Embed html
          */
-        private string embedMMViewerHTML(string sfwURL, string popupURL, string width, string height, string language, string mapURL, string playerMode, string readOnly, string documentLibrarySourceURL, string saveUrl, string sFocusTopicID)
+        private string embedMMViewerHTML(string swfURL, string popupURL, string width, string height, string language, string mapURL, string playerMode, string readOnly, string documentLibrarySourceURL, string saveUrl, string sFocusTopicID)
         {
             using (new SPMonitoredScope("Elnerex WebPart embedMMViewerHTML"))
             {
@@ -825,7 +825,7 @@ namespace Elnerex.SharePoint.ConnectSP
                 string requireFlash = Localization.GetResourceString("Message_NeedAdobePlayer");
                 string alertMessage = Localization.GetResourceString("Message_InvalidMindMapUrl");
 
-                html.Replace(_SWF_URL, sfwURL);
+                html.Replace(_SWF_URL, swfURL);
                 html.Replace(_POPUP_URL, popupURL);
                 html.Replace(_WIDTH, width);
                 html.Replace(_HEIGHT, height);

@@ -332,24 +332,24 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             if (this.Picker.ResolvedEntities.Count > 0)
             { 
-                string IsGroupOrDomainName;
-                foreach (PickerEntity p in this.Picker.ResolvedEntities)
+                string entityType;
+                foreach (PickerEntity entity in this.Picker.ResolvedEntities)
                 {
-                    if (!NewUsersHidden.Value.Contains((p.Key + ";")))
+                    if (!NewUsersHidden.Value.Contains((entity.Key + ";")))
                     {
-                        IsGroupOrDomainName = p.EntityData["PrincipalType"].ToString();
+                        entityType = entity.EntityData["PrincipalType"].ToString();
                         //Check the principal type
-                        if (IsGroupOrDomainName.Equals(SPPrincipalType.User.ToString()))
+                        if (entityType.Equals(SPPrincipalType.User.ToString()))
                         {
-                            NewUsersHidden.Value += SharePointOperations.GetClaimForAdUserId(p.Key) + ";";
+                            NewUsersHidden.Value += SharePointOperations.GetClaimForAdUserId(entity.Key) + ";";
                             ui_NewUserCountHidden.Value = "1";
                         }
-                        else if (IsGroupOrDomainName.Equals(SPPrincipalType.SecurityGroup.ToString()))
+                        else if (entityType.Equals(SPPrincipalType.SecurityGroup.ToString()))
                         {
                             List<string> users = new List<string>();
                             try
                             {   
-                                ResolveGroup(SPContext.Current.Web, p.Key.ToLower(), 10000, users);
+                                ResolveGroup(SPContext.Current.Web, entity.Key.ToLower(), 10000, users);
                                 foreach (string s in users)
                                 {
                                     if (!NewUsersHidden.Value.Contains((s + ";")))

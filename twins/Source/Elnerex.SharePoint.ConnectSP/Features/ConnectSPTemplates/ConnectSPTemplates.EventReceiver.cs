@@ -90,7 +90,7 @@ namespace Elnerex.SharePoint.ConnectSP.Features.ConnectSPTemplates
                 return ((SPSite)properties.Feature.Parent).RootWeb.Url;
             }
 
-            throw new Exception("Unable to retrieve SPWeb -  this feature is not Site or Web-scoped."); ;
+            throw new Exception("Unable to retrieve SPWeb -  this feature is not Site or Web-scoped.");
         }
         private static SPSite GetCurrentSiteCollection(SPFeatureReceiverProperties properties)
         {
@@ -102,10 +102,10 @@ namespace Elnerex.SharePoint.ConnectSP.Features.ConnectSPTemplates
             {
                 return (SPSite)properties.Feature.Parent;
             }
-            throw new Exception("Unable to retrieve SPWeb -  this feature is not Site or Web-scoped."); ;
+            throw new Exception("Unable to retrieve SPWeb -  this feature is not Site or Web-scoped.");
         }
 
-        private void initalizeLanguageTemplates(SPFeatureReceiverProperties properties, uint language)
+        private void initializeLanguageTemplates(SPFeatureReceiverProperties properties, uint language)
         {
             try
             {
@@ -214,13 +214,13 @@ namespace Elnerex.SharePoint.ConnectSP.Features.ConnectSPTemplates
                     foreach (CultureInfo cultureUI in languageCultures)
                     {
                         language = (uint)cultureUI.LCID;
-                        initalizeLanguageTemplates(properties, language);
+                        initializeLanguageTemplates(properties, language);
                     }
                 }
                 else
                 {
                     language = web != null ? (uint)web.Language : 1033;
-                    initalizeLanguageTemplates(properties, language);
+                    initializeLanguageTemplates(properties, language);
                 }
             }
         }

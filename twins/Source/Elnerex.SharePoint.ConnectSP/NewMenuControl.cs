@@ -42,7 +42,7 @@ namespace Elnerex.SharePoint.ConnectSP
             if (oParent.Parent == null)
                 return null;
 
-            return FindListView((oParent.Parent));
+            return FindListView(oParent.Parent);
         }
     }
 }

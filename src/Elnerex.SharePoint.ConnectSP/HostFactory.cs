@@ -21,8 +21,8 @@ namespace Elnerex.SharePoint.ConnectSP
             }
             catch (Exception ex)
             {
-                EventProvider.WriteError(("Custom host factory adding failed. Exception details below.\r\n" + "{0}")
-                                             .Replace("{0}", ex.ToString()), 50005);
+                EventProvider.WriteError(LogMessages.SVC_FACTORY_FAIL.Replace("{0}", ex.ToString()),
+                                         LogMessages.FACTORY_ERROR_EVENTID);
 
                 if (Common.THROW_ERR)
                     throw;

@@ -16,7 +16,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
     {
         public bool HasEditPermissions(string itemurl)
         {
-            bool Identified = false;
+            bool hasEditPermissions = false;
 
             try
             {
@@ -25,14 +25,14 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     using (SPWeb web = site.OpenWeb())
                     {
                         SPListItem item = web.GetListItem(itemurl);
-                        Identified = item.DoesUserHavePermissions(SPBasePermissions.EditListItems);
+                        hasEditPermissions = item.DoesUserHavePermissions(SPBasePermissions.EditListItems);
                     }
                 }
             }
             catch (Exception ex)
             {
                 SPDiagnosticsService diagnosticsService = SPDiagnosticsService.Local;
-                diagnosticsService.WriteTrace(50009,
+                diagnosticsService.WriteTrace(LogMessages.EXECUTION_ERROR_ID,
                                               new SPDiagnosticsCategory("Elnerex",
                                                                         TraceSeverity.Unexpected,
                                                                         EventSeverity.ErrorCritical),
@@ -44,7 +44,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     throw;
             }
 
-            return Identified;
+            return hasEditPermissions;
         }
 
         public item Update(item item)
@@ -98,7 +98,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             catch (Exception ex)
             {
                 SPDiagnosticsService diagnosticsService = SPDiagnosticsService.Local;
-                diagnosticsService.WriteTrace(50009,
+                diagnosticsService.WriteTrace(LogMessages.EXECUTION_ERROR_ID,
                                               new SPDiagnosticsCategory("Elnerex",
                                                                         TraceSeverity.Unexpected,
                                                                         EventSeverity.ErrorCritical),

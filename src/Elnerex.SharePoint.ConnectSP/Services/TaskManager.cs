@@ -218,33 +218,33 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                                     }
 
                                 }
-                                catch (UnauthorizedAccessException ex0)
+                                catch (UnauthorizedAccessException ex)
                                 {
                                     item.isSuccess = false;
                                     item.message = Localization.GetResourceString("SendTask_NoPermission"); //Your user account {0} doesn't have the authority to perform this action in the specified list.
-                                    Trace.WriteTrace(MethodInfo.GetCurrentMethod().Name, ex0);
+                                    Trace.WriteTrace(MethodInfo.GetCurrentMethod().Name, ex);
                                     if (Common.THROW_ERR) throw;
                                 }
-                                catch (Exception ex1)
+                                catch (Exception ex)
                                 {
                                     item.isSuccess = false;
                                     item.message = Localization.GetResourceString("SendTask_NoAccess"); //Your user account {0} doesn't have the authority to perform this action in the specified web site.
-                                    Trace.WriteTrace(MethodInfo.GetCurrentMethod().Name, ex1);
+                                    Trace.WriteTrace(MethodInfo.GetCurrentMethod().Name, ex);
                                     if (Common.THROW_ERR) throw;
                                 }
                             }
                         }//End of ForEach Web
                     }
-                    catch (ThreadAbortException ex2)
+                    catch (ThreadAbortException ex)
                     {
                         if (Common.THROW_ERR) throw;
                         foreach (TaskItem item in ItemsPerWeb) 
                         {
                             if (!item.isSuccess)
                             {
-                                item.errorCode = -1;
+                                item.errorCode = (int)ErrorCode.AccessIssue;
                                 item.isSuccess = false;
-                                item.message = ex2.Message;
+                                item.message = ex.Message;
                                 item.message = Localization.GetResourceString("SendTask_NoAccess"); //Your user account {0} doesn't have the authority to perform this action in the specified web site.
                             }
                         }
@@ -254,7 +254,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                         if (Common.THROW_ERR) throw;
                         foreach (TaskItem item in ItemsPerWeb) 
                         {
-                            item.errorCode = 9; 
+                            item.errorCode = (int)ErrorCode.CrossDomain;
                             item.isSuccess = false;
                             item.message = Localization.GetResourceString("SendTask_CrossDomainSiteUrl"); //The site Url <{0}> is invalid in current SharePoint deployment. Make sure it is deployed in the same farm.
                         }
@@ -268,14 +268,14 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                             item.message = Localization.GetResourceString("SendTask_NoAccess"); //Your user account {0} doesn't have the authority to perform this action in the specified web site.
                         }
                     }
-                    catch (Exception ex6)
+                    catch (Exception ex)
                     {
-                        Trace.WriteTrace(MethodInfo.GetCurrentMethod().Name, ex6);
+                        Trace.WriteTrace(MethodInfo.GetCurrentMethod().Name, ex);
                         if (Common.THROW_ERR) throw;
                         foreach (TaskItem item in ItemsPerWeb) 
                         {
                             item.isSuccess = false;
-                            item.message = ex6.Message;
+                            item.message = ex.Message;
                         }
                     }
                     finally
@@ -612,7 +612,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                 item.isSuccess = false;
                 item.message = exp.Message;
                 string msg = "Error in sending topic to SharePoint list '{0}'. Details below.\r\n{1}";
-                EventProvider.WriteWarning(msg.Replace("{0}", item.spSiteURL + ":ListID-" + item.spListID + ":ListName-" + item.spListName).Replace("{1}", exp.ToString()), 50006); 
+                EventProvider.WriteWarning(msg.Replace("{0}", item.spSiteURL + ":ListID-" + item.spListID + ":ListName-" + item.spListName).Replace("{1}", exp.ToString()), LogMessages.SVC_ERROR_EVENTID); 
                 if (Common.THROW_ERR) throw;
 
             }
@@ -1021,9 +1021,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
         {
             try
             {
-                SPUser connectUser = SPContext.Current.Web.CurrentUser;
-
-                return connectUser;
+                return SPContext.Current.Web.CurrentUser;
             }
             catch { throw new Exception(Localization.GetResourceString("SendTask_InvalidResource")); }  //Invalid Resource ID.
         }//End of GetCurrentUser
@@ -1102,7 +1100,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                 }
                 catch (Exception exp)
                 {
-                    SPDiagnosticsService.Local.WriteTrace(50009, new SPDiagnosticsCategory("Elnerex", TraceSeverity.Monitorable, EventSeverity.Error),
+                    SPDiagnosticsService.Local.WriteTrace(LogMessages.EXECUTION_ERROR_ID, new SPDiagnosticsCategory("Elnerex", TraceSeverity.Monitorable, EventSeverity.Error),
                                         TraceSeverity.Monitorable, MethodInfo.GetCurrentMethod().Name + ":" + exp, exp);
                     if (Common.THROW_ERR) throw;
                     try
@@ -1346,7 +1344,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             catch (Exception exp)
             {
                 item.message = item.message + exp.Message;
-                SPDiagnosticsService.Local.WriteTrace(50009,
+                SPDiagnosticsService.Local.WriteTrace(LogMessages.EXECUTION_ERROR_ID,
                 new SPDiagnosticsCategory("Elnerex", TraceSeverity.Monitorable, EventSeverity.Error),
                 TraceSeverity.Monitorable, MethodInfo.GetCurrentMethod().Name + ":" + exp.ToString(), exp);
                 if (Common.THROW_ERR) throw;
@@ -1606,19 +1604,19 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                 {
                     try
                     {
-                        SPSecurity.CodeToRunElevated CodeToRunElevated = delegate()
+                        SPSecurity.CodeToRunElevated searchSite = delegate()
                         {
                             try
                             {
-                                using (SPSite xSite = new SPSite(site.url))
+                                using (SPSite spSite = new SPSite(site.url))
                                 {
                                     
-                                    catchAccessDeniedException = xSite.CatchAccessDeniedException;
-                                    xSite.CatchAccessDeniedException = false;
+                                    catchAccessDeniedException = spSite.CatchAccessDeniedException;
+                                    spSite.CatchAccessDeniedException = false;
                                     try
                                     {
                                         Guid fieldId = Guid.Empty;//temporarily assigned
-                                        using (SPWeb web = xSite.OpenWeb())
+                                        using (SPWeb web = spSite.OpenWeb())
                                         {
                                             //Allow our code access for current web app's lists. Though ListsForCurrentUser indicates
                                             // the SPList object in SPListCollection contains user permission info. But our code
@@ -1763,7 +1761,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                                                         l.isSuccess = false;
                                                         l.message = exp.Message;
                                                         if (splist != null)
-                                                            EventProvider.WriteWarning("Searching topics for '{0}' failed with an exception. Details below.\r\n{1}".Replace("{0}", splist.DefaultViewUrl).Replace("{1}", exp.ToString()), 50006);
+                                                            EventProvider.WriteWarning(LogMessages.SEARCH_TOPIC_ERROR.Replace("{0}", splist.DefaultViewUrl).Replace("{1}", exp.ToString()), LogMessages.SVC_ERROR_EVENTID);
                                                         if (Common.THROW_ERR) throw;
                                                     }
                                                 } //End of ForEachList
@@ -1797,7 +1795,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                                     }
                                     finally
                                     {
-                                        xSite.CatchAccessDeniedException = catchAccessDeniedException;
+                                        spSite.CatchAccessDeniedException = catchAccessDeniedException;
 
                                     }
                                 }
@@ -1819,7 +1817,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                                 if (Common.THROW_ERR) throw;
                             }
                         };
-                        SPSecurity.RunWithElevatedPrivileges(CodeToRunElevated);
+                        SPSecurity.RunWithElevatedPrivileges(searchSite);
                     }
                     catch (System.IO.FileNotFoundException exp)
                     {
@@ -1835,7 +1833,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     }
                     catch (Exception exp)
                     {
-                        EventProvider.WriteWarning("Searching topics for '{0}' failed with an exception. Details below.\r\n{1}".Replace("{0}", site.url).Replace("{1}", exp.ToString()), 50006);
+                        EventProvider.WriteWarning(LogMessages.SEARCH_TOPIC_ERROR.Replace("{0}", site.url).Replace("{1}", exp.ToString()), LogMessages.SVC_ERROR_EVENTID);
                         if (Common.THROW_ERR) throw;
                     }
                 }
@@ -2001,17 +1999,17 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             else
             {
                 DateTime sDate = DateTime.MinValue;
-                string monthmonthString = "";
+                string monthStart = "";
                 switch (dateRange)
                 {
 
                     case 1://Last month										
                         sDate = DateTime.Today.AddMonths(-1);
-                        monthmonthString = sDate.Year + "-" + sDate.Month + "-" + "01";
-                        QueryConditionList.Add("<Geq><FieldRef ID='" + DueDateField.Id + "' /><Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + monthmonthString + "</Value></Geq>");
+                        monthStart = sDate.Year + "-" + sDate.Month + "-" + "01";
+                        QueryConditionList.Add("<Geq><FieldRef ID='" + DueDateField.Id + "' /><Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + monthStart + "</Value></Geq>");
 
-                        monthmonthString = DateTime.Today.Year + "-" + DateTime.Today.Month + "-" + "01";
-                        QueryConditionList.Add("<Lt><FieldRef ID='" + DueDateField.Id + "' /><Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + monthmonthString + "</Value></Lt>");
+                        monthStart = DateTime.Today.Year + "-" + DateTime.Today.Month + "-" + "01";
+                        QueryConditionList.Add("<Lt><FieldRef ID='" + DueDateField.Id + "' /><Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + monthStart + "</Value></Lt>");
 
                         break;
 
@@ -2060,11 +2058,11 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
                     case 12://This month
                         sDate = DateTime.Today;
-                        monthmonthString = sDate.Year + "-" + sDate.Month + "-" + "01";
-                        QueryConditionList.Add("<Geq><FieldRef ID='" + DueDateField.Id + "' /><Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + monthmonthString + "</Value></Geq>");
+                        monthStart = sDate.Year + "-" + sDate.Month + "-" + "01";
+                        QueryConditionList.Add("<Geq><FieldRef ID='" + DueDateField.Id + "' /><Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + monthStart + "</Value></Geq>");
                         sDate = DateTime.Today.AddMonths(+1);
-                        monthmonthString = sDate.Year + "-" + sDate.Month + "-" + "01";
-                        QueryConditionList.Add("<Lt><FieldRef ID='" + DueDateField.Id + "' /><Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + monthmonthString + "</Value></Lt>");
+                        monthStart = sDate.Year + "-" + sDate.Month + "-" + "01";
+                        QueryConditionList.Add("<Lt><FieldRef ID='" + DueDateField.Id + "' /><Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + monthStart + "</Value></Lt>");
                         break;
 
                     case 13://Next month
@@ -2072,8 +2070,8 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                         string monthString = sDate.Year + "-" + sDate.Month + "-" + "01";
                         QueryConditionList.Add("<Geq><FieldRef ID='" + DueDateField.Id + "' /><Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + monthString + "</Value></Geq>");
                         sDate = DateTime.Today.AddMonths(+2);
-                        monthmonthString = sDate.Year + "-" + sDate.Month + "-" + "01";
-                        QueryConditionList.Add("<Lt><FieldRef ID='" + DueDateField.Id + "' /><Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + monthmonthString + "</Value></Lt>");
+                        monthStart = sDate.Year + "-" + sDate.Month + "-" + "01";
+                        QueryConditionList.Add("<Lt><FieldRef ID='" + DueDateField.Id + "' /><Value IncludeTimeValue='FALSE' Type='" + DueDateField.TypeAsString + "'>" + monthStart + "</Value></Lt>");
                         break;
 
                 }//End of filter checks

@@ -74,11 +74,11 @@ namespace Elnerex.SharePoint.ConnectSP
         private const int cErrorAttemptedWrite = 4;
         private const int cErrorFileNotFound = 5;
 
-        private const string cMapCannotBeOpened = "Map '{0}' cannot be opened by {1}. Details below.\r\n{2}";
-        private const int cMapCannotBeOpenedEventId = 50004;
+        private const string cMapCannotBeOpened = LogMessages.MAP_OPEN_ERROR;
+        private const int cMapCannotBeOpenedEventId = LogMessages.MAP_OPEN_ERROR_EVENTID;
 
         private string SearchTopicTitle = Localization.GetResourceString("SearchTopicTitle");
-        private bool IsDebug = (System.Web.HttpContext.Current.Request["debug"] == null) ? false : true;
+        private bool IsDebug = System.Web.HttpContext.Current.Request["debug"] != null;
         private bool CompatibilityLevel;
 
         private static readonly List<string> _extensions = new List<string>() { ".mmap", ".xmmap", ".mmat", ".xmmat", ".mmas", ".xmmas", ".xml" };
@@ -94,9 +94,7 @@ namespace Elnerex.SharePoint.ConnectSP
             {
                 using (SPMonitoredScope monitoredScope = new SPMonitoredScope("Elnerex WebPart get_Version"))
                 {
-                    Assembly assem;
-
-                    assem = Assembly.GetExecutingAssembly();
+                    Assembly assem = Assembly.GetExecutingAssembly();
                     System.Diagnostics.FileVersionInfo fvi = System.Diagnostics.FileVersionInfo.GetVersionInfo(assem.Location);
                     return fvi.ProductVersion;
                 }
@@ -857,7 +855,7 @@ namespace Elnerex.SharePoint.ConnectSP
         /// Replace tokens in <see cref="EMBED_MMVIEWER_HTML"/> with correct values based on the parameters, 
         /// then return the resulting HTML used to embed the Flash Player in the web part.
         /// </summary>
-        /// <param name="sfwURL"></param>
+        /// <param name="swfURL"></param>
         /// <param name="popupURL"></param>
         /// <param name="width"></param>
         /// <param name="height"></param>
@@ -869,7 +867,7 @@ namespace Elnerex.SharePoint.ConnectSP
         /// <param name="sFocusTopicID"></param>
         /// <param name="saveUrl"></param>
         /// <returns></returns>
-        private string embedMMViewerHTML(string sfwURL, string popupURL, string width, string height, string language, string mapURL, string playerMode, string readOnly, string documentLibrarySourceURL, string saveUrl, string sFocusTopicID)
+        private string embedMMViewerHTML(string swfURL, string popupURL, string width, string height, string language, string mapURL, string playerMode, string readOnly, string documentLibrarySourceURL, string saveUrl, string sFocusTopicID)
         {
             using (SPMonitoredScope monitoredScope = new SPMonitoredScope("Elnerex WebPart embedMMViewerHTML"))
             {
@@ -901,7 +899,7 @@ namespace Elnerex.SharePoint.ConnectSP
                 string error_needAdobePlayer = Localization.GetResourceString("Message_NeedAdobePlayer");
                 string error_invalidMindMapUrl = Localization.GetResourceString("Message_InvalidMindMapUrl");
 
-                html.Replace(_SWF_URL, sfwURL);
+                html.Replace(_SWF_URL, swfURL);
                 html.Replace(_POPUP_URL, popupURL);
                 html.Replace(_WIDTH, width);
                 html.Replace(_HEIGHT, height);

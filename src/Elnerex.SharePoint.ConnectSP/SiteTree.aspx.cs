@@ -128,14 +128,14 @@ namespace Elnerex.SharePoint.ConnectSP
                             if (Common.THROW_ERR)
                                 throw;
                         }
-                        catch (System.Threading.ThreadAbortException err)
+                        catch (System.Threading.ThreadAbortException)
                         {
                             ShowError(Localization.GetResourceString("SendTasks_InvalidWeb"));
 
                             if (Common.THROW_ERR)
                                 throw;
                         }
-                        catch (Exception err)
+                        catch (Exception)
                         {
                             ShowError(Localization.GetResourceString("SendTask_ClientError"));
 
@@ -145,7 +145,7 @@ namespace Elnerex.SharePoint.ConnectSP
                     }
                 }
             }
-            catch (Exception err)
+            catch (Exception)
             {
                 ShowError(Localization.GetResourceString("SendTask_ClientError"));
 

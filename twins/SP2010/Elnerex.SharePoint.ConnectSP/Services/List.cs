@@ -20,7 +20,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
         private System.Collections.Generic.List<item> GetListItems(string SiteUrl, string ListUrl)
         {
             var ret = new System.Collections.Generic.List<item>();
-            item a_item = null;
+            item listItem = null;
 
             if (string.IsNullOrEmpty(SiteUrl))
             {
@@ -78,40 +78,40 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                             SPListItemCollection litems = splist.GetItems(spq);
                             foreach (SPListItem litem in litems)
                             {
-                                a_item = new item();
-                                a_item.id = litem.ID;
+                                listItem = new item();
+                                listItem.id = litem.ID;
 
                                 if (isDocLibrary && (litem.File != null))
                                 {
-                                    a_item.url = web.Url + "/" + litem.File.Url;
+                                    listItem.url = web.Url + "/" + litem.File.Url;
                                 }
                                 else
                                 {
-                                    a_item.url = web.Url + "/" + splist.Forms[PAGETYPE.PAGE_DISPLAYFORM].Url + "?ID=" +
+                                    listItem.url = web.Url + "/" + splist.Forms[PAGETYPE.PAGE_DISPLAYFORM].Url + "?ID=" +
                                                  litem.ID;
                                 }
 
                                 //this is to find out if it is a folder
-                                a_item.itemUrl = litem.Url;
-                                a_item.isFolder = folderIDs.Contains(litem.UniqueId);
+                                listItem.itemUrl = litem.Url;
+                                listItem.isFolder = folderIDs.Contains(litem.UniqueId);
 
                                 //if it is a folder we need to override what the itemURL is as SP dosen't think it is a file/folder
-                                if (a_item.isFolder)
+                                if (listItem.isFolder)
                                 {
-                                    a_item.itemUrl = splist.ParentWeb.ServerRelativeUrl.TrimEnd('/') + "/" + litem.Url;
+                                    listItem.itemUrl = splist.ParentWeb.ServerRelativeUrl.TrimEnd('/') + "/" + litem.Url;
                                 }
 
-                                a_item.title = string.IsNullOrEmpty(litem.Title) ? litem.Name : litem.Title;
+                                listItem.title = string.IsNullOrEmpty(litem.Title) ? litem.Name : litem.Title;
 
-                                ret.Add(a_item);
+                                ret.Add(listItem);
                             }
                         }
                         catch (Exception ex)
                         {
                             EventProvider.WriteWarning(
-                                "Get items from the list '{0}' failed. Details below.\r\n{1}"
+                                LogMessages.GET_LISTITEMS_FAILED
                                     .Replace("{0}", SiteUrl + ListUrl)
-                                    .Replace("{1}", ex.ToString()), 50006);
+                                    .Replace("{1}", ex.ToString()), LogMessages.SVC_ERROR_EVENTID);
                             if (Common.THROW_ERR)
                                 throw;
                         }
@@ -128,9 +128,9 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             catch (Exception ex)
             {
                 EventProvider.WriteWarning(
-                    "Get items from the list '{0}' failed. Details below.\r\n{1}"
+                    LogMessages.GET_LISTITEMS_FAILED
                         .Replace("{0}", SiteUrl + ListUrl)
-                        .Replace("{1}", ex.ToString()), 50006);
+                        .Replace("{1}", ex.ToString()), LogMessages.SVC_ERROR_EVENTID);
                 if (Common.THROW_ERR)
                     throw;
             }

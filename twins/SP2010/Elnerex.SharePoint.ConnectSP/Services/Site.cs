@@ -44,7 +44,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             catch (Exception ex)
             {
                 SPDiagnosticsService diagnosticsService = SPDiagnosticsService.Local;
-                diagnosticsService.WriteTrace(50009,
+                diagnosticsService.WriteTrace(LogMessages.EXECUTION_ERROR_ID,
                                               new SPDiagnosticsCategory("Elnerex",
                                                                         TraceSeverity.Unexpected,
                                                                         EventSeverity.ErrorCritical),
@@ -111,7 +111,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                                 lc.message = ex.Message;
 
                                 SPDiagnosticsService diagnosticsService = SPDiagnosticsService.Local;
-                                diagnosticsService.WriteTrace(50009,
+                                diagnosticsService.WriteTrace(LogMessages.EXECUTION_ERROR_ID,
                                                               new SPDiagnosticsCategory("Elnerex",
                                                                                         TraceSeverity.Unexpected,
                                                                                         EventSeverity.ErrorCritical),
@@ -131,7 +131,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                         siteexplorer.message = ex.Message;
 
                         SPDiagnosticsService diagnosticsService = SPDiagnosticsService.Local;
-                        diagnosticsService.WriteTrace(50009,
+                        diagnosticsService.WriteTrace(LogMessages.EXECUTION_ERROR_ID,
                                                       new SPDiagnosticsCategory("Elnerex",
                                                                                 TraceSeverity.Unexpected,
                                                                                 EventSeverity.ErrorCritical),
@@ -301,7 +301,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                 catch (Exception ex)
                 {
                     SPDiagnosticsService diagnosticsService = SPDiagnosticsService.Local;
-                    diagnosticsService.WriteTrace(50009,
+                    diagnosticsService.WriteTrace(LogMessages.EXECUTION_ERROR_ID,
                                                   new SPDiagnosticsCategory("Elnerex",
                                                                             TraceSeverity.Unexpected,
                                                                             EventSeverity.ErrorCritical),

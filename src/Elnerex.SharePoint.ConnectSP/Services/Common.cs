@@ -19,11 +19,11 @@ namespace Elnerex.SharePoint.ConnectSP.Services {
     public class Common : Elnerex.SharePoint.ConnectSP.Common, ICommon {
 
         public bool IsFileExists(string FileUrl) {
-            bool flag = false;
+            bool exists = false;
             try {
                 SPFile file = SPContext.Current.Web.GetFile(FileUrl);
                 if (file != null && file.Exists) {
-                    flag = true;
+                    exists = true;
                 }
             } catch (Exception ex) {
                 Trace.WriteTrace(MethodInfo.GetCurrentMethod().Name, ex);
@@ -31,7 +31,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services {
                     throw;
                 }
             }
-            return flag;
+            return exists;
         }
 
         public string GetLocalizedString(string Key) {
@@ -51,15 +51,15 @@ namespace Elnerex.SharePoint.ConnectSP.Services {
         /// </summary>
         public string GetLocalizedStrings(ArrayList strings) {
 
-            string sRes = "";
-            var dtResult = new Dictionary<string, object>();
+            string value = "";
+            var localizedStrings = new Dictionary<string, object>();
 
             try {
-                foreach(string s in strings) {
-                    sRes = Localization.GetResourceString(s);
-                    dtResult.Add(s, sRes);
-                    if (sRes.Contains(",")) {
-                        dtResult[s] = sRes.Split(",".ToCharArray());
+                foreach(string key in strings) {
+                    value = Localization.GetResourceString(key);
+                    localizedStrings.Add(key, value);
+                    if (value.Contains(",")) {
+                        localizedStrings[key] = value.Split(",".ToCharArray());
                     }
                 }
             } catch (Exception ex) {
@@ -71,7 +71,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services {
 
             try {
                 JavaScriptSerializer jsSerializer = new JavaScriptSerializer();
-                return jsSerializer.Serialize(dtResult);
+                return jsSerializer.Serialize(localizedStrings);
             } catch (Exception ex) {
                 Trace.WriteTrace(MethodInfo.GetCurrentMethod().Name, ex);
                 if (Elnerex.SharePoint.ConnectSP.Common.THROW_ERR) {
@@ -83,7 +83,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services {
         }
 
         public string CreateMmap(string filename, string rootfolder, string source, string templatePath) {
-            bool TEMPLATE_BASED = true;
+            bool isBlankMap = true;
             try {
                 //  validations
                 if (String.IsNullOrEmpty(filename.Trim())) {
@@ -98,22 +98,22 @@ namespace Elnerex.SharePoint.ConnectSP.Services {
                     return Localization.GetResourceString("NewForm_Validation_BadCharacters");
                 }
 
-                string ServerRelativePath = "";
+                string webRelativePath = "";
 
                 if (String.IsNullOrEmpty(rootfolder)) {
-                    ServerRelativePath = fname;
+                    webRelativePath = fname;
                 }
                 else {
-                    ServerRelativePath = SPContext.Current.Web.GetFolder(rootfolder) + "/" + fname;
+                    webRelativePath = SPContext.Current.Web.GetFolder(rootfolder) + "/" + fname;
                 }
 
-                if (SPContext.Current.Web.GetFile(ServerRelativePath).Exists) {
+                if (SPContext.Current.Web.GetFile(webRelativePath).Exists) {
                     return Localization.GetResourceString("NewForm_Validation_ExistingName");
                 }
 
                 byte[] fileByte = null;
                 if (!String.IsNullOrEmpty(templatePath)) {
-                    TEMPLATE_BASED = false;
+                    isBlankMap = false;
                     fileByte = SharePointOperations.ReadFileFromSharePoint("", templatePath);
                 }
                 else {
@@ -125,7 +125,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services {
 
                     if (!System.IO.File.Exists(templatePath)) {
                         EventProvider.WriteError("New blank map '{0}' configuration failed. Exception details below.\r\n{1}"
-                            .Replace("{0}", ServerRelativePath).Replace("{1}", templatePath + " does not exists."), EventId.eNewMapBlankConfigurationFailed);
+                            .Replace("{0}", webRelativePath).Replace("{1}", templatePath + " does not exists."), EventId.eNewMapBlankConfigurationFailed);
                         throw new Exception(Localization.GetResourceString("WebPart_Error_CannotLoadMap"));
                     }
 
@@ -140,15 +140,15 @@ namespace Elnerex.SharePoint.ConnectSP.Services {
                 try {
                     try {
                         ConnectSPLicense.ApplyLicense(SPContext.Current.Web.CurrentUser, SPContext.Current.Web);
-                        SharePointOperations.SaveDocument(fileByte, SPContext.Current.Web.Url + "/" + ServerRelativePath);
+                        SharePointOperations.SaveDocument(fileByte, SPContext.Current.Web.Url + "/" + webRelativePath);
                     } catch (Exception ex) {
-                        if (TEMPLATE_BASED) {
+                        if (isBlankMap) {
                             EventProvider.WriteError("New blank map '{0}' configuration failed. Exception details below.\r\n{1}"
-                                .Replace("{0}", ServerRelativePath).Replace("{1}", ex.ToString()), EventId.eNewMapBlankConfigurationFailed);
+                                .Replace("{0}", webRelativePath).Replace("{1}", ex.ToString()), EventId.eNewMapBlankConfigurationFailed);
                         }
                         else {
                             EventProvider.WriteError("New map '{0}' creation from template ({1}) failed. Please deactivate/activate Elnerex templates feature under Site collection features. If problem persists, make sure user has proper access to ElnerexTemplates library. Exception details below.\r\n{2}"
-                                .Replace("{0}", ServerRelativePath).Replace("{1}", templatePath).Replace("{2}", ex.ToString()), EventId.eNewMapBlankConfigurationFailed);
+                                .Replace("{0}", webRelativePath).Replace("{1}", templatePath).Replace("{2}", ex.ToString()), EventId.eNewMapBlankConfigurationFailed);
                         }
                         if (Elnerex.SharePoint.ConnectSP.Common.THROW_ERR) {
                             throw;
@@ -169,11 +169,11 @@ namespace Elnerex.SharePoint.ConnectSP.Services {
 
                 //  for trialing scenarios - use full url in 'source'
                 try {
-                    Uri dummy = new Uri(source);
-                    source = source.Replace(dummy.GetLeftPart(UriPartial.Authority), "");
+                    Uri sourceUri = new Uri(source);
+                    source = source.Replace(sourceUri.GetLeftPart(UriPartial.Authority), "");
                 } catch { }
 
-                return ((SPContext.Current.Web.ServerRelativeUrl.Equals("/") ? "" : SPContext.Current.Web.ServerRelativeUrl) + "/_layouts/Elnerex/ConnectSP.aspx?mindMapUrl=" + Uri.EscapeDataString(ServerRelativePath) + "&Mode=Edit&Source=" + HttpUtility.UrlEncode(source));
+                return ((SPContext.Current.Web.ServerRelativeUrl.Equals("/") ? "" : SPContext.Current.Web.ServerRelativeUrl) + "/_layouts/Elnerex/ConnectSP.aspx?mindMapUrl=" + Uri.EscapeDataString(webRelativePath) + "&Mode=Edit&Source=" + HttpUtility.UrlEncode(source));
 
             } catch (Exception ex) {
                 Trace.WriteTrace(MethodInfo.GetCurrentMethod().Name, ex);

@@ -21,7 +21,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
     {
         public TaskItem AddTaskItem(TaskItem item)
         {
-            TaskManager obj = new TaskManager();
+            TaskManager taskManager = new TaskManager();
             try
             {               
                 if (item == null)
@@ -29,7 +29,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     item = new TaskItem();
                     throw new Exception(Localization.GetResourceString("SendTask_ClientError"));
                 }
-                obj.AddToSharePoint(item);
+                taskManager.AddToSharePoint(item);
             }
             catch (Exception ex)
             {
@@ -43,13 +43,13 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             }
             finally
             {
-                obj = null;
+                taskManager = null;
             }
             return item;
         }
         public TaskItems AddTaskItems(TaskItems itemCollection)
         {
-            TaskManager obj = new TaskManager();
+            TaskManager taskManager = new TaskManager();
             try
             {
                if (itemCollection == null)
@@ -57,7 +57,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     itemCollection = new TaskItems();
                     throw new Exception(Localization.GetResourceString("SendTask_ClientError"));
                 }
-                obj.AddToSharePoint(itemCollection);
+                taskManager.AddToSharePoint(itemCollection);
             }
             catch (Exception ex)
             {
@@ -72,13 +72,13 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             }
             finally
             {
-                obj = null;
+                taskManager = null;
             }
             return itemCollection;
         }     
         public TaskItem UpdateTaskItem(TaskItem item)
         {
-            TaskManager obj = new TaskManager();
+            TaskManager taskManager = new TaskManager();
             
             try
             {
@@ -88,7 +88,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     throw new Exception(Localization.GetResourceString("SendTask_ClientError"));
                 }
 
-                obj.UpdateToSharePoint(item);
+                taskManager.UpdateToSharePoint(item);
             }
             catch (Exception ex)
             {
@@ -102,13 +102,13 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             }
             finally
             {
-                obj = null;
+                taskManager = null;
             }
             return item;
         }
         public TaskItems UpdateTaskItems(TaskItems itemCollection)
         {
-            TaskManager obj = new TaskManager();
+            TaskManager taskManager = new TaskManager();
             try
             {
                 if (itemCollection == null)
@@ -117,7 +117,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     throw new Exception(Localization.GetResourceString("SendTask_ClientError"));
                 }
 
-                obj.UpdateToSharePoint(itemCollection);
+                taskManager.UpdateToSharePoint(itemCollection);
             }
             catch (Exception ex)
             {
@@ -132,85 +132,84 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             }
             finally
             {
-                obj = null;
+                taskManager = null;
             }
             return itemCollection;
         }
         public Hashtable GetTasks(string webUrl, bool requireEditPermissions)
         {
-            TaskManager obj = new TaskManager();
+            TaskManager taskManager = new TaskManager();
             try
             {
-                return obj.GetTasks(webUrl, requireEditPermissions);
+                return taskManager.GetTasks(webUrl, requireEditPermissions);
             }
             finally
             {
-                obj = null;
+                taskManager = null;
             }
         }
         public TaskItems GetTaskItems(TaskItems itemCollection)
         {
-            TaskManager obj = new TaskManager();
+            TaskManager taskManager = new TaskManager();
             try
             {
-                return obj.GetTaskItems(itemCollection);
+                return taskManager.GetTaskItems(itemCollection);
             }
             finally
             {
-                obj = null;
+                taskManager = null;
             }
         }
        
         public Collection<CSPTask> SearchTaskItems(searchquery query)
         {
-            TaskManager obj = new TaskManager();
+            TaskManager taskManager = new TaskManager();
             try
             {
-                return obj.SearchTasks(query);
+                return taskManager.SearchTasks(query);
             }
             finally
             {
-                obj = null;
+                taskManager = null;
             }
         }
         public searchquery GetSeralizedInfo(string type)
         {
-            searchquery obj = new searchquery();
-            string ltype=type;
-            switch (ltype)
+            searchquery query = new searchquery();
+            switch (type)
             {
                 case "searchquery":
-                    obj.sites = new List<site>();
-                    site s1 = new site();
-                    s1.id = string.Empty;
-                    s1.url = "http://tasks-host.example/sites/demo";
-                    s1.lists = new List<list>();
-                    list l1 = new list();
-                    l1.id = "56CAE1B8-FADB-497B-A671-AA9A5F475733";
-                    l1.name = "Tasks";
-                    list l2 = new list();
-                    l2.id = "4BEB6F26-1B2F-4AFA-8A84-B85E02514F4B";
-                    l2.name = "MyTask1";
-                    s1.lists.Add(l1);
-                    s1.lists.Add(l2);
-                    obj.sites.Add(s1);
-                    filter f1 = new filter();
-                    f1.assignedMode = "anyone";
-                    f1.assignedTo = "";
-                    f1.priority = "(1) High";
-                    f1.keyword = "";
-                    f1.pickedDate = null;
-                    f1.completePercentFrom = 0.00;
-                    f1.completePercentTo = 0.00;
-                    f1.dueMode = "relativeToPickedDate";
-                    f1.dateRange = 0;
-                    f1.searchIn = 1;
-                    f1.useCompletionRange = false;
-                    f1.timestamp = 0;
-                    obj.filter = f1;
+                    query.sites = new List<site>();
+                    site sampleSite = new site();
+                    sampleSite.id = string.Empty;
+                    sampleSite.url = "http://tasks-host.example/sites/demo";
+                    sampleSite.lists = new List<list>();
+                    list tasksList = new list();
+                    tasksList.id = "56CAE1B8-FADB-497B-A671-AA9A5F475733";
+                    tasksList.name = "Tasks";
+                    list myTaskList = new list();
+                    myTaskList.id = "4BEB6F26-1B2F-4AFA-8A84-B85E02514F4B";
+                    myTaskList.name = "MyTask1";
+                    sampleSite.lists.Add(tasksList);
+                    sampleSite.lists.Add(myTaskList);
+                    query.sites.Add(sampleSite);
+                    filter sampleFilter = new filter();
+                    sampleFilter.assignedMode = "anyone";
+                    sampleFilter.assignedTo = "";
+                    sampleFilter.priority = "(1) High";
+                    sampleFilter.keyword = "";
+                    sampleFilter.pickedDate = null;
+                    sampleFilter.completePercentFrom = 0.00;
+                    sampleFilter.completePercentTo = 0.00;
+                    sampleFilter.dueMode = "relativeToPickedDate";
+                    sampleFilter.dateRange = 0;
+                    sampleFilter.searchIn = 1;
+                    sampleFilter.useCompletionRange = false;
+                    sampleFilter.timestamp = 0;
+                    query.filter = sampleFilter;
                     break;
             }
-            return obj;
+            return query;
 
         }
         public ReadOnlyCollection<site> GetSites(List<site> sites)
@@ -220,14 +219,14 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
         public ReadOnlyCollection<string> GetPriorities(List<site> sites)
         {
-            TaskManager obj = new TaskManager();
+            TaskManager taskManager = new TaskManager();
             try
             {
-                return obj.GetPriorities(sites).AsReadOnly();
+                return taskManager.GetPriorities(sites).AsReadOnly();
             }
             finally
             {
-                obj = null;
+                taskManager = null;
             }
         }
 

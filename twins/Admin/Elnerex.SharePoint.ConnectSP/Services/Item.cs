@@ -10,18 +10,18 @@ namespace Elnerex.SharePoint.ConnectSP.Services {
     public class Item : IItem {
 
         public bool HasEditPermissions(string itemurl) {
-            bool HasEditPerms = false;
+            bool canEdit = false;
             try {
                 using (SPSite site = new SPSite(itemurl)) {
                     using (SPWeb web = site.OpenWeb()) {
                         SPListItem item = web.GetListItem(itemurl);
-                        HasEditPerms = item.DoesUserHavePermissions(SPBasePermissions.EditListItems);
+                        canEdit = item.DoesUserHavePermissions(SPBasePermissions.EditListItems);
                     }
                 }
             } catch (Exception) {
-                HasEditPerms = false;
+                canEdit = false;
             }
-            return HasEditPerms;
+            return canEdit;
         }
     }
 }

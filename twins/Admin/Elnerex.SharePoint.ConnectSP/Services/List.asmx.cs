@@ -30,7 +30,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
 		private List<item> GetListItems(string SiteUrl, string ListUrl)
 		{
-			List<item> lsItems = new List<item>();
+			List<item> items = new List<item>();
 			item csItem = null;
 
 			if (string.IsNullOrEmpty(SiteUrl))
@@ -44,12 +44,12 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 			SiteUrl = uri.GetLeftPart(UriPartial.Authority);
 			uri = null;
 
-			string lsFullUrl = SiteUrl + ListUrl;
-			var CatchAccessDeniedException = SPSecurity.CatchAccessDeniedException;
+			string fullUrl = SiteUrl + ListUrl;
+			var catchAccessDenied = SPSecurity.CatchAccessDeniedException;
 			try
 			{
 				SPSecurity.CatchAccessDeniedException = false;
-				using (SPSite site = new SPSite(lsFullUrl))
+				using (SPSite site = new SPSite(fullUrl))
 				{
 					using (SPWeb web = site.OpenWeb())
 					{
@@ -67,17 +67,17 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 							query.RowLimit = 2000;
 							query.Folder = parentFolder;
 
-							bool IsDocLib = false;
-							if (list.BaseType == SPBaseType.DocumentLibrary) { IsDocLib = true; }
-							SPListItemCollection thisItems = list.GetItems(query);
+							bool isDocLib = false;
+							if (list.BaseType == SPBaseType.DocumentLibrary) { isDocLib = true; }
+							SPListItemCollection listItems = list.GetItems(query);
 
-							foreach (SPListItem item in thisItems)
+							foreach (SPListItem item in listItems)
 							{
 								csItem = new item();
 
 								csItem.id = item.ID;
 
-								if (IsDocLib && item.File != null)
+								if (isDocLib && item.File != null)
 								{
 									csItem.url = web.Url + "/" + item.File.Url;
 								}
@@ -95,12 +95,12 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 								}
 								csItem.title = string.IsNullOrEmpty(item.Title) ? item.Name : item.Title;
 
-								lsItems.Add(csItem);
+								items.Add(csItem);
 							}
 						}
 						catch (Exception exc)
 						{
-							EventProvider.WriteWarning("Get items from the list '{0}' failed. Details below.\r\n{1}".Replace("{0}", SiteUrl + ListUrl).Replace("{1}", exc.ToString()), 50006);
+							EventProvider.WriteWarning("Get items from the list '{0}' failed. Details below.\r\n{1}".Replace("{0}", SiteUrl + ListUrl).Replace("{1}", exc.ToString()), LogMessages.SVC_ERROR_EVENTID);
 							if (Common.THROW_ERR) { throw; }
 						}
 						finally
@@ -117,10 +117,10 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 			}
 			finally
 			{
-				SPSecurity.CatchAccessDeniedException = CatchAccessDeniedException;
+				SPSecurity.CatchAccessDeniedException = catchAccessDenied;
 			}
 
-			return lsItems;
+			return items;
 		}
 		#endregion
 	}

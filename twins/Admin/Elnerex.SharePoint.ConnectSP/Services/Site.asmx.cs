@@ -19,22 +19,22 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 		#region Public interface
 		public CSPSiteInfo GetSubWebs()
 		{
-			CSPSiteInfo csi;
+			CSPSiteInfo siteInfo;
 			try
 			{
-				csi = new CSPSiteInfo();
-				csi.parent = CSPSite.GetCSPSite(SP.SPContext.Current.Web);
+				siteInfo = new CSPSiteInfo();
+				siteInfo.parent = CSPSite.GetCSPSite(SP.SPContext.Current.Web);
 
-				if (csi.children == null)
+				if (siteInfo.children == null)
 				{
-					csi.children = new List<CSPSite>();
+					siteInfo.children = new List<CSPSite>();
 				}
 
 				foreach (SP.SPWeb web in SP.SPContext.Current.Web.GetSubwebsForCurrentUser())
 				{
 					using (web)
 					{
-						csi.children.Add(CSPSite.GetCSPSite(web));
+						siteInfo.children.Add(CSPSite.GetCSPSite(web));
 					}
 				}
 			}
@@ -42,7 +42,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 			{
 				throw;
 			}
-			return csi;
+			return siteInfo;
 		}
 
 		public siteexplorer GetSiteData(siteexplorer siteexplorer)
@@ -56,7 +56,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 			}
 
 			siteexplorer.listcategories = new Collection<listcategory>();
-			Collection<string> categors = siteexplorer.categories;
+			Collection<string> categories = siteexplorer.categories;
 
 			SP.SPSecurity.CatchAccessDeniedException = false;
 
@@ -68,7 +68,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 					try
 					{
 						listcategory csListCategory;
-						foreach (string category in categors)
+						foreach (string category in categories)
 						{
 							csListCategory = new listcategory();
 							csListCategory.type = category;
@@ -137,31 +137,31 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 		private System.Collections.Generic.List<list> GetListInfo(SP.SPListCollection Lists)
 		{
 			var lists = new List<list>();
-			item li;
-			foreach (SP.SPList result in Lists)
+			item itemInfo;
+			foreach (SP.SPList spList in Lists)
 			{
-				list l = new list();
-				l.id = result.ID.ToString();
-				l.name = result.Title;
+				list listInfo = new list();
+				listInfo.id = spList.ID.ToString();
+				listInfo.name = spList.Title;
 
 				SP.SPQuery query = new SP.SPQuery();
 				query.RowLimit = 500;
 
-				SP.SPListItemCollection lstItems = result.GetItems(query);
+				SP.SPListItemCollection lstItems = spList.GetItems(query);
 
 				foreach (SP.SPListItem item in lstItems)
 				{
-					li = new item();
-					li.id = item.ID;
-					li.title = item.Title;
-					li.itemUrl = item.Url;
+					itemInfo = new item();
+					itemInfo.id = item.ID;
+					itemInfo.title = item.Title;
+					itemInfo.itemUrl = item.Url;
 
-					li.contents = item.Properties;
-					li.contents.Add("mj_suffix", Lists.Web.Title + "\\" + result.Title);
+					itemInfo.contents = item.Properties;
+					itemInfo.contents.Add("mj_suffix", Lists.Web.Title + "\\" + spList.Title);
 
-					l.items.Add(li);
+					listInfo.items.Add(itemInfo);
 				}
-				lists.Add(l);
+				lists.Add(listInfo);
 			}
 
 			return lists;

@@ -314,8 +314,7 @@ namespace Elnerex.SharePoint.ConnectSP {
 		private void RenderMapFile(HttpContext CurrentContext)
 		{
 			string filePath = CurrentContext.Request.FilePath;
-			SPFile MindManagerFile = null;
-			MindManagerFile = SPContext.Current.Web.GetFile(filePath);
+			SPFile MindManagerFile = SPContext.Current.Web.GetFile(filePath);
 			// Stream the .mmap file
 			using (MemoryStream st = new MemoryStream(MindManagerFile.OpenBinary()))
 			{
@@ -344,8 +343,8 @@ namespace Elnerex.SharePoint.ConnectSP {
 
 		public string GetXHTMLString(string HtmlString)
 		{
-			HtmlAgilityPack.HtmlNodeCollection HtmlNodeCollection = null;
-			HtmlAgilityPack.HtmlAttribute HtmlAttribute = null;
+			HtmlAgilityPack.HtmlNodeCollection divNodes = null;
+			HtmlAgilityPack.HtmlAttribute styleAttribute = null;
 			HtmlAgilityPack.HtmlDocument d = null;
 
 			if (HtmlString != "")
@@ -358,15 +357,15 @@ namespace Elnerex.SharePoint.ConnectSP {
 
 					//xhtml has problem with the div in the text, so divs displayed inline
 					//are turned into span and lose the display:inline style
-					HtmlNodeCollection = d.DocumentNode.SelectNodes("//div");
-					if (HtmlNodeCollection != null)
+					divNodes = d.DocumentNode.SelectNodes("//div");
+					if (divNodes != null)
 					{
-						foreach (HtmlAgilityPack.HtmlNode node in HtmlNodeCollection)
+						foreach (HtmlAgilityPack.HtmlNode node in divNodes)
 						{
-							HtmlAttribute = node.Attributes["style"];
-							if (HtmlAttribute != null && HtmlAttribute.Value.ToLower().Contains("display:inline"))
+							styleAttribute = node.Attributes["style"];
+							if (styleAttribute != null && styleAttribute.Value.ToLower().Contains("display:inline"))
 							{
-								HtmlAttribute.Value = HtmlAttribute.Value.ToUpper().Replace("DISPLAY:INLINE", "");
+								styleAttribute.Value = styleAttribute.Value.ToUpper().Replace("DISPLAY:INLINE", "");
 								node.Name = "span";
 							}
 
@@ -385,8 +384,8 @@ namespace Elnerex.SharePoint.ConnectSP {
 				}
 				finally
 				{
-					HtmlAttribute = null;
-					HtmlNodeCollection = null;
+					styleAttribute = null;
+					divNodes = null;
 					d = null;
 				}
 			}
@@ -422,7 +421,7 @@ namespace Elnerex.SharePoint.ConnectSP {
 					}
 				}
 
-				HtmlString = d.DocumentNode.InnerHtml.ToString();
+				HtmlString = d.DocumentNode.InnerHtml;
 
 			}
 			catch (Exception e)
@@ -460,7 +459,7 @@ namespace Elnerex.SharePoint.ConnectSP {
 			{
 				folderUrl = SPContext.Current.Web.GetFolder(rootFolder).Url;
 			}
-			MenuItemTemplate NewMinjetDocument = new MenuItemTemplate()
+			MenuItemTemplate newMapMenuItem = new MenuItemTemplate()
 			{
 				Text = Localization.GetResourceString("Menu_New_Name"),
 				Description = Localization.GetResourceString("Menu_New_Description"),
@@ -468,7 +467,7 @@ namespace Elnerex.SharePoint.ConnectSP {
 				ImageUrl = "/_layouts/Elnerex/images/DocMMMap_32x32.png",
 				ClientOnClickNavigateUrl = "~site/_layouts/Elnerex/CreateNewMmap.aspx?RootFolder=" + SPHttpUtility.UrlKeyValueEncode(folderUrl) + "&Source=" + SPHttpUtility.UrlKeyValueEncode(Page.Request.Url.ToString())
 			};
-			this.Controls.Add(NewMinjetDocument);
+			this.Controls.Add(newMapMenuItem);
 		}
 		protected override void Render(HtmlTextWriter writer)
 		{

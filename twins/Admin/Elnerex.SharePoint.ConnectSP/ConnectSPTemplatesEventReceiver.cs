@@ -18,7 +18,7 @@ namespace Elnerex.SharePoint.ConnectSP
         public override void FeatureActivated(SPFeatureReceiverProperties properties)
         {
             SPWeb web = GetCurrentWeb(properties);
-            language = web != null ? (uint) web.Language : 1033;
+            language = web != null ? web.Language : 1033;
             if (
                 !SharePointOperations.DoesListExist(web.Lists,
                                                     Localization.GetResourceString("Templates_Library_Title", language)))

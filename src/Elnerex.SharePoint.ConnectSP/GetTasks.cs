@@ -16,8 +16,7 @@ namespace Elnerex.SharePoint.ConnectSP
         private NameValueCollection DummyParams()
         {
             // Dummy request
-            NameValueCollection n = new NameValueCollection();
-            return n;
+            return new NameValueCollection();
         }
 
         public void ProcessRequest(HttpContext context)
@@ -47,44 +46,43 @@ namespace Elnerex.SharePoint.ConnectSP
                 string completePercentTo = p["completePercentTo"];
 
                 List<CSPTask> tasks = new List<CSPTask>();
-                SPQuery q = new SPQuery();
-                q.RowLimit = 2000;// list threshold is 20,000 by default - of course this would only work if the tasks per user are way smaller than that.
+                SPQuery query = new SPQuery();
+                query.RowLimit = 2000;// list threshold is 20,000 by default - of course this would only work if the tasks per user are way smaller than that.
                 foreach(SPList list in SPContext.Current.Web.Lists)
                 {
                     if((list.BaseTemplate == SPListTemplateType.Tasks) || list.BaseTemplate == SPListTemplateType.TasksWithTimelineAndHierarchy)
                     {                        
-                        foreach(SPListItem t in list.GetItems(q))
+                        foreach(SPListItem item in list.GetItems(query))
                         {
-                            bool pA = true;
+                            bool matches = true;
 
-                            CSPTask csptask = CSPTask.GetCSPTask(t);
+                            CSPTask csptask = CSPTask.GetCSPTask(item);
 
                             //assigned
                             if (assignedMode == "myself")
                             {
                                 if (!csptask.assignedToID.Contains(SPContext.Current.Web.CurrentUser.ID))
                                 {
-                                    pA = false;
+                                    matches = false;
                                 }
                             }
                             else if (assignedMode == "explicit")
                             {
                                 bool foundAssignedUser = false;
-                                string lowerCaseAssignedTo = assignedTo;
                                 foreach (string currentAssignedUserLoginName in csptask.assignedTo)
                                 {
                                     try
                                     {
-                                        SPUser su = SPContext.Current.Web.AllUsers[currentAssignedUserLoginName];
-                                        if (currentAssignedUserLoginName.ToLower().Contains(lowerCaseAssignedTo.ToLower()))
+                                        SPUser user = SPContext.Current.Web.AllUsers[currentAssignedUserLoginName];
+                                        if (currentAssignedUserLoginName.ToLower().Contains(assignedTo.ToLower()))
                                         {
                                             foundAssignedUser = true;
                                         }
-                                        if (su.Email.ToLower().Contains(lowerCaseAssignedTo.ToLower()))
+                                        if (user.Email.ToLower().Contains(assignedTo.ToLower()))
                                         {
                                             foundAssignedUser = true;
                                         }
-                                         if (su.LoginName.ToLower().Contains(lowerCaseAssignedTo.ToLower()))
+                                         if (user.LoginName.ToLower().Contains(assignedTo.ToLower()))
                                         {
                                             foundAssignedUser = true;
                                         }
@@ -97,130 +95,130 @@ namespace Elnerex.SharePoint.ConnectSP
                                 }
                                 if (!foundAssignedUser)
                                 {
-                                    pA = false;
+                                    matches = false;
                                 }
                             }
 
                             // due
                             if (dueMode == "relativeToPickedDate" && pickedDate != "null")
                             {
-                                DateTime itaskDate; if (!DateTime.TryParse(csptask.dueDate, out itaskDate)) pA = false; // no due date: in no range
+                                DateTime itaskDate; if (!DateTime.TryParse(csptask.dueDate, out itaskDate)) matches = false; // no due date: in no range
                                 DateTime pickedNET = CSPTask.ConvertFromUnixTimestampMillis(long.Parse(pickedDate));
                                 switch(dateRange)
                             {
                                     case "1":
                                         if (itaskDate != pickedNET)
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "2":
                                         if (itaskDate <= pickedNET)
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "3":
                                         if (itaskDate < pickedNET)
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "4":
                                         if (itaskDate >= pickedNET)
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "5":
                                         if (itaskDate > pickedNET)
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                             }
                         }
                             else if(dueMode == "relativeToToday")
                             {
-                                DateTime itaskDate; if (!DateTime.TryParse(csptask.dueDate, out itaskDate)) pA = false; // no due date: in no range
+                                DateTime itaskDate; if (!DateTime.TryParse(csptask.dueDate, out itaskDate)) matches = false; // no due date: in no range
                                 switch(dateRange)
                                 {
                                     case "1":
                                         if(itaskDate < DateTime.Today.AddMonths(-1))
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "2":
                                         if (itaskDate < DateTime.Today.AddDays(-7))
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "3":
                                         if (itaskDate >= DateTime.Today)
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "4":
                                         if (itaskDate > DateTime.Today)
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "5":
                                         if (itaskDate != DateTime.Today.AddDays(-1))
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "6":
                                         if (itaskDate != DateTime.Today)
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "7":
                                         if (itaskDate != DateTime.Today.AddDays(1))
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "8":
                                         if (itaskDate < DateTime.Today)
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "9":
                                         if (itaskDate <= DateTime.Today)
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "10":
                                         if (itaskDate < DateTime.Today || itaskDate > DateTime.Today.AddDays(7))
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "11":
                                         if (itaskDate < DateTime.Today.AddDays(7) || itaskDate > DateTime.Today.AddDays(14))
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "12":
                                         if (itaskDate < DateTime.Today || itaskDate > DateTime.Today.AddMonths(1))
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "13":
                                         if (itaskDate < DateTime.Today.AddMonths(1) || itaskDate > DateTime.Today.AddMonths(2))
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                 }
@@ -229,7 +227,7 @@ namespace Elnerex.SharePoint.ConnectSP
                             //priority
                             if(((priority ?? "0") != "0") && (csptask.priority != int.Parse(priority)))
                             {
-                                pA = false;
+                                matches = false;
                             }
 
                             // keyword search
@@ -242,19 +240,19 @@ namespace Elnerex.SharePoint.ConnectSP
                                     case "0":
                                         if (csptask.description == null || !csptask.description.ToLower().Contains(lowerCaseKeyword))
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "1":
                                         if (!csptask.title.ToLower().Contains(lowerCaseKeyword))
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                     case "2":
                                         if (!(csptask.title.ToLower().Contains(lowerCaseKeyword) || (csptask.description != null && csptask.description.ToLower().Contains(lowerCaseKeyword))))
                                         {
-                                            pA = false;
+                                            matches = false;
                                         }
                                         break;
                                 }
@@ -267,7 +265,7 @@ namespace Elnerex.SharePoint.ConnectSP
                                 double dcompletePercentTo = double.Parse(completePercentTo);
                                 if (csptask.percentComplete < dcompletePercentFrom || csptask.percentComplete > dcompletePercentTo)
                                 {
-                                    pA = false;
+                                    matches = false;
                                 }
                             }
 
@@ -276,7 +274,7 @@ namespace Elnerex.SharePoint.ConnectSP
                             {
                                 csptask.description = Common.GetXHTMLString(csptask.description);
                             }
-                            if (pA)
+                            if (matches)
                             {
                                 tasks.Add(csptask);
                             }
@@ -286,20 +284,20 @@ namespace Elnerex.SharePoint.ConnectSP
 
                 // JSON Response
                 {
-                    StringBuilder j = Common.Serialize(tasks);
+                    StringBuilder json = Common.Serialize(tasks);
 
                     // HANDLE JSONP
                     {
-                        string callbacker = SPEncode.HtmlEncode(context.Request["callback"]);
-                        if (!string.IsNullOrEmpty(callbacker) && System.Text.RegularExpressions.Regex.IsMatch(callbacker, @"^[A-Za-z_$][\w$]*$"))
+                        string callback = SPEncode.HtmlEncode(context.Request["callback"]);
+                        if (!string.IsNullOrEmpty(callback) && System.Text.RegularExpressions.Regex.IsMatch(callback, @"^[A-Za-z_$][\w$]*$"))
                         {
                             context.Response.ContentType = "text/javascript";
-                            context.Response.Write(callbacker + "(" + j.ToString() + ");");
+                            context.Response.Write(callback + "(" + json.ToString() + ");");
                         }
                         else
                         {
                             context.Response.ContentType = "application/json";
-                            context.Response.Write(j.ToString());
+                            context.Response.Write(json.ToString());
                         }
                     }
                 }

@@ -26,14 +26,14 @@ namespace Elnerex.SharePoint.ConnectSP
         /// <summary>
         /// Language folder (en, de, fr, jp as the templates feature lays them out) and file name of the blank map.
         /// </summary>
-        public static void GetBlankMapName(out string lcid, out string fileName)
+        public static void GetBlankMapName(out string languageFolder, out string fileName)
         {
             switch (Thread.CurrentThread.CurrentUICulture.LCID)
             {
-                case 1031: lcid = "de"; break;
-                case 1036: lcid = "fr"; break;
-                case 1041: lcid = "jp"; break;
-                default: lcid = "en"; break;
+                case 1031: languageFolder = "de"; break;
+                case 1036: languageFolder = "fr"; break;
+                case 1041: languageFolder = "jp"; break;
+                default: languageFolder = "en"; break;
             }
             fileName = Localization.GetResourceString("NewForm_StubFileName");
             if (string.IsNullOrEmpty(fileName)) fileName = "blank.mmap";

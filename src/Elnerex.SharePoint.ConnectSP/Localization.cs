@@ -9,7 +9,7 @@ namespace Elnerex.SharePoint.ConnectSP
     public sealed class Localization
     {
         // Resource IDs (Culture Invariant File Identifier)
-        private const string RESOURCE_FILE_ID = ("mj.connectsp");  // format "Feature_ID,Filename_Withouth_Extension"
+        private const string RESOURCE_FILE_ID = "mj.connectsp";  // format "Feature_ID,Filename_Withouth_Extension"
         public static string cEnglishUS = "en-US";
 
         private Localization()

@@ -26,7 +26,7 @@ namespace Elnerex.SharePoint.ConnectSP
             }
             catch (Exception ex)
             {
-                EventProvider.WriteError("Custom host factory adding failed. Exception details below.\r\n{0}".Replace("{0}", ex.ToString()), EventProvider.EventID.ER_005);
+                EventProvider.WriteError("Custom host factory adding failed. Exception details below.\r\n{0}".Replace("{0}", ex.ToString()), LogMessages.FACTORY_ERROR_EVENTID);
                 if (Common.THROW_ERR) throw;
                 return new CustomHost(t, baseAddresses);
             }

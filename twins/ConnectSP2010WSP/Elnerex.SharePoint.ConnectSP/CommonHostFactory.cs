@@ -8,7 +8,7 @@ namespace Elnerex.SharePoint.ConnectSP
     {
         protected override ServiceHost CreateServiceHost(Type t, Uri[] baseAddresses)
         {
-            if (!Common.IsMultipleBindingsEnabled())
+            if (!Common.MultipleBindingsEnabled)
             {
                 //Create Base Address
                 baseAddresses[0] = Common.GetBaseAddress();
@@ -24,7 +24,7 @@ namespace Elnerex.SharePoint.ConnectSP
     {
         protected override ServiceHost CreateServiceHost(Type t, Uri[] baseAddresses)
         {
-            if (!Common.IsMultipleBindingsEnabled())
+            if (!Common.MultipleBindingsEnabled)
             {
                 //Create Base Address
                 baseAddresses[0] = Common.GetBaseAddress();

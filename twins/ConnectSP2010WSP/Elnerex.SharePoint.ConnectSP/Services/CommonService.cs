@@ -18,13 +18,13 @@ namespace Elnerex.SharePoint.ConnectSP.Services
     {
         public bool IsFileExists(string FileUrl)
         {
-            bool isEnabled = false;
+            bool exists = false;
             try
             {
                 SPFile file = SPContext.Current.Web.GetFile(FileUrl);
                 if (file != null && file.Exists)
                 {
-                    isEnabled = true;
+                    exists = true;
                 }
             }
             catch (Exception ex)
@@ -32,7 +32,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                 Trace.WriteTrace(MethodBase.GetCurrentMethod().Name, ex);
                 if (ConnectSP.Common.THROW_ERR) throw;
             }
-            return isEnabled;
+            return exists;
         }
 
 
@@ -132,14 +132,14 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                         templatePath = SPUtility.GetGenericSetupPath("TEMPLATE\\LAYOUTS\\Elnerex");
                         string loc = "en";
                         string blankMapName;
-                        ConnectSP.Common.GetBlankMapName(out loc, out blankMapName);
+                        SharePointOperations.GetBlankMapName(out loc, out blankMapName);
                         templatePath = Path.GetFullPath(templatePath + "\\ElnerexTemplates\\" + loc + "\\" + blankMapName);
-                        if (!File.Exists(templatePath))
+                        if (!System.IO.File.Exists(templatePath))
                         {
-                            EventProvider.WriteError("New blank map '{0}' configuration failed. Exception details below.\r\n{1}".Replace("{0}", url).Replace("{1}", templatePath + " does not exists."), EventProvider.EventID.ER_003);
+                            EventProvider.WriteError("New blank map '{0}' configuration failed. Exception details below.\r\n{1}".Replace("{0}", url).Replace("{1}", templatePath + " does not exists."), EventId.eNewMapBlankConfigurationFailed);
                             throw new Exception(Localization.GetResourceString("WebPart_Error_CannotLoadMap"));
                         }
-                        blank = File.ReadAllBytes(templatePath);
+                        blank = System.IO.File.ReadAllBytes(templatePath);
                     }
 
                     if (blank == null)
@@ -160,11 +160,11 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                         {
                             if (defaultTmpl)
                             {
-                                EventProvider.WriteError("New blank map '{0}' configuration failed. Exception details below.\r\n{1}".Replace("{0}", url).Replace("{1}", ex.ToString()), EventProvider.EventID.ER_003);
+                                EventProvider.WriteError("New blank map '{0}' configuration failed. Exception details below.\r\n{1}".Replace("{0}", url).Replace("{1}", ex.ToString()), EventId.eNewMapBlankConfigurationFailed);
                             }
                             else
                             {
-                                EventProvider.WriteError("New map '{0}' creation from template ({1}) failed. Please deactivate/activate Elnerex templates feature under Site collection features. If problem persists, make sure user has proper access to ElnerexTemplates library. Exception details below.\r\n{2}".Replace("{0}", url).Replace("{1}", templatePath).Replace("{2}", ex.ToString()), EventProvider.EventID.ER_003);
+                                EventProvider.WriteError("New map '{0}' creation from template ({1}) failed. Please deactivate/activate Elnerex templates feature under Site collection features. If problem persists, make sure user has proper access to ElnerexTemplates library. Exception details below.\r\n{2}".Replace("{0}", url).Replace("{1}", templatePath).Replace("{2}", ex.ToString()), EventId.eNewMapBlankConfigurationFailed);
                             }
                             if (ConnectSP.Common.THROW_ERR) throw;
                             saveError = string.Format(Localization.GetResourceString("NewForm_MapCreationFailed"), ex.Message);

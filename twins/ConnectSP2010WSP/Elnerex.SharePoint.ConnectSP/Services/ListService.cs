@@ -70,7 +70,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                 }
                 catch (Exception ex)
                 {
-                    EventProvider.WriteWarning("Get items from the list '{0}' failed. Details below.\r\n{1}".Replace("{0}", SiteUrl + ListUrl).Replace("{1}", ex.ToString()), EventProvider.EventID.ER_006);
+                    EventProvider.WriteWarning("Get items from the list '{0}' failed. Details below.\r\n{1}".Replace("{0}", SiteUrl + ListUrl).Replace("{1}", ex.ToString()), LogMessages.SVC_ERROR_EVENTID);
                     if (ConnectSP.Common.THROW_ERR) throw;
                 }
                 finally

@@ -124,7 +124,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
                         foreach (SPList list in lists)
                         {
-                            if (list.BaseTemplate == SPListTemplateType.Tasks || (int)list.BaseTemplate == 150)
+                            if (list.BaseTemplate == SPListTemplateType.Tasks || list.BaseTemplate == SPListTemplateType.GanttTasks)
                             {
                                 if (!requireEditPermissions || list.DoesUserHavePermissions(SPBasePermissions.AddListItems))
                                 {
@@ -774,7 +774,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
 
                 string errorMsg = "Error in sending topic to SharePoint list. Details below.\r\n{0}\r\n{1}";
                 EventProvider.WriteWarning(errorMsg.Replace("{0}", item.spSiteURL + ":ListID-" + item.spListID + ":ListName-" + item.spListName).
-                            Replace("{1}", e.ToString()), Logging.Category.ESP_Unknown);
+                            Replace("{1}", e.ToString()), LogMessages.SVC_ERROR_EVENTID);
 
                 if (Common.THROW_ERR)
                     throw;
@@ -1249,8 +1249,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
         {
             try
             {
-                SPUser user = SPContext.Current.Web.CurrentUser;
-                return user;
+                return SPContext.Current.Web.CurrentUser;
             }
             catch
             {
@@ -1432,7 +1431,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     {
                         try
                         {
-                            item.percentComplete = double.Parse(((object)spItem[PERCENT_COMPLETE_ID]).ToString());
+                            item.percentComplete = double.Parse(spItem[PERCENT_COMPLETE_ID].ToString());
                             if (spItem.Fields[PERCENT_COMPLETE_ID] is SPFieldNumber &&
                                 ((SPFieldNumber)spItem.Fields[PERCENT_COMPLETE_ID]).ShowAsPercentage)
                             {
@@ -1983,7 +1982,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                                                         _list.message = e.Message;
                                                         if (splist != null)
                                                             EventProvider.WriteWarning("Searching topics for '{0}' failed with an exception. Details below.\r\n{1}".Replace("{0}", splist.DefaultViewUrl).
-                                                                Replace("{1}", e.ToString()), Logging.Category.ESP_Unknown);
+                                                                Replace("{1}", e.ToString()), LogMessages.SVC_ERROR_EVENTID);
 
                                                         if (Common.THROW_ERR)
                                                             throw;
@@ -2079,7 +2078,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                     {
 
                         EventProvider.WriteWarning("Searching topics for '{0}' failed with an exception. Details below.\r\n{1}".Replace("{0}", _site.url).
-                            Replace("{1}", e.ToString()), Logging.Category.ESP_Unknown);
+                            Replace("{1}", e.ToString()), LogMessages.SVC_ERROR_EVENTID);
 
                         if (Common.THROW_ERR)
                             throw;
@@ -2164,7 +2163,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                 }
                 if (spUser != null)
                 {
-                    userIDs.Add((int)spUser.ID);
+                    userIDs.Add(spUser.ID);
 
                 }
                     //its an error otherwise.
@@ -2179,7 +2178,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                         {
                             if (usrsrch.Name.ToLower().Contains(sAssignedTo.ToLower()))
                             {
-                                userIDs.Add((int)usrsrch.ID);
+                                userIDs.Add(usrsrch.ID);
                             }
                         }
                         myQuery = null;
@@ -2418,13 +2417,13 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                 //therefore - cannot just filter - there are items which won't
                 //have a value for the percent complete
                 //User cannot really specify a minimum of 0 anyways.
-                string strggl = "<Or><IsNull><FieldRef ID='" + PercentCompleteField.Id + "' /></IsNull>" +
+                string condition = "<Or><IsNull><FieldRef ID='" + PercentCompleteField.Id + "' /></IsNull>" +
                     "<And><Geq><FieldRef ID='" + PercentCompleteField.Id + "' /><Value Type='" + PercentCompleteField.TypeAsString + "'>" +
                      0 + "</Value></Geq>" +
                     "<Leq><FieldRef ID='" + PercentCompleteField.Id + "' /><Value Type='" + PercentCompleteField.TypeAsString + "'>" +
                     Convert.ToString(sCompleteValueTo, System.Globalization.CultureInfo.InvariantCulture) + "</Value></Leq></And></Or>";
 
-                QueryConditionList.Add(strggl);
+                QueryConditionList.Add(condition);
             }
             else
             {
@@ -2480,25 +2479,25 @@ namespace Elnerex.SharePoint.ConnectSP.Services
                         }
                         if (mytextSearch.Count > 0)
                         {
-                            string strggl = "";
+                            string condition = "";
                             string ands = "";
 
                             if (mytextSearch.Count == 1)
                             {
-                                strggl = mytextSearch[0].ToString();
+                                condition = mytextSearch[0].ToString();
                             }
                             else
                             {
                                 for (int X = 0; X < mytextSearch.Count - 1; X++)
                                 {
-                                    strggl = strggl + "<Or>" + mytextSearch[X].ToString();
+                                    condition = condition + "<Or>" + mytextSearch[X].ToString();
 
                                     ands = ands + "</Or>";
                                 }
-                                strggl += mytextSearch[mytextSearch.Count - 1] + ands;
+                                condition += mytextSearch[mytextSearch.Count - 1] + ands;
                             }
 
-                            QueryConditionList.Add(strggl);
+                            QueryConditionList.Add(condition);
                         }
                     }
                     catch (Exception e)
@@ -2526,7 +2525,7 @@ namespace Elnerex.SharePoint.ConnectSP.Services
             List<list> lists = new List<list>();
             foreach (SPList splist in spLists)
             {
-                if (splist.BaseTemplate == SPListTemplateType.Tasks || (int)splist.BaseTemplate == 150)
+                if (splist.BaseTemplate == SPListTemplateType.Tasks || splist.BaseTemplate == SPListTemplateType.GanttTasks)
                 {
                     if (splist.DoesUserHavePermissions(SPBasePermissions.Open))
                     {

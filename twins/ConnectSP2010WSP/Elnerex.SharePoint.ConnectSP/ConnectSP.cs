@@ -142,7 +142,7 @@ namespace Elnerex.SharePoint.ConnectSP
                     }
                     catch (Exception ex)
                     {
-                        EventProvider.WriteError("Map '{0}' cannot be opened by {1}. Details below.\r\n{2}".Replace("{0}", DefaultMapUrl).Replace("{1}", ex.ToString()), 50004);
+                        EventProvider.WriteError("Map '{0}' cannot be opened by {1}. Details below.\r\n{2}".Replace("{0}", DefaultMapUrl).Replace("{1}", ex.ToString()), LogMessages.MAP_OPEN_ERROR_EVENTID);
                         Trace.WriteTrace(System.Reflection.MethodBase.GetCurrentMethod().Name, ex);
 
                         if (Common.THROW_ERR)
@@ -159,9 +159,9 @@ namespace Elnerex.SharePoint.ConnectSP
                 {
                     int mapId = Int32.Parse(parsedQueryStringDict["ItemId"]);
                     Guid listId = new Guid(parsedQueryStringDict["ListId"]);
-                    string u = SPUrlUtility.CombineUrl(SPContext.Current.Web.ServerRelativeUrl, SPContext.Current.Web.Lists[listId].GetItemById(mapId).Url);
+                    string itemUrl = SPUrlUtility.CombineUrl(SPContext.Current.Web.ServerRelativeUrl, SPContext.Current.Web.Lists[listId].GetItemById(mapId).Url);
                     parsedQueryStringDict.Remove("mindMapUrl");
-                    parsedQueryStringDict.Add("mindMapUrl", Uri.EscapeDataString(u));
+                    parsedQueryStringDict.Add("mindMapUrl", Uri.EscapeDataString(itemUrl));
                 }
 
                 // Infer the file info from the url in the query string.
@@ -336,10 +336,10 @@ namespace Elnerex.SharePoint.ConnectSP
         {
             try
             {
-                string file = Context.Request.MapPath(cSWFLocation + cFreeTrialFile);
+                string path = Context.Request.MapPath(cSWFLocation + cFreeTrialFile);
                 XmlDocument xdoc = new XmlDocument();
                 xdoc.XmlResolver = null;
-                xdoc.Load(file);
+                xdoc.Load(path);
                 XmlElement elementVisible = (XmlElement)xdoc.DocumentElement[cVisible];
                 XmlElement elementFreeTrialURL = (XmlElement)xdoc.DocumentElement[cURL];
                 if (elementVisible != null)
@@ -406,7 +406,7 @@ namespace Elnerex.SharePoint.ConnectSP
                     {
                         playerMode = "true"; // edit mode for this web page
                         mapURL = Microsoft.SharePoint.SPContext.Current.Web.Url + "/" + file.Url;
-                        documentLibrarySourceURL = parsedQueryStringDict.ContainsKey("Source") ? (string)parsedQueryStringDict["Source"] : string.Empty;
+                        documentLibrarySourceURL = parsedQueryStringDict.ContainsKey("Source") ? parsedQueryStringDict["Source"] : string.Empty;
 
                         if (parsedQueryStringDict.ContainsKey("Mode"))
                         {
@@ -430,7 +430,7 @@ namespace Elnerex.SharePoint.ConnectSP
                     string saveUrl = Microsoft.SharePoint.SPContext.Current.Web.Url + savePathUrl; // This saveUrl is just from ViewMapWP.ascx path.
                     if (parsedQueryStringDict.ContainsKey("topicId") == true)
                     {
-                        sFocusTopicID = (string)parsedQueryStringDict["topicId"];
+                        sFocusTopicID = parsedQueryStringDict["topicId"];
                     }
 
                     string viewMapScript = embedMMViewerHTML(swfURL, popupURL, width, height, language, mapURL, playerMode, readOnly, documentLibrarySourceURL, saveUrl, sFocusTopicID);
@@ -446,8 +446,8 @@ namespace Elnerex.SharePoint.ConnectSP
                 else if (RedirectAction.ReOpenAsReadOnly == this.reDirectAction)
                 {
                     // parsedQueryStringDict should contain mindMapUrl (Source may be missing). Otherwise, an exception has been thrown already.
-                    String sourceUrl = parsedQueryStringDict.ContainsKey("Source") ? (String)parsedQueryStringDict["Source"] : String.Empty;
-                    String mindMapUrl = (String)parsedQueryStringDict["mindMapUrl"];
+                    String sourceUrl = parsedQueryStringDict.ContainsKey("Source") ? parsedQueryStringDict["Source"] : String.Empty;
+                    String mindMapUrl = parsedQueryStringDict["mindMapUrl"];
 
                     writer.Write(@"<script lang='javascript'>");
                     if (!string.IsNullOrEmpty(this.checkOutErrorMessage))
@@ -458,7 +458,7 @@ namespace Elnerex.SharePoint.ConnectSP
                 }
                 else if (RedirectAction.BlockAccess == this.reDirectAction)
                 {
-                    String sourceUrl = parsedQueryStringDict.ContainsKey("Source") ? (String)parsedQueryStringDict["Source"] : Microsoft.SharePoint.SPContext.Current.Web.Url;
+                    String sourceUrl = parsedQueryStringDict.ContainsKey("Source") ? parsedQueryStringDict["Source"] : Microsoft.SharePoint.SPContext.Current.Web.Url;
                     writer.Write(@"<script lang='javascript'>");
                     if (!string.IsNullOrEmpty(this.checkOutErrorMessage))
                     {
@@ -498,7 +498,7 @@ namespace Elnerex.SharePoint.ConnectSP
             return (defaultMapURL);
         }
 
-        private String embedMMViewerHTML(String sfwURL, String popupURL, String width, String height, String language, String mapURL, String playerMode, String readOnly, String documentLibrarySourceURL, String saveUrl, String sFocusTopicID)
+        private String embedMMViewerHTML(String swfURL, String popupURL, String width, String height, String language, String mapURL, String playerMode, String readOnly, String documentLibrarySourceURL, String saveUrl, String sFocusTopicID)
         {
             StringBuilder html;
             if (mapURL == null || mapURL.Length == 0)
@@ -525,7 +525,7 @@ namespace Elnerex.SharePoint.ConnectSP
             String message = Localization.GetResourceString("Message_NoMindMapUrl");
             String message2 = Localization.GetResourceString("Message_NeedAdobePlayer");
             String invalidUrlMessage = Localization.GetResourceString("Message_InvalidMindMapUrl");
-            html.Replace(_SWF_URL, sfwURL);
+            html.Replace(_SWF_URL, swfURL);
             html.Replace(_POPUP_URL, popupURL);
             html.Replace(_WIDTH, width);
             html.Replace(_HEIGHT, height);

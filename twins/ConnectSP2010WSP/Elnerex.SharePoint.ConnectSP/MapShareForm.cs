@@ -31,7 +31,7 @@ namespace Elnerex.SharePoint.ConnectSP
                 catch (Exception ex)
                 {
                     returnMessage = ex.Message;
-                    Trace.WriteTrace(System.Reflection.MethodBase.GetCurrentMethod().Name, ex);
+                    Elnerex.SharePoint.ConnectSP.Trace.WriteTrace(System.Reflection.MethodBase.GetCurrentMethod().Name, ex);
                     if (Common.THROW_ERR) { throw; }
                 }
             }

@@ -118,10 +118,10 @@ namespace Elnerex.SharePoint.ConnectSP.Services {
                 }
                 else {
                     templatePath = SPUtility.GetGenericSetupPath(@"TEMPLATE\LAYOUTS\Elnerex");
-                    string lcid = "en";
+                    string languageFolder = "en";
                     string template = "blank.mmap";
-                    SharePointOperations.GetBlankMapName(out lcid, out template);
-                    templatePath = Path.GetFullPath(Path.Combine(templatePath, "ElnerexTemplates", lcid, template));
+                    SharePointOperations.GetBlankMapName(out languageFolder, out template);
+                    templatePath = Path.GetFullPath(Path.Combine(templatePath, "ElnerexTemplates", languageFolder, template));
 
                     if (!System.IO.File.Exists(templatePath)) {
                         EventProvider.WriteError("New blank map '{0}' configuration failed. Exception details below.\r\n{1}"

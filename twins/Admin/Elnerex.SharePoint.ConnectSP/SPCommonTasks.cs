@@ -1,21 +1,5 @@
 namespace Elnerex.SharePoint.ConnectSP {
 	using System;
-	using System.Collections.Generic;
-	using System.ComponentModel;
-	using System.Data;
-	using System.Drawing;
-	using System.Web;
-	using System.Web.SessionState;
-	using System.Web.UI;
-	using System.Web.UI.WebControls;
-	using System.Web.UI.HtmlControls;
-	using Microsoft.SharePoint;
-	using Microsoft.SharePoint.Administration;
-	using Microsoft.SharePoint.WebControls;
-	using Microsoft.SharePoint.Utilities;
-	using Microsoft.SharePoint.WebPartPages;
-	using System.Xml.Serialization;
-	using System.IO;
 
 	public class SPCommonTasks
 	{
